@@ -1,0 +1,13 @@
+namespace Dormetia.Core.Models;
+
+public enum DialogResult
+{
+    /// <summary>
+    /// None means no button result was produced.
+    /// </summary>
+    None,
+    Ok,
+    Cancel,
+    Yes,
+    No
+}

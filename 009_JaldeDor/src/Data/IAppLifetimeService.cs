@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+
+namespace JaldeDor.Data
+{
+    /// <summary>
+    /// Offers both awaitable and blocking ways to end the application.
+    /// </summary>
+    public interface IAppLifetimeService
+    {
+        Task ShutdownAsync();
+        void Shutdown();
+    }
+}

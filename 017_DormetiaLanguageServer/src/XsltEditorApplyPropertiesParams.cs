@@ -1,0 +1,52 @@
+namespace Dormetia.LanguageServer;
+
+/// <summary>
+/// Custom LSP request to apply properties and run a flow on text or selected component in the editor.
+/// </summary>
+public sealed record XsltEditorApplyPropertiesParams(string Content, string XPathString, string XsltString, string GrammarType, string OutputEncoding, string FilenameOrXPath, bool FilenameAsXPath, string CopyOutputToExtraFolder, bool ExtraFolderAsXPath)
+{
+    /// <summary>
+    /// Text of the document that should be transformed.
+    /// </summary>
+    public string Content { get; init; } = Content;
+
+    /// <summary>
+    /// XPath to select a component inside the document.
+    /// </summary>
+    public string XPathString { get; init; } = XPathString;
+
+    /// <summary>
+    /// XSLT that should be applied.
+    /// </summary>
+    public string XsltString { get; init; } = XsltString;
+
+    /// <summary>
+    /// Grammar type to use for the CSV file.
+    /// </summary>
+    public string GrammarType { get; init; } = GrammarType;
+
+    /// <summary>
+    /// Output encoding to use for the CSV file.
+    /// </summary>
+    public string OutputEncoding { get; init; } = OutputEncoding;
+
+    /// <summary>
+    /// Filename to use for the CSV file.
+    /// </summary>
+    public string FilenameOrXPath { get; init; } = FilenameOrXPath;
+
+    /// <summary>
+    /// Whether the filename is an XPath or a static value.
+    /// </summary>
+    public bool FilenameAsXPath { get; init; } = FilenameAsXPath;
+
+    /// <summary>
+    /// Extra folder to copy the output CSV file to.
+    /// </summary>
+    public string CopyOutputToExtraFolder { get; init; } = CopyOutputToExtraFolder;
+
+    /// <summary>
+    /// Whether the extra folder is an XPath or a static value.
+    /// </summary>
+    public bool ExtraFolderAsXPath { get; init; } = ExtraFolderAsXPath;
+}
