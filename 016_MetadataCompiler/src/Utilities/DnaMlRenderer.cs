@@ -52,9 +52,11 @@ public sealed class DnaMlRenderer
         WriteComments(sb, sources, "InsideBlockTop", indentTwoSpaces);
 
         // Sources are written in document order. ToList takes a fixed list before writing starts.
-        foreach (var source in sources.SelectNodes("./Source")!.OfType<XmlElement>().ToList())
+        var sourceList = sources.SelectNodes("./Source")!.OfType<XmlElement>().ToList();
+        foreach (var source in sourceList)
         {
-            WriteSource(sb, source, indentTwoSpaces);
+            // DnAML separates the sources of a block with commas.
+            WriteSource(sb, source, indentTwoSpaces, source != sourceList[^1]);
         }
 
         sb.AppendLine("}");
@@ -73,7 +75,7 @@ public sealed class DnaMlRenderer
     /// <example>
     /// WriteSource(sb, source, "  ");
     /// </example>
-    private void WriteSource(StringBuilder sb, XmlElement src, string indent)
+    private void WriteSource(StringBuilder sb, XmlElement src, string indent, bool addComma = false)
     {
         WriteComments(sb, src, "BeforeOwner", indent);
 
@@ -96,12 +98,13 @@ public sealed class DnaMlRenderer
         sb.AppendLine("{");
         WriteComments(sb, src, "InsideBlockTop", indent + indentTwoSpaces);
 
-        foreach (var obj in src.SelectNodes("./Object")!.OfType<XmlElement>().ToList())
+        var objects = src.SelectNodes("./Object")!.OfType<XmlElement>().ToList();
+        foreach (var obj in objects)
         {
-            WriteObject(sb, obj, indent + indentTwoSpaces);
+            WriteObject(sb, obj, indent + indentTwoSpaces, obj != objects[^1]);
         }
 
-        sb.Append(indent).AppendLine("}");
+        sb.Append(indent).Append("}").AppendLine(addComma ? "," : "");
     }
 
     /// <summary>
@@ -110,7 +113,7 @@ public sealed class DnaMlRenderer
     /// <param name="sb">出力バッファ。</param>
     /// <param name="obj">`Object` 要素。</param>
     /// <param name="indent">このブロックのインデント文字列。</param>
-    private void WriteObject(StringBuilder sb, XmlElement obj, string indent)
+    private void WriteObject(StringBuilder sb, XmlElement obj, string indent, bool addComma = false)
     {
         WriteComments(sb, obj, "BeforeOwner", indent);
 
@@ -139,7 +142,7 @@ public sealed class DnaMlRenderer
         // "Columns {" … "}".
         WriteColumns(sb, obj, indent + indentTwoSpaces);
 
-        sb.Append(indent).AppendLine("}");
+        sb.Append(indent).Append("}").AppendLine(addComma ? "," : "");
     }
 
     /// <summary>
