@@ -1,0 +1,73 @@
+using System.Xml.Linq;
+using Oracle.ManagedDataAccess.Client;
+using Utilities;
+using Utilities.Logging;
+
+namespace OracleConnector
+{
+    /// <summary>
+    /// Reads the tables, views and columns of an Oracle database with the connection's metadata
+    /// query, or splits a metadata file holding the rows of that query into the same dictionary.
+    /// </summary>
+    public class OracleDatabaseConnector
+    {
+        private readonly OracleDatabaseConnectionInfo _info;
+
+        public OracleDatabaseConnector(OracleDatabaseConnectionInfo info)
+        {
+            _info = info;
+        }
+
+        private string ConnectionString => new OracleConnectionStringBuilder
+        {
+            UserID = _info.Username,
+            Password = _info.Password,
+            DataSource = _info.UseTnsDescriptor ? _info.TnsDescriptor : $"//{_info.Server}:{_info.Port}/{_info.Database}",
+            ConnectionTimeout = 10
+        }.ConnectionString;
+
+        public bool TestConnection(ref string error)
+        {
+            try
+            {
+                using var connection = new OracleConnection(ConnectionString);
+                connection.Open();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Debug("Oracle connection failed: " + ex.Message);
+                error = ex.Message;
+                return false;
+            }
+        }
+
+        public Dictionary<string, string> GetMetadataAsDictionary(string connName, string connType)
+        {
+            using var connection = new OracleConnection(ConnectionString);
+            connection.Open();
+            var query = string.IsNullOrWhiteSpace(_info.MetaDataQuery) ? OracleDatabaseConnectionInfo.DefaultSqlToGetMetadata : _info.MetaDataQuery;
+            using var command = new OracleCommand(query, connection);
+            using var reader = command.ExecuteReader();
+            return ConnectorMetadata.FromRows(ConnectorMetadata.ReadRows(reader), connName, connType);
+        }
+
+        /// <summary>
+        /// Reads the rows of the metadata query from an XML file instead of a database: every
+        /// element that carries an ObjectName, as a child element (ROWSET/ROW exports) or as an
+        /// attribute, is one row.
+        /// </summary>
+        public Dictionary<string, string> GetMetadataAsDictionary(string connName, string connType, string xmlFilePath)
+        {
+            var doc = XDocument.Load(xmlFilePath);
+            var rows = doc.Descendants()
+                .Where(e => e.Element("ObjectName") != null || e.Attribute("ObjectName") != null)
+                .Select(e => (IReadOnlyDictionary<string, object>)e.Elements().Where(c => !c.HasElements)
+                    .Select(c => (c.Name.LocalName, Value: (object)c.Value))
+                    .Concat(e.Attributes().Select(a => (a.Name.LocalName, Value: (object)a.Value)))
+                    .GroupBy(f => f.LocalName, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase));
+            return ConnectorMetadata.FromRows(rows, connName, connType);
+        }
+    }
+}
