@@ -143,7 +143,7 @@ public static class SecureStringExtensions
     /// Output is "AXV2:" plus Base64 of nonce | tag | ciphertext, e.g. 12 + 16 + 2n bytes for n
     /// UTF-16 chars.
     /// </summary>
-    public static string EncryptString(SecureString input)
+    public static string EncryptString(this SecureString input)
     {
         byte[] plaintext = Encoding.Unicode.GetBytes(input.ToUnsecuredString());
         byte[] nonce = RandomNumberGenerator.GetBytes(NonceSizeBytes);
@@ -164,7 +164,7 @@ public static class SecureStringExtensions
         return VersionPrefix + Convert.ToBase64String(blob);
     }
 
-    public static SecureString DecryptString(string encryptedData)
+    public static SecureString DecryptString(this string encryptedData)
     {
         if (string.IsNullOrEmpty(encryptedData))
         {

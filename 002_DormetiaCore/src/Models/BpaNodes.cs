@@ -83,3 +83,45 @@ namespace Dormetia.Core.Models
         public string SourceId { get; set; }
     }
 }
+
+namespace Dormetia.Core.Models
+{
+    /// <summary>
+    /// One rule of the best-practice analysis: its title, the summary and status the analyzer
+    /// computes, and one object node per checked object as children.
+    /// </summary>
+    public class BpaRootNode : BpaNode
+    {
+        private string _summary;
+        private string _status;
+
+        public string Title { get; set; }
+        public string Details { get; set; }
+
+        public string Summary
+        {
+            get => _summary;
+            set => SetProperty(ref _summary, value);
+        }
+
+        public string Status
+        {
+            get => _status;
+            set => SetProperty(ref _status, value);
+        }
+    }
+
+    /// <summary>
+    /// One checked object under a rule.
+    /// </summary>
+    public class BpaObjectNode : BpaNode
+    {
+        public string ObjectId { get; set; }
+        public string ObjectName { get; set; }
+        public string ObjectType { get; set; }
+        public string RuleName { get; set; }
+        public string Description { get; set; }
+        /// <summary>Text copied to the clipboard for the object (its Id).</summary>
+        public string CopyPayload { get; set; }
+    }
+}

@@ -185,6 +185,32 @@ namespace Dormetia.Core.Models
         }
     }
 
+    /// <summary>
+    /// A folder of the repository, or a group (Folders, Objects, a source's objects) that the index
+    /// builds for the tree.
+    /// </summary>
+    public sealed class DnAMLFolderNode : DnAMLTreeNode
+    {
+        private string _folderName;
+
+        public DnAMLFolderNode() : base(DnAMLNodeType.Folder)
+        {
+        }
+
+        public string FolderName
+        {
+            get => _folderName;
+            set
+            {
+                if (_folderName != value)
+                {
+                    _folderName = value;
+                    OnPropertyChanged();
+                }
+            }
+        }
+    }
+
     public sealed class DnAMLGlossaryNode : DnAMLTreeNode
     {
         public DnAMLGlossaryNode() : base(DnAMLNodeType.Glossary)

@@ -256,7 +256,7 @@ public static class BuildService
             // An unparsable or empty GrammarType leaves the enum at its default value; the code
             // then compares that value against none.
             Enum.TryParse<SupportedGrammarType>(editor.GrammarType, out parsedGrammarType);
-            if (parsedGrammarType != SupportedGrammarType.none)
+            if (parsedGrammarType != SupportedGrammarType.None)
             {
                 var compiler = new MetadataCompiler.MetadataCompiler(
                     result,
@@ -310,7 +310,7 @@ public static class BuildService
             }
 
             Enum.TryParse<SupportedGrammarType>(editor.GrammarType, out parsedGrammarType);
-            if (parsedGrammarType != SupportedGrammarType.none)
+            if (parsedGrammarType != SupportedGrammarType.None)
             {
                 var compiler = new MetadataCompiler.MetadataCompiler(
                     result,
@@ -343,9 +343,9 @@ public static class BuildService
         if (!string.IsNullOrEmpty(filenameOrXPath))
         {
             if (filenameAsXPath)
-                outputFilePath = buildFolder + "\\" + FileHelper.SanitizeFileName(_xmlt.ApplyXPath(selectedMetadataXml, filenameOrXPath));
+                outputFilePath = Path.Combine(buildFolder, FileHelper.SanitizeFileName(_xmlt.ApplyXPath(selectedMetadataXml, filenameOrXPath)));
             else
-                outputFilePath = buildFolder + "\\" + FileHelper.SanitizeFileName(filenameOrXPath);
+                outputFilePath = Path.Combine(buildFolder, FileHelper.SanitizeFileName(filenameOrXPath));
         }
 
         string resolvedExtraFolder = string.Empty;
@@ -370,11 +370,11 @@ public static class BuildService
         // Without a configured name, the output file gets a fresh GUID name, so each build
         // produces a different file.
         if (string.IsNullOrEmpty(outputFilePath))
-            outputFilePath = buildFolder + "\\" + FileHelper.SanitizeFileName(Guid.NewGuid().ToString());
+            outputFilePath = Path.Combine(buildFolder, FileHelper.SanitizeFileName(Guid.NewGuid().ToString()));
         FileHelper.WriteFile(outputFilePath, result, parsedGrammarTypeName);
 
         #region get metadata (from exception folder)
-        if (parsedGrammarType != SupportedGrammarType.none)
+        if (parsedGrammarType != SupportedGrammarType.None)
         {
             // An artefact in "<build>\Exceptions\<output name>" overrides the freshly parsed
             // metadata; if it fails to compile, the build returns an error even though the main
@@ -502,7 +502,7 @@ public static class BuildService
         if (string.IsNullOrEmpty(grammarTypeName))
             return false;
 
-        if (!Enum.TryParse(grammarTypeName, out SupportedGrammarType grammarType) || grammarType == SupportedGrammarType.none)
+        if (!Enum.TryParse(grammarTypeName, out SupportedGrammarType grammarType) || grammarType == SupportedGrammarType.None)
             return false;
 
         // Use the composed repository typing like the monolithic build; without this the key
@@ -542,7 +542,7 @@ public static class BuildService
         // A name that fails to parse leaves the enum at its default value, which is compared
         // against none here.
         Enum.TryParse(grammarTypeName, out SupportedGrammarType grammarType);
-        return grammarType != SupportedGrammarType.none;
+        return grammarType != SupportedGrammarType.None;
     }
 
     /// <summary>

@@ -505,12 +505,11 @@ public static class UnsupervisedMetadataFileService
                     }
 
                     FileInfo altPathInfo = new FileInfo(alternatePath);
-                    // The derived paths are built with a literal backslash. For
-                    // "C:\s\Sources\db.con" they are "C:\s\Sources\db.con.build",
+                    // For "C:\s\Sources\db.con" the derived paths are "C:\s\Sources\db.con.build",
                     // "C:\s\Sources\Exceptions" and "C:\s\Sources\db.con.Meta".
-                    string altBuildDir = altPathInfo.Directory?.ToString() + "\\" + altPathInfo.Name + BuildFolderName;
-                    string altExceptionsDir = altPathInfo.Directory?.ToString() + "\\Exceptions";
-                    string altMetaDir = altPathInfo.Directory?.ToString() + "\\" + altPathInfo.Name + MetaDataFolderName;
+                    string altBuildDir = Path.Combine(altPathInfo.Directory?.ToString() ?? string.Empty, altPathInfo.Name + BuildFolderName);
+                    string altExceptionsDir = Path.Combine(altPathInfo.Directory?.ToString() ?? string.Empty, "Exceptions");
+                    string altMetaDir = Path.Combine(altPathInfo.Directory?.ToString() ?? string.Empty, altPathInfo.Name + MetaDataFolderName);
 
                     // Scenario: fileName.extension.xml (e.g., file.txt.xml) - specific file with extension.xml
                     if (altPathInfo.Extension.Equals(".xml", StringComparison.CurrentCultureIgnoreCase))
@@ -625,9 +624,9 @@ public static class UnsupervisedMetadataFileService
     }
     private static string GetNameFromPath(string path, char pathChar = '\\')
     {
-        // Only backslash separators are recognized by default. A path ending in a separator leaves
+        // Backslash and the platform separator are recognized. A path ending in a separator leaves
         // an empty name, and name[0] then throws.
-        string name = path.Substring(path.LastIndexOf(pathChar) + 1);
+        string name = path.Substring(path.LastIndexOfAny(new[] { pathChar, Path.DirectorySeparatorChar }) + 1);
 
         var firstLetter = char.ToUpper(name[0]);
 

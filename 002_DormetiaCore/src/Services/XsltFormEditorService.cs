@@ -248,7 +248,7 @@ namespace Dormetia.Core.Services
             }
 
             // Compile transformed output to metadata XML using the grammar type
-            if (!string.IsNullOrEmpty(result.PreviewContent) && grammarType != SupportedGrammarType.NONE)
+            if (!string.IsNullOrEmpty(result.PreviewContent) && grammarType != SupportedGrammarType.None)
             {
                 string folder = string.Empty;
 

@@ -9,10 +9,4 @@ namespace JaldeDor.Models
         Ollama,
         OpenAi
     }
-
-    public enum MessageFrom
-    {
-        User,
-        Dormetia
-    }
 }

@@ -8,15 +8,13 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
-using JaldeDor.Models;
-using JaldeDor.Utilities;
+using Dormetia.Core.Models;
 using MetadataCompiler;
 using MetadataCompiler.Exceptions;
-using RepositoryDnaml;
 using Utilities;
 using Utilities.Logging;
 
-namespace JaldeDor.Data
+namespace Dormetia.Core.Services
 {
     public class DnAMLRepositoryDataService
     {
@@ -70,6 +68,21 @@ namespace JaldeDor.Data
         public bool RepoDirExists()
         {
             return Directory.Exists(this._root);
+        }
+
+        /// <summary>
+        /// True when the repository holds a source of that name (or id "Source.&lt;name&gt;"),
+        /// compared ignoring case. False without a built index.
+        /// </summary>
+        public bool SourceNameExists(string sourceName)
+        {
+            if (this._index == null || string.IsNullOrWhiteSpace(sourceName))
+                return false;
+
+            string key = DnamlUtilities.NormalizeSourceKey(DnamlUtilities.GetSourceNameFromId(sourceName));
+            return this._index.GetSources().Any(s =>
+                string.Equals(s.Name, key, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(s.Id, DnamlUtilities.NormalizeSourceNameToId(key), StringComparison.OrdinalIgnoreCase));
         }
 
         public bool OldDnAMLModelExists()
@@ -151,7 +164,7 @@ namespace JaldeDor.Data
                 sb.AppendLine(" {");
                 sb.AppendLine("}");
 
-                var grammarType = MetadataCompiler.SupportedGrammarType.REPOSITORY_DNAML_DnAML;
+                var grammarType = MetadataCompiler.SupportedGrammarType.DnAML;
                 var compiler    = new MetadataCompiler.MetadataCompiler(sb.ToString(), grammarType);
                 var xmlString   = compiler.GetMetadataAsXmlString();
 
@@ -215,7 +228,7 @@ namespace JaldeDor.Data
                 sb.AppendLine("] {");
                 sb.AppendLine("}");
 
-                var grammarType = MetadataCompiler.SupportedGrammarType.REPOSITORY_DNAML_DnAML;
+                var grammarType = MetadataCompiler.SupportedGrammarType.DnAML;
                 var compiler = new MetadataCompiler.MetadataCompiler(sb.ToString(), grammarType);
                 var xmlString = compiler.GetMetadataAsXmlString();
 
@@ -248,7 +261,7 @@ namespace JaldeDor.Data
         {
             try
             {
-                this._index.CreateNewObject(folderName, null, schema, objectName);
+                this._index.CreateNewObject(folderName, null, schema, objectName, null, null);
 
                 return (true);
             }
@@ -262,7 +275,7 @@ namespace JaldeDor.Data
         {
             try
             {
-                this._index.CreateNewObject(null, catalog, schema, objectName, sourceName, sourceType);
+                this._index.CreateNewObject("Source", catalog, schema, objectName, sourceName, sourceType);
 
                 return (true);
             }
@@ -516,7 +529,7 @@ namespace JaldeDor.Data
         /// <returns>A tuple containing the composed metadata XML string and
         /// any compilation errors encountered during the process.
         /// </returns>
-        public async Task<(string, string)> ComposeMetadataXmlAsync(string dnaml = null, bool forceRegenerate = false)
+        public async Task<(string Xml, string Errors)> ComposeMetadataXmlAsync(string dnaml = null, bool forceRegenerate = false)
         {
             this.InitializeIndex();
 
@@ -563,7 +576,7 @@ namespace JaldeDor.Data
             /////////////////////
             // Compile into XML
 
-            var grammar = SupportedGrammarType.REPOSITORY_DNAML_DnAML;
+            var grammar = SupportedGrammarType.DnAML;
             var comp = new MetadataCompiler.MetadataCompiler(dnaMlString, grammar, "Metadata");
 
             try
@@ -729,8 +742,8 @@ namespace JaldeDor.Data
             // Sources (include only Source.*.dnaml; skip the header file Sources.dnaml)
 
             var sourceNodes = _index.GetSources()
-                .Where(s => !string.Equals(Path.GetFileNameWithoutExtension(s.file), "Sources", StringComparison.OrdinalIgnoreCase))
-                .OrderBy(s => s.name, StringComparer.OrdinalIgnoreCase)
+                .Where(s => !string.Equals(Path.GetFileNameWithoutExtension(s.File), "Sources", StringComparison.OrdinalIgnoreCase))
+                .OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
             var topLevelBlocks = new List<string>();
@@ -743,20 +756,20 @@ namespace JaldeDor.Data
             /////////////////////
             // Objects whose parent is a folder (use folder *header* from its own file)
             foreach (var fld in _index.GetFolders()
-                                .OrderBy(x => x.name, StringComparer.OrdinalIgnoreCase))
+                                .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase))
             {
                 // As with sources, a folder file contributes only its header. The objects under it
                 // come from the index, ordered by ComputeObjectSortKey. A folder with no objects
                 // still yields "header {" and "}".
-                string folderRaw = SafeReadAllText(fld.dnamlPath);
+                string folderRaw = SafeReadAllText(fld.File);
                 var (folderHeader, _, _) = SplitFirstBlock(folderRaw);
                 folderHeader = folderHeader?.TrimEnd();
                 if (folderHeader == null)
                     folderHeader = string.Empty;
 
-                var children = _index.GetObjectsForFolder(fld.name)
+                var children = _index.GetObjectsForFolder(fld.Name)
                                 .OrderBy(o => ComputeObjectSortKey(o), StringComparer.OrdinalIgnoreCase)
-                                .Select(o => SafeReadAllText(o.dnamlPath))
+                                .Select(o => SafeReadAllText(o.File))
                                 .ToList();
 
                 var folderFragment = ComposeBlockWithChildrenToString(folderHeader, children);
@@ -764,7 +777,7 @@ namespace JaldeDor.Data
             }
 
             // Global Glossary.dnaml as a verbatim subtree
-            string glossaryText = SafeReadAllText(_index.GetGlossary().dnamlPath);
+            string glossaryText = SafeReadAllText(_index.GetGlossary().File);
             // If the glossary path does not exist, File.ReadAllText throws and no cache is
             // written. The glossary text is appended without reindenting.
             topLevelBlocks.Add(glossaryText);
@@ -833,7 +846,7 @@ namespace JaldeDor.Data
 
             FileHelper.WriteFile(this._metadataXmlFilePath, content);
 
-            LogHelper.Debug(Translation.TryGetResource("WindowMain.Logging.UpdateSolutionMetadataAsXML.WritingMetadata.xml"));
+            LogHelper.Debug($"Metadata written as XML: {this._metadataXmlFilePath}");
 
             /////////////////////
             // Write as Json
@@ -841,7 +854,7 @@ namespace JaldeDor.Data
             var jsonString = new XmlTransformation().ConvertXmlStringToJsonString(content);
             FileHelper.WriteFile(this._metadataJsonFilePath, jsonString);
 
-            LogHelper.Debug(Translation.TryGetResource("WindowMain.Logging.UpdateSolutionMetadataAsXML.WritingMetadata.json"));
+            LogHelper.Debug($"Metadata written as JSON: {this._metadataJsonFilePath}");
         }
 
         #region private helper methods
@@ -861,7 +874,7 @@ namespace JaldeDor.Data
             // Children for this source (objects whose parent is this source)
             var children = _index.GetObjectsForSourceName(s.name)
                             .OrderBy(o => ComputeObjectSortKey(o), StringComparer.OrdinalIgnoreCase)
-                            .Select(o => SafeReadAllText(o.dnamlPath))
+                            .Select(o => SafeReadAllText(o.File))
                             .ToList();
 
             return ComposeBlockWithChildrenToString(header, children);
@@ -1197,8 +1210,8 @@ namespace JaldeDor.Data
 
                     // Compile merged DnAML to XML
                     var compiler = new MetadataCompiler.MetadataCompiler(
-                        dnamlString: mergedDnamlString,
-                        grammarType: SupportedGrammarType.REPOSITORY_DNAML_DnAML,
+                        source: mergedDnamlString,
+                        grammarType: SupportedGrammarType.DnAML,
                         parentName: repoParentName,
                         existingMetadata: existingMetadata,
                         originMetadata: originMetadata
@@ -1433,8 +1446,8 @@ namespace JaldeDor.Data
                 // Sources compile under the parent name "Sources", the same word
                 // ComposeDnamlInMemoryAsync uses as its default block header.
                 var compiler = new MetadataCompiler.MetadataCompiler(
-                    dnamlString: mergedDnaml,
-                    grammarType: SupportedGrammarType.REPOSITORY_DNAML_DnAML,
+                    source: mergedDnaml,
+                    grammarType: SupportedGrammarType.DnAML,
                     parentName: parentName);
 
                 var compiledXml = compiler.GetMetadataAsXmlString();
@@ -1454,7 +1467,7 @@ namespace JaldeDor.Data
                 if (existingElement != null)
                 {
                     var writtenFile = this._index.TryWriteContentToIndexElement(
-                        element: existingElement,
+                        repoElement: existingElement,
                         dnamlContent: mergedDnaml,
                         xmlContent: compiledXml);
                     LogHelper.Debug($"Updated source: {id} -> {writtenFile}");
@@ -1577,8 +1590,8 @@ namespace JaldeDor.Data
 
                 // Compile
                 var compiler = new MetadataCompiler.MetadataCompiler(
-                    dnamlString: mergedDnaml,
-                    grammarType: SupportedGrammarType.REPOSITORY_DNAML_DnAML);
+                    source: mergedDnaml,
+                    grammarType: SupportedGrammarType.DnAML);
 
                 var compiledXml = compiler.GetMetadataAsXmlString();
 
@@ -1597,7 +1610,7 @@ namespace JaldeDor.Data
                 if (existingElement != null)
                 {
                     var writtenFile = this._index.TryWriteContentToIndexElement(
-                        element: existingElement,
+                        repoElement: existingElement,
                         dnamlContent: mergedDnaml,
                         xmlContent: compiledXml);
                     LogHelper.Debug($"Updated folder: {id} -> {writtenFile}");
@@ -1777,23 +1790,23 @@ namespace JaldeDor.Data
 
                     // Check if object belongs to a source contained in the XML
                     if (!string.IsNullOrWhiteSpace(obj.Rest.Item1) &&  // obj.SourceId
-                        obj.parent.Equals("Source", StringComparison.OrdinalIgnoreCase) &&
+                        obj.Folder.Equals("Source", StringComparison.OrdinalIgnoreCase) &&
                         xmlSourceIds.Contains(obj.Rest.Item1))
                     {
                         isOrphaned = true;
                     }
                     // Check if object belongs to a folder contained in the XML
-                    else if (!string.IsNullOrWhiteSpace(obj.parent) &&
-                        xmlFolderIds.Contains(obj.parent))
+                    else if (!string.IsNullOrWhiteSpace(obj.Folder) &&
+                        xmlFolderIds.Contains(obj.Folder))
                     {
                         isOrphaned = true;
                     }
 
                     // Check if object itself is not in XML
-                    if (isOrphaned && !xmlObjectIds.Contains(obj.uid))
+                    if (isOrphaned && !xmlObjectIds.Contains(obj.Id))
                     {
                         orphanedObjects.Add(obj);
-                        LogHelper.Debug($"Marked for deletion: {obj.uid} (Catalog: {obj.catalog ?? "none"}, not in XML)");
+                        LogHelper.Debug($"Marked for deletion: {obj.Id} (Catalog: {obj.Catalog ?? "none"}, not in XML)");
                     }
                 }
 
@@ -1886,8 +1899,8 @@ namespace JaldeDor.Data
                         // Compile again after removing reference
                         var parentName = this._index.ResolveFileToParentName(reference.File);
                         var compiler = new MetadataCompiler.MetadataCompiler(
-                            dnamlString: mergedDnaml,
-                            grammarType: SupportedGrammarType.REPOSITORY_DNAML_DnAML,
+                            source: mergedDnaml,
+                            grammarType: SupportedGrammarType.DnAML,
                             parentName: parentName);
 
                         var compiledXml = compiler.GetMetadataAsXmlString();

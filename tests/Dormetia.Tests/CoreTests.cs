@@ -1,0 +1,126 @@
+using System.Xml.Linq;
+using Dormetia.Core.Extensions;
+using Dormetia.Core.Models;
+using Dormetia.Core.Services;
+using MetadataCompiler;
+using Xunit;
+
+namespace Dormetia.Tests;
+
+public class CoreTests
+{
+    /// <summary>A solution folder with a folder Mart (object dbo.Sales) and a source Erp (object dbo.Customer with columns).</summary>
+    internal static (string Solution, DnAMLRepositoryDataService Repo) NewSolution()
+    {
+        var solution = TestFolders.New();
+        var repo = new DnAMLRepositoryDataService(solution);
+        repo.GetTree();
+        Assert.True(repo.CreateFolderAsync("Mart"));
+        Assert.True(repo.CreateSourceAsync("Erp", "SqlServer"));
+        repo.RefreshIndex();
+        Assert.True(repo.CreateObjectUnderFolderAsync("Mart", "dbo", "Sales"));
+        Assert.True(repo.CreateObjectUnderSourceAsync("Erp", "SqlServer", null, "dbo", "Customer"));
+        const string customer = "Table \"dbo\".\"Customer\" [SourceName:'Erp'] { COLUMNS { Id INT NOT NULL PRIMARY KEY, Name NVARCHAR(50) } }";
+        var xml = new MetadataCompiler.MetadataCompiler(customer, SupportedGrammarType.DnAML, null, "Source.Erp").GetMetadataAsXmlString();
+        repo.WriteContentToTreeNode("Source.Erp.dbo.Customer", customer, xml);
+        return (solution, repo);
+    }
+
+    private static IEnumerable<DnAMLTreeNode> Flatten(IEnumerable<DnAMLTreeNode> nodes) => nodes.SelectMany(n => new[] { n }.Concat(Flatten(n.Children)));
+
+    [Fact]
+    public async Task Repository_creates_writes_composes_and_deletes()
+    {
+        var (solution, repo) = NewSolution();
+        var nodes = Flatten(repo.GetTree(true)).ToList();
+        var customerNode = nodes.OfType<DnAMLObjectNode>().First(n => n.Id == "Source.Erp.dbo.Customer");
+        Assert.EndsWith(Path.Combine("Objects", "Source", "Erp", "dbo.Customer.dnaml"), customerNode.FilePath);
+        Assert.Equal("Table", customerNode.ObjectType);
+        Assert.Contains(nodes.OfType<DnAMLObjectNode>(), n => n.Id == "Mart.dbo.Sales");
+        Assert.Contains(nodes.OfType<DnAMLFolderNode>(), n => n.Id == "Mart" && n.FolderName == "Mart");
+        Assert.Contains(nodes.OfType<DnAMLSourceNode>(), n => n.Id == "Source.Erp");
+        Assert.True(repo.SourceNameExists("Erp"));
+        Assert.True(repo.SourceNameExists("source.erp"));
+        Assert.False(repo.SourceNameExists("Crm"));
+
+        var (xml, errors) = await repo.ComposeMetadataXmlAsync(null, true);
+        Assert.True(string.IsNullOrEmpty(errors), errors);
+        var doc = XDocument.Parse(xml);
+        var customer = doc.Descendants("Object").Single(o => (string)o.Attribute("Id") == "Source.Erp.dbo.Customer");
+        Assert.Equal("Source", customer.Parent!.Name.LocalName);
+        Assert.Equal(new[] { "Id", "Name" }, customer.Elements("Column").Select(c => (string)c.Attribute("ColumnName")));
+        Assert.NotNull(doc.Descendants("Object").SingleOrDefault(o => (string)o.Attribute("Id") == "Mart.dbo.Sales"));
+
+        repo.DeleteObject(customerNode);
+        Assert.False(File.Exists(customerNode.FilePath));
+        Assert.DoesNotContain(Flatten(repo.GetTree(true)).OfType<DnAMLObjectNode>(), n => n.Id == "Source.Erp.dbo.Customer");
+        Assert.False(repo.CreateFolderAsync("Mart"));
+    }
+
+    [Fact]
+    public void DnamlUtilities_ids_and_paths_agree()
+    {
+        Assert.Equal("Source.Erp.Main.dbo.T", DnamlUtilities.BuildObjectId("Source", "Main", "dbo", "T", "Erp"));
+        Assert.Equal("Sales.dbo.T", DnamlUtilities.BuildObjectId("Sales", null, "dbo", "T", null));
+        var root = Path.Combine(TestFolders.New(), "DnAML-Model");
+        var path = DnamlUtilities.NormalizeIdToPath(root, "Source.Erp.Main.dbo.T", "Main");
+        Assert.Equal(Path.Combine(root, "Objects", "Source", "Erp", "Main", "dbo.T.dnaml"), path);
+        Assert.Equal(("Source.Erp.Main.dbo.T", "Source", "Main", "dbo", "T"), DnamlUtilities.ParseObjectIdFromPath(path));
+        Assert.Equal(Path.Combine(root, "Objects", "Sales", "dbo", "T.dnaml"), DnamlUtilities.NormalizeIdToPath(root, "Sales.dbo.T", null));
+        Assert.Equal("Sales.dbo.T", DnamlUtilities.ParseObjectIdFromPath(Path.Combine(root, "Objects", "Sales", "dbo", "T.dnaml")).Id);
+        Assert.Equal(("Erp", "Source.Erp"), (DnamlUtilities.GetSourceNameFromId("Source.Erp"), DnamlUtilities.NormalizeSourceNameToId("'Erp'")));
+
+        var element = new System.Xml.XmlDocument();
+        element.LoadXml("<Object Id=\"Source.PG.public.t\" SourceName=\"PG\" CatalogName=\"db\" SchemaName=\"public\" ObjectName=\"t\"><Column Id=\"Source.PG.public.t.a\"/></Object>");
+        Assert.True(DnamlUtilities.ValidateAndCorrectObjectId(element.DocumentElement, "PG"));
+        Assert.Equal("Source.PG.db.public.t", element.DocumentElement.GetAttribute("Id"));
+        Assert.Equal("Source.PG.db.public.t.a", ((System.Xml.XmlElement)element.DocumentElement.FirstChild).GetAttribute("Id"));
+        Assert.False(DnamlUtilities.ValidateAndCorrectObjectId(element.DocumentElement, "PG"));
+        Assert.Null(DnamlUtilities.TryExtractIdFromXmlString("<kaputt"));
+    }
+
+    [Fact]
+    public async Task Csv_source_is_merged_into_the_repository_and_its_file_read_without_secrets()
+    {
+        var (solution, repo) = NewSolution();
+        var csvFolder = TestFolders.New();
+        File.WriteAllText(Path.Combine(csvFolder, "kunden.csv"), "Id,Name\n1,Anna\n");
+        var sources = Path.Combine(solution, "Sources");
+        var p = new CsvImportParams { FilePath = csvFolder, ConnectionName = "Files" };
+
+        var result = await CsvImportService.SaveAndMerge(p, sources, solution, repo);
+        Assert.True(result.Success, result.Error);
+        Assert.Equal(1, result.ObjectCount);
+        Assert.True(File.Exists(Path.Combine(sources, "Files.concsv")));
+        Assert.True(File.Exists(Path.Combine(sources, "Files.concsv.Meta", "Source.Files.kunden.xml")));
+        var kunden = Flatten(repo.GetTree(true)).OfType<DnAMLObjectNode>().First(n => n.Id.StartsWith("Source.Files.", StringComparison.Ordinal));
+        Assert.Contains("Name", File.ReadAllText(kunden.FilePath));
+        Assert.True(repo.SourceNameExists("Files"));
+
+        // A second import under the same name asks for confirmation first.
+        var again = await CsvImportService.SaveAndMerge(p, sources, solution, repo);
+        Assert.True(again.NeedsConfirmation);
+
+        var fields = ConnectionFileReader.ReadNonSecretFields(Path.Combine(sources, "Files.concsv"), "filePath");
+        Assert.True(fields.Success);
+        Assert.DoesNotContain("filePath", fields.FieldsJson);
+        Assert.Contains("columnDelimiter", fields.FieldsJson);
+        Assert.False(ConnectionFileReader.ReadNonSecretFields(Path.Combine(sources, "fehlt.concsv")).Success);
+    }
+
+    [Fact]
+    public void Secrets_round_trip_and_tampering_gives_empty()
+    {
+        var encrypted = "geheim".ToSecuredString().EncryptString();
+        Assert.StartsWith("AXV2:", encrypted);
+        Assert.NotEqual(encrypted, "geheim".ToSecuredString().EncryptString());
+        Assert.Equal("geheim", encrypted.DecryptString().ToUnsecuredString());
+        Assert.Equal("", (encrypted[..^4] + "AAAA").DecryptString().ToUnsecuredString());
+        Assert.Equal("", "".DecryptString().ToUnsecuredString());
+
+        var file = Path.Combine(TestFolders.New(), "c.consql");
+        File.WriteAllText(file, $"{{\"server\":\"s\",\"password\":\"{encrypted}\"}}");
+        Assert.Equal("geheim", ConnectionFileReader.DecryptField(file, "password"));
+        Assert.Null(ConnectionFileReader.DecryptField(file, "server"));
+    }
+}
