@@ -168,14 +168,7 @@ public class CoreMetadataFileTests
     [Fact]
     public void Solutions_are_read_from_the_configuration_section()
     {
-        var config = Path.Combine(TestFolders.New(), "app.config");
-        File.WriteAllText(config, """
-            <configuration>
-              <configSections><section name="SolutionSection" type="Dormetia.Core.Models.ConfigSolutionConfigSection, Dormetia.Core"/></configSections>
-              <SolutionSection><Solutions><add Name="Demo" Path="/data/demo"/><add Name="Zwei" Path="/data/zwei"/></Solutions></SolutionSection>
-            </configuration>
-            """);
-        AppContext.SetData("APP_CONFIG_FILE", config);
+        // The test assembly's App.config holds the section.
         var solutions = SolutionRetriever.GetTheCollection();
         Assert.Equal(2, solutions.Count);
         Assert.Equal("/data/demo", solutions["Demo"].Path);
