@@ -32,16 +32,21 @@ namespace Utilities
                 {
                     string objectType = Text(row, "ObjectType") is "View" or "VIEW" ? "View" : "Table";
                     string qualified = string.IsNullOrEmpty(schema) ? objectName : schema + "." + objectName;
+                    // Empty names are left out: the merge into DnAML would read an empty option
+                    // as a flag and set it to 1.
                     obj = new XElement("Object",
-                        new XAttribute("Id", id),
-                        new XAttribute("SourceName", connName ?? ""),
-                        new XAttribute("SourceType", connType ?? ""),
-                        new XAttribute("CatalogName", Text(row, "CatalogName")),
-                        new XAttribute("SchemaName", schema),
-                        new XAttribute("ObjectName", objectName),
-                        new XAttribute("ObjectType", objectType),
-                        new XAttribute("TableName", objectType == "Table" ? NonEmpty(Text(row, "TableName"), qualified) : ""),
-                        new XAttribute("ViewName", objectType == "View" ? NonEmpty(Text(row, "ViewName"), qualified) : ""));
+                        new[]
+                        {
+                            new XAttribute("Id", id),
+                            new XAttribute("SourceName", connName ?? ""),
+                            new XAttribute("SourceType", connType ?? ""),
+                            new XAttribute("CatalogName", Text(row, "CatalogName")),
+                            new XAttribute("SchemaName", schema),
+                            new XAttribute("ObjectName", objectName),
+                            new XAttribute("ObjectType", objectType),
+                            new XAttribute("TableName", objectType == "Table" ? NonEmpty(Text(row, "TableName"), qualified) : ""),
+                            new XAttribute("ViewName", objectType == "View" ? NonEmpty(Text(row, "ViewName"), qualified) : "")
+                        }.Where(a => a.Value.Length > 0));
                     objects[id] = obj;
                 }
 

@@ -14,6 +14,7 @@ public sealed record DocumentationParams(bool ForceRegenerate = false, bool IsDa
 /// </summary>
 public sealed record DocumentationHtmlResult(string Html, string? Error);
 public sealed record DocumentationMarkdownResult(string Markdown, string? Error);
+public sealed record DocumentationMarkdownMultiResult(string Overview, string Business, string Technical, string Governance, string Glossary, string? Error);
 
 /// <summary>
 /// Extension REQUESTS (not text sync): on-demand documentation generation

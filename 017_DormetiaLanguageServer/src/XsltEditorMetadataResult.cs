@@ -3,7 +3,7 @@ namespace Dormetia.LanguageServer;
 /// <summary>
 /// Custom LSP response from the server to the client containing a metadata XML.
 /// </summary>
-public sealed record XsltEditorMetadataResult(string? XmlContent, string? Error)
+public sealed record XsltEditorMetadataResult(string? XmlContent, string? Error = null)
 {
     /// <summary>
     /// Formatted XML containing the metadata.

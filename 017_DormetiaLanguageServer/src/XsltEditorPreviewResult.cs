@@ -1,4 +1,4 @@
 namespace Dormetia.LanguageServer;
 
 /// <summary>Translation of XML vs. XSLT.</summary>
-public sealed record XsltEditorPreviewResult(string PreviewContent, string ErrorContent, string PreviewMetadataContent, string Error);
+public sealed record XsltEditorPreviewResult(string PreviewContent, string ErrorContent, string PreviewMetadataContent, string? Error = null);

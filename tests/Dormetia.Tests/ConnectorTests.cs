@@ -51,7 +51,7 @@ public class ConnectorTests
         Assert.Equal("TIME", (string)columns["created"].Attribute("BasisDataType"));
 
         var view = XElement.Parse(metadata[$"Source.PG.{schema}.big_customers"]);
-        Assert.Equal(("View", $"{schema}.big_customers", ""), ((string)view.Attribute("ObjectType"), (string)view.Attribute("ViewName"), (string)view.Attribute("TableName")));
+        Assert.Equal(("View", $"{schema}.big_customers", null), ((string)view.Attribute("ObjectType"), (string)view.Attribute("ViewName"), (string)view.Attribute("TableName")));
         Assert.Equal(2, view.Elements("Column").Count());
         Assert.Equal("1", (string)XElement.Parse(metadata[$"Source.PG.{schema}.orders"]).Elements("Column").First().Attribute("IsPK"));
     }

@@ -93,7 +93,7 @@ public class CoreTests
         Assert.Equal(1, result.ObjectCount);
         Assert.True(File.Exists(Path.Combine(sources, "Files.concsv")));
         Assert.True(File.Exists(Path.Combine(sources, "Files.concsv.Meta", "Source.Files.kunden.xml")));
-        var kunden = Flatten(repo.GetTree(true)).OfType<DnAMLObjectNode>().First(n => n.Id.StartsWith("Source.Files.", StringComparison.Ordinal));
+        var kunden = Flatten(repo.GetTree(true)).OfType<DnAMLObjectNode>().First(n => n.Id == "Source.Files.kunden");
         Assert.Contains("Name", File.ReadAllText(kunden.FilePath));
         Assert.True(repo.SourceNameExists("Files"));
 

@@ -72,13 +72,14 @@ namespace Dormetia.Core.Services
 
         /// <summary>
         /// True when the repository holds a source of that name (or id "Source.&lt;name&gt;"),
-        /// compared ignoring case. False without a built index.
+        /// compared ignoring case.
         /// </summary>
         public bool SourceNameExists(string sourceName)
         {
-            if (this._index == null || string.IsNullOrWhiteSpace(sourceName))
+            if (string.IsNullOrWhiteSpace(sourceName))
                 return false;
 
+            this.InitializeIndex();
             string key = DnamlUtilities.NormalizeSourceKey(DnamlUtilities.GetSourceNameFromId(sourceName));
             return this._index.GetSources().Any(s =>
                 string.Equals(s.Name, key, StringComparison.OrdinalIgnoreCase) ||
@@ -468,6 +469,7 @@ namespace Dormetia.Core.Services
 
         public string GetParentNameByFileName(string fileName)
         {
+            this.InitializeIndex();
             return this._index.ResolveFileToParentName(fileName);
         }
 
@@ -497,6 +499,7 @@ namespace Dormetia.Core.Services
         {
             try
             {
+                this.InitializeIndex();
                 var indexElement = this._index.ResolveIdToIndexElement(id);
 
                 if (indexElement != null)
