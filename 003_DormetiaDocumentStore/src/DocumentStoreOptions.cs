@@ -45,9 +45,9 @@ public class DocumentStoreOptions
     public bool IsEmbeddingConfigured =>
         EmbeddingProvider switch
         {
-            EmbeddingProviderType.OpenAI =>
+            EmbeddingProviderType.OpenAi =>
                 !string.IsNullOrWhiteSpace(OpenAiApiKey),
-            EmbeddingProviderType.AzureOpenAI =>
+            EmbeddingProviderType.AzureOpenAi =>
                 !string.IsNullOrWhiteSpace(AzureOpenAiApiKey) &&
                 !string.IsNullOrWhiteSpace(AzureOpenAiResourceName) &&
                 !string.IsNullOrWhiteSpace(AzureOpenAiDeploymentName),

@@ -10,7 +10,11 @@ internal sealed class ServerProcess : IDisposable
     private readonly Process _process;
     public string BaseUrl { get; }
 
-    public ServerProcess(string dll, params string[] args)
+    public ServerProcess(string dll, params string[] args) : this(dll, new Dictionary<string, string>(), args)
+    {
+    }
+
+    public ServerProcess(string dll, IDictionary<string, string> environment, params string[] args)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -20,6 +24,7 @@ internal sealed class ServerProcess : IDisposable
         var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
         foreach (var a in args) psi.ArgumentList.Add(a);
+        foreach (var (name, value) in environment) psi.Environment[name] = value;
         psi.ArgumentList.Add("--urls");
         psi.ArgumentList.Add(BaseUrl);
         _process = Process.Start(psi)!;

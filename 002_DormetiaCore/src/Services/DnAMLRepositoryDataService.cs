@@ -262,6 +262,7 @@ namespace Dormetia.Core.Services
         {
             try
             {
+                this.InitializeIndex();
                 this._index.CreateNewObject(folderName, null, schema, objectName, null, null);
 
                 return (true);
@@ -276,6 +277,7 @@ namespace Dormetia.Core.Services
         {
             try
             {
+                this.InitializeIndex();
                 this._index.CreateNewObject("Source", catalog, schema, objectName, sourceName, sourceType);
 
                 return (true);

@@ -188,7 +188,7 @@ namespace Dormetia.Mcp.Tools
                     string err = string.Empty;
                     var mc = new MetadataCompiler.MetadataCompiler(
                         dnamlContent,
-                        MetadataCompiler.SupportedGrammarType.DNAML,
+                        MetadataCompiler.SupportedGrammarType.DnAML,
                         "Metadata",
                         parentName, (System.Xml.XmlDocument?)null, (System.Xml.XmlDocument?)null);
                     try
