@@ -28,3 +28,121 @@ internal static class JsonOptions
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
     };
 }
+
+/// <summary>
+/// Reads the server's messages as JSON lines from stdin and drives the runtime; everything the
+/// agent says goes out as events on the EventStream.
+/// </summary>
+internal sealed class JsonrpcDispatcher
+{
+    /// <summary>The message types the dispatcher understands.</summary>
+    public static class MessageTypes
+    {
+        /// <summary>A user turn: Message runs through the tool-use loop.</summary>
+        public const string Message = "message";
+        /// <summary>Content becomes the step protocol appended to the system prompt.</summary>
+        public const string Protocol = "protocol";
+        public const string StartSession = "start_session";
+        public const string ResumeSession = "resume_session";
+        public const string ListSessions = "list_sessions";
+        public const string EndSession = "end_session";
+        /// <summary>History is put in front of the session's messages.</summary>
+        public const string History = "history";
+        /// <summary>A checkpoint's decision (and Message as feedback) given to the agent as a turn.</summary>
+        public const string Checkpoint = "checkpoint";
+    }
+
+    private readonly Dormetia.Agent.Runtime.ToolLoop.ToolUseLoop _loop;
+    private readonly Dormetia.Agent.Runtime.LLM.IConversationManager _conversation;
+    private readonly Dormetia.Agent.Runtime.Config.AgentConfig _config;
+    private readonly Dormetia.Agent.Runtime.Events.EventStream _events;
+
+    public JsonrpcDispatcher(Dormetia.Agent.Runtime.ToolLoop.ToolUseLoop loop, Dormetia.Agent.Runtime.LLM.IConversationManager conversation,
+        Dormetia.Agent.Runtime.Config.AgentConfig config, Dormetia.Agent.Runtime.Events.EventStream events)
+    {
+        _loop = loop;
+        _conversation = conversation;
+        _config = config;
+        _events = events;
+    }
+
+    public async Task RunAsync(TextReader input, CancellationToken ct)
+    {
+        string? line;
+        while ((line = await input.ReadLineAsync(ct)) != null)
+        {
+            if (string.IsNullOrWhiteSpace(line)) continue;
+            try
+            {
+                var message = JsonSerializer.Deserialize<IncomingMessage>(line, JsonOptions.Default)
+                              ?? throw new InvalidDataException("Empty message.");
+                await HandleAsync(message, ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+            {
+                await _events.WriteAsync(new Dormetia.Agent.Runtime.Events.ErrorEvent { Agent = _config.AgentId, Message = ex.Message, Recoverable = true }, ct);
+            }
+        }
+    }
+
+    private async Task HandleAsync(IncomingMessage message, CancellationToken ct)
+    {
+        switch (message.Type)
+        {
+            case MessageTypes.Message:
+                await EnsureSessionAsync(message, ct);
+                await _loop.RunAsync(message.Message ?? string.Empty, _config, ct);
+                break;
+            case MessageTypes.Protocol:
+                _loop.SetStepProtocol(message.Content);
+                break;
+            case MessageTypes.StartSession:
+                await _conversation.StartSessionAsync(SolutionOf(message), ct);
+                await SessionEventAsync("started", ct);
+                break;
+            case MessageTypes.ResumeSession:
+                await _conversation.ResumeSessionAsync(message.SessionId ?? throw new InvalidDataException("sessionId is required."), ct);
+                await SessionEventAsync("resumed", ct);
+                break;
+            case MessageTypes.ListSessions:
+                await _events.WriteAsync(new Dormetia.Agent.Runtime.Events.SessionEvent
+                {
+                    Action = "list", SessionId = _conversation.ActiveSessionId,
+                    Sessions = await _conversation.ListSessionsAsync(SolutionOf(message), ct)
+                }, ct);
+                break;
+            case MessageTypes.EndSession:
+                await _conversation.EndSessionAsync(ct);
+                await SessionEventAsync("ended", ct);
+                break;
+            case MessageTypes.History:
+                await EnsureSessionAsync(message, ct);
+                await _conversation.InjectHistoryAsync((message.History ?? []).Select(h =>
+                    new Dormetia.Agent.Runtime.LLM.LlmMessage { Role = h.Role, Content = h.Content }), ct);
+                break;
+            case MessageTypes.Checkpoint:
+                await EnsureSessionAsync(message, ct);
+                await _loop.RunAsync($"Checkpoint {message.CheckpointId}: {message.Decision}. {message.Message}".TrimEnd(' ', '.'), _config, ct);
+                break;
+            default:
+                throw new InvalidDataException($"Unknown message type '{message.Type}'.");
+        }
+    }
+
+    private async Task EnsureSessionAsync(IncomingMessage message, CancellationToken ct)
+    {
+        if (_conversation.ActiveSessionId is null)
+        {
+            if (!string.IsNullOrEmpty(message.SessionId))
+                await _conversation.ResumeSessionAsync(message.SessionId, ct);
+            else
+                await _conversation.StartSessionAsync(SolutionOf(message), ct);
+        }
+    }
+
+    private static string SolutionOf(IncomingMessage message) =>
+        message.SolutionName ?? Environment.GetEnvironmentVariable("DORMETIA_SOLUTION_NAME") ?? "default";
+
+    private Task SessionEventAsync(string action, CancellationToken ct) =>
+        _events.WriteAsync(new Dormetia.Agent.Runtime.Events.SessionEvent { Action = action, SessionId = _conversation.ActiveSessionId }, ct);
+}

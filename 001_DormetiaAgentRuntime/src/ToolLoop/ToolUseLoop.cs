@@ -398,5 +398,3 @@ public sealed class ToolUseLoop
         """;
 }
 
-/// <summary>The final text response returned by RunAsync.</summary>
-public sealed record AgentResponse(string Content);
