@@ -108,7 +108,7 @@ public sealed class WorkflowEngine
             _checkpoints.TryGetValue(checkpointId, out tcs);
         // The user's message travels in RewindMessage, not Feedback. The checkpoint step passes it
         // as the rewind message when RejectGoTo sends the run back, and an approval ignores it.
-        tcs?.TrySetResult(new CheckpointOutcome(decision, Feedback: null, RewindMessage: message));
+        tcs?.TrySetResult(new CheckpointOutcome(decision, RewindMessage: message));
     }
 
     /// <summary>
