@@ -8,7 +8,7 @@ namespace JaldeDor.Data
 {
     public class DialogService : IDialogService
     {
-        public JaldeDor.Models.DialogResponse ShowDialog(JaldeDor.Models.DialogOptions options)
+        public Dormetia.Core.Models.DialogResponse ShowDialog(Dormetia.Core.Models.DialogOptions options)
         {
             var dlg = new JaldeDor.Views.DialogWindow(options);
             // ShowDialog blocks until the window closes, so Result and AnswerText are final when
@@ -17,18 +17,18 @@ namespace JaldeDor.Data
 
             // AnswerText is read only for input dialogs; message dialogs always report empty text.
             string text = options.IsInputDialog ? dlg.AnswerText : string.Empty;
-            return JaldeDor.Models.DialogResponse.FromInput(dlg.Result, text);
+            return Dormetia.Core.Models.DialogResponse.FromInput(dlg.Result, text);
         }
 
         public void ShowMessage(string lines, string title = "")
         {
-            var opts = new JaldeDor.Models.DialogOptions
+            var opts = new Dormetia.Core.Models.DialogOptions
             {
                 TitleText = title ?? string.Empty,
                 MessageText = lines ?? string.Empty,
-                Buttons = JaldeDor.Models.DialogButtons.Ok,
+                Buttons = Dormetia.Core.Models.DialogButtons.Ok,
                 IconKind = "Information",
-                DefaultButton = JaldeDor.Models.DialogResult.Ok
+                DefaultButton = Dormetia.Core.Models.DialogResult.Ok
             };
             ShowDialog(opts);
         }
@@ -37,26 +37,26 @@ namespace JaldeDor.Data
         {
             // A null list gives an empty message; each entry becomes its own line.
             string text = string.Join("\n", lines ?? new System.Collections.Generic.List<string>());
-            var opts = new JaldeDor.Models.DialogOptions
+            var opts = new Dormetia.Core.Models.DialogOptions
             {
                 TitleText = title ?? string.Empty,
                 MessageText = text,
-                Buttons = JaldeDor.Models.DialogButtons.Ok,
+                Buttons = Dormetia.Core.Models.DialogButtons.Ok,
                 IconKind = "Information",
-                DefaultButton = JaldeDor.Models.DialogResult.Ok
+                DefaultButton = Dormetia.Core.Models.DialogResult.Ok
             };
             ShowDialog(opts);
         }
 
         public void ShowError(string lines, string title = "")
         {
-            var opts = new JaldeDor.Models.DialogOptions
+            var opts = new Dormetia.Core.Models.DialogOptions
             {
                 TitleText = title ?? JaldeDor.Utilities.Translation.TryGetResource("Error") ?? string.Empty,
                 MessageText = lines ?? string.Empty,
-                Buttons = JaldeDor.Models.DialogButtons.Ok,
+                Buttons = Dormetia.Core.Models.DialogButtons.Ok,
                 IconKind = "Error",
-                DefaultButton = JaldeDor.Models.DialogResult.Ok
+                DefaultButton = Dormetia.Core.Models.DialogResult.Ok
             };
             ShowDialog(opts);
         }
@@ -65,25 +65,25 @@ namespace JaldeDor.Data
         {
             // A null list gives an empty message; each entry becomes its own line.
             string text = string.Join("\n", lines ?? new System.Collections.Generic.List<string>());
-            var opts = new JaldeDor.Models.DialogOptions
+            var opts = new Dormetia.Core.Models.DialogOptions
             {
                 TitleText = title ?? JaldeDor.Utilities.Translation.TryGetResource("Error") ?? string.Empty,
                 MessageText = text,
-                Buttons = JaldeDor.Models.DialogButtons.Ok,
+                Buttons = Dormetia.Core.Models.DialogButtons.Ok,
                 IconKind = "Error",
-                DefaultButton = JaldeDor.Models.DialogResult.Ok
+                DefaultButton = Dormetia.Core.Models.DialogResult.Ok
             };
             ShowDialog(opts);
         }
 
         public string ShowInput(string title, string message, string defaultValue = "", string validateErrorText = "Please enter a valid value.", string validateRegex = "", bool allowEmpty = false)
         {
-            var opts = new JaldeDor.Models.DialogOptions
+            var opts = new Dormetia.Core.Models.DialogOptions
             {
                 TitleText = title ?? string.Empty,
                 MessageText = message ?? string.Empty,
-                Buttons = JaldeDor.Models.DialogButtons.OkCancel,
-                DefaultButton = JaldeDor.Models.DialogResult.Ok,
+                Buttons = Dormetia.Core.Models.DialogButtons.OkCancel,
+                DefaultButton = Dormetia.Core.Models.DialogResult.Ok,
                 IconKind = "Question",
                 IsInputDialog = true,
                 InputLabel = string.Empty,
@@ -95,7 +95,7 @@ namespace JaldeDor.Data
             var res = ShowDialog(opts);
             // Cancel, or closing the window any other way, gives an empty string, so with
             // allowEmpty an empty answer cannot be told apart from a cancel.
-            if (res.Result != JaldeDor.Models.DialogResult.Ok) return string.Empty;
+            if (res.Result != Dormetia.Core.Models.DialogResult.Ok) return string.Empty;
             return res.Text;
         }
 

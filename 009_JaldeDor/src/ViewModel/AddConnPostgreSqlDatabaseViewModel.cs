@@ -1,8 +1,9 @@
 using JaldeDor.Commands;
 using JaldeDor.Data;
-using JaldeDor.Extensions;
+using Dormetia.Core.Services;
+using Dormetia.Core.Extensions;
 using JaldeDor.Models;
-using JaldeDor.PopUp;
+using Dormetia.Core.Models;
 using JaldeDor.Validator;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -23,8 +24,7 @@ using System.Windows.Threading;
 using System.Xml;
 using Utilities;
 using Utilities.Logging;
-using static JaldeDor.Models.SolutionItemType;
-using static Utilities.StringHelper;
+using static Dormetia.Core.Models.SolutionItemType;
 
 namespace JaldeDor.ViewModel
 {
@@ -461,7 +461,7 @@ namespace JaldeDor.ViewModel
             // empty, the field is left out.
             if (ShowPassword && !string.IsNullOrEmpty(Password.EncryptString())) MyDbConnecktInfo.Password = Password.EncryptString();
             if (!string.IsNullOrEmpty(MetaDataQuery)) MyDbConnecktInfo.MetaDataQuery = MetaDataQuery;
-            var myStringContent = JsonConvert.SerializeObject(MyDbConnecktInfo, Newtonsoft.Json.Formatting.Indented, new()
+            var myStringContent = JsonConvert.SerializeObject(MyDbConnecktInfo, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings()
             {
                 ContractResolver = new CamelCasePropertyNamesContractResolver()
             });
@@ -634,7 +634,7 @@ namespace JaldeDor.ViewModel
             // cached string even if the files have changed since.
             if (string.IsNullOrWhiteSpace(_unsupervisedMetadata))
             {
-                _unsupervisedMetadata = _solutionItemDataService.GetSolutionUnsupervisedMetadataAsXmlString(_mainSolutionPath, _filepath);
+                _unsupervisedMetadata = UnsupervisedMetadataFileService.GetSolutionUnsupervisedMetadataAsXmlString(_mainSolutionPath, _filepath);
             }
         }
 

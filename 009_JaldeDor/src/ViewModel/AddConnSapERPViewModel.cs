@@ -1,7 +1,9 @@
 using JaldeDor.Commands;
 using JaldeDor.Data;
-using JaldeDor.Extensions;
+using Dormetia.Core.Services;
+using Dormetia.Core.Extensions;
 using JaldeDor.Models;
+using Dormetia.Core.Models;
 using JaldeDor.Validator;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -422,7 +424,7 @@ namespace JaldeDor.ViewModel
 
         #region Constructor
 
-        public AddConnSapERPViewModel(JaldeDor.Models.SolutionItem SolItem, JaldeDor.Models.SolutionItemType.ItemType IType, bool WantToModify = false)
+        public AddConnSapERPViewModel(Dormetia.Core.Models.SolutionItem SolItem, Dormetia.Core.Models.SolutionItemType.ItemType IType, bool WantToModify = false)
         {
             SaveCommand = new AsyncRelayCommand<System.Windows.Window>(Save, CanSave);
             CloseCommand = new JaldeDor.Commands.RelayCommand(Cancel, CanCancel);
@@ -433,7 +435,7 @@ namespace JaldeDor.ViewModel
 
             if (WantToModify)
             {
-                string sResult = Utilities.FileHelper.ReadFile(SolItem.Path);
+                string sResult = global::Utilities.FileHelper.ReadFile(SolItem.Path);
                 if (!string.IsNullOrEmpty(sResult))
                 {
                     MyStringContent = sResult;
@@ -957,7 +959,7 @@ namespace JaldeDor.ViewModel
             // Loaded only once per dialog. Later calls reuse the cached string.
             if (string.IsNullOrWhiteSpace(_unsupervisedMetadata))
             {
-                _unsupervisedMetadata = _solutionItemDataService.GetSolutionUnsupervisedMetadataAsXmlString(_mainSolutionPath, _filepath);
+                _unsupervisedMetadata = UnsupervisedMetadataFileService.GetSolutionUnsupervisedMetadataAsXmlString(_mainSolutionPath, _filepath);
             }
         }
 
@@ -989,7 +991,7 @@ namespace JaldeDor.ViewModel
             {
                 // For example, the folder "Sales.deploy" maps to "Sales." plus the deployment
                 // comparison extension, looked up in the parent folder.
-                var docName = di.Name.Substring(0, di.Name.Length - ".deploy".Length) + "." + JaldeDor.Models.SolutionItemType.GetFileExtensionFromItemType(JaldeDor.Models.SolutionItemType.ItemType.DeploymentComparison);
+                var docName = di.Name.Substring(0, di.Name.Length - ".deploy".Length) + "." + Dormetia.Core.Models.SolutionItemType.GetFileExtensionFromItemType(Dormetia.Core.Models.SolutionItemType.ItemType.DeploymentComparison);
 
                 if (System.IO.File.Exists(System.IO.Path.Combine(parent.FullName, docName)))
                 {

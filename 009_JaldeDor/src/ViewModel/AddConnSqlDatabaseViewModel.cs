@@ -1,7 +1,9 @@
 using JaldeDor.Commands;
 using JaldeDor.Data;
-using JaldeDor.Extensions;
+using Dormetia.Core.Services;
+using Dormetia.Core.Extensions;
 using JaldeDor.Models;
+using Dormetia.Core.Models;
 using JaldeDor.Validator;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -755,7 +757,7 @@ namespace JaldeDor.ViewModel
             {
                 // The unsupervised metadata is cached for the lifetime of this view model. Once it
                 // is non-blank, later saves reuse the first result and do not reread the solution.
-                _unsupervisedMetadata = _solutionItemDataService.GetSolutionUnsupervisedMetadataAsXmlString(_mainSolutionPath!,_filepath);
+                _unsupervisedMetadata = UnsupervisedMetadataFileService.GetSolutionUnsupervisedMetadataAsXmlString(_mainSolutionPath!,_filepath);
             }
         }
         private void UpdateRepoMetadataAsNeeded()

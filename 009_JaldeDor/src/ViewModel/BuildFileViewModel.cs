@@ -1,7 +1,8 @@
 using JaldeDor.Data;
+using Dormetia.Core.Services;
 using JaldeDor.Models;
+using Dormetia.Core.Models;
 using JaldeDor.Utilities;
-using JaldeDor.View;
 using CommunityToolkit.Mvvm.Input;
 using MetadataCompiler.Exceptions;
 using Microsoft.Win32;
@@ -43,7 +44,7 @@ namespace JaldeDor.ViewModel
         public IRelayCommand DeselectAllFilteredCommand { get; }
 
         private DnAMLRepositoryDataService? _repo;
-        private readonly SolutionItemDataService _solutionItemDataService = new();
+        private readonly ConfigDataService _configDataService = new();
         private string _errorDnAMLFilePath = string.Empty;
         private string _errorDnAMLFileName = string.Empty;
         private string _errorTxtFilePath = string.Empty;
@@ -441,7 +442,7 @@ namespace JaldeDor.ViewModel
                 // text is empty, so a failed or empty result is retried on the next call, and a
                 // successful one is never reloaded.
                 var tuple = _repo.ComposeMetadataXmlAsync().Result;
-                if (string.IsNullOrWhiteSpace(tuple.errorMsg) && !string.IsNullOrWhiteSpace(tuple.Item1))
+                if (string.IsNullOrWhiteSpace(tuple.Errors) && !string.IsNullOrWhiteSpace(tuple.Item1))
                 {
                     _supervisedMetadata = tuple.Item1;
                     var xmlDoc = new XmlTransformation();
@@ -486,8 +487,8 @@ namespace JaldeDor.ViewModel
                 var ct = _cts?.Token ?? CancellationToken.None;
 
                 // --- neue Logik: geplante Ausgaben laden und GUI aufbauen
-                var (list, warnings) = await _solutionItemDataService.GetPlannedOutputsForSolutionItemAsync(
-                    _path, _mainSolutionPath, _supervisedMetadata, ct);
+                var (list, warnings) = await BuildService.GetPlannedOutputsAsync(
+                    _path, _supervisedMetadata, ct);
 
                 // UI leeren
                 _outputCandidates.Clear();
@@ -631,7 +632,7 @@ namespace JaldeDor.ViewModel
         {
             try
             {
-                _ = LogHelper.Info(string.Format((string)Application.Current.FindResource("WindowBuildFile.BuildingTemplate.Text"), _path));
+                LogHelper.Info(string.Format((string)Application.Current.FindResource("WindowBuildFile.BuildingTemplate.Text"), _path));
 
                 ErrorMsg = string.Empty;
                 ErrorBtnVisible = false;
@@ -640,7 +641,7 @@ namespace JaldeDor.ViewModel
                 if (string.IsNullOrWhiteSpace(_supervisedMetadata))
                 {
                     ErrorMsg = (string)Application.Current.FindResource("WindowBuildFile.MsgNoSupervisedMetadata.Text");
-                    _ = LogHelper.Debug(ErrorMsg);
+                    LogHelper.Debug(ErrorMsg);
                     // Lets the message render before returning.
                     await Dispatcher.Yield();
                     return;
@@ -654,7 +655,7 @@ namespace JaldeDor.ViewModel
                 if (selected == null || selected.Count == 0)
                 {
                     ErrorMsg = (string)Application.Current.FindResource("WindowBuildFile.MsgNoBuildFile.Text");
-                    _ = LogHelper.Debug(ErrorMsg);
+                    LogHelper.Debug(ErrorMsg);
                     await Dispatcher.Yield();
                     return;
                 }
@@ -671,7 +672,7 @@ namespace JaldeDor.ViewModel
                 CntBuildItems = selected.Count + 1; //+1 for supervised metadata
                 CntItemsBuild = 0;
                 ErrorMsg = string.Format((string)Application.Current.FindResource("WindowBuildFile.MsgBuildFile.Text"), ParallelismLevel);
-                _ = LogHelper.Debug(ErrorMsg);
+                LogHelper.Debug(ErrorMsg);
                 await Dispatcher.Yield();
                 // Keeps the start message on screen for two seconds before building begins.
                 await Task.Delay(2000);   // 2 Sek
@@ -688,7 +689,7 @@ namespace JaldeDor.ViewModel
                     _ = Application.Current.Dispatcher;
 
                     // 1) Solution-Verzeichnis sicherstellen...
-                    _solutionItemDataService.EnsureBuildFolderExists(_path, isAll, isAll ? null : excludes);
+                    BuildService.EnsureBuildFolderExists(BuildService.GetBuildFolder(_path), isAll, isAll ? null : excludes);
 
                     // 2) ...und danach parallel bauen:
                     await Parallel.ForEachAsync(selected, parallelOptions, async (candidate, token) =>
@@ -703,10 +704,12 @@ namespace JaldeDor.ViewModel
                             var xmlDoc = new global::Utilities.XmlTransformation();
                             var itemName = xmlDoc.ApplyXPath(candidate.SelectedMetadataXml, "string(/Object/@Id)");
                             currentErrorName = itemName;
-                            await Application.Current.Dispatcher.InvokeAsync(() => { ErrorMsg = itemName; _= LogHelper.Debug(ErrorMsg); });
+                            await Application.Current.Dispatcher.InvokeAsync(() => { ErrorMsg = itemName; LogHelper.Debug(ErrorMsg); });
 
-                            await _solutionItemDataService.BuildSingleItem(_path, _mainSolutionPath, candidate.SelectedMetadataXml,
-                                                               incrementally: false, supervisedMetadataXmlFile: _supervisedMetadataDoc);
+                            var buildResult = BuildService.BuildSingleItem(_path, _mainSolutionPath, candidate.SelectedMetadataXml,
+                                                               _supervisedMetadata, false, _configDataService.GetBuildPyExePath(),
+                                                               _configDataService.GetBuildEmptyPyWorkFolder(), _repo!);
+                            if (buildResult.Error != null) throw new InvalidOperationException(buildResult.Error);
                             // Callbacks run concurrently, so the counter is incremented
                             // atomically. Each callback captures its own result in done for the UI
                             // update.
@@ -734,14 +737,14 @@ namespace JaldeDor.ViewModel
                                 ErrorMsg = $"Error at '{currentErrorName}': {ex.Message}";
                                 ErrorBtnVisible = false;
                             });
-                            _ = LogHelper.Error(ex);
+                            LogHelper.Error(ex);
                             throw ex;
                         }
                     });
                 }
                 catch (OperationCanceledException)
                 {
-                    _ = LogHelper.Warn("Build process aborted due to error.");
+                    LogHelper.Warn("Build process aborted due to error.");
                     // Leaves the dialog open with the error text. The metadata update and closing
                     // are skipped.
                     return;
@@ -749,14 +752,14 @@ namespace JaldeDor.ViewModel
 
                 stopwatch.Stop();
                 var elapsedTime = stopwatch.Elapsed.ToString(@"hh\:mm\:ss");
-                _ = LogHelper.Info(string.Format((string)Application.Current.FindResource("WindowBuildFile.ElapsedTimeCodeGen.Text"), elapsedTime));
+                LogHelper.Info(string.Format((string)Application.Current.FindResource("WindowBuildFile.ElapsedTimeCodeGen.Text"), elapsedTime));
 
                 // Build Supervised Metadata-Dokument
-                if (_solutionItemDataService.BuildNeedsMetadataUpdate(_path)) 
+                if (BuildService.BuildNeedsMetadataUpdate(_path)) 
                 { 
                     stopwatch = Stopwatch.StartNew();
                     ErrorMsg = (string)Application.Current.FindResource("WindowBuildFile.MsgBuildSupervisedMetadta.Text");
-                    _ = LogHelper.Debug(ErrorMsg);
+                    LogHelper.Debug(ErrorMsg);
                     await Dispatcher.Yield();
                     // Recreated if the field is null, because the steps below need it.
                     _repo ??= new DnAMLRepositoryDataService(_mainSolutionPath);
@@ -767,9 +770,9 @@ namespace JaldeDor.ViewModel
                     if (xmlFilePath != null || errorMessage != null)
                     {
                         if (!string.IsNullOrWhiteSpace(errorMessage))
-                            _ = LogHelper.Debug("There are compilation error: " + errorMessage);
+                            LogHelper.Debug("There are compilation error: " + errorMessage);
                     }
-                    _ = LogHelper.Info(string.Format((string)Application.Current.FindResource("WindowBuildFile.ElapsedTimeSupervisedMetadata.Text"), stopwatch.Elapsed.ToString(@"hh\:mm\:ss")));
+                    LogHelper.Info(string.Format((string)Application.Current.FindResource("WindowBuildFile.ElapsedTimeSupervisedMetadata.Text"), stopwatch.Elapsed.ToString(@"hh\:mm\:ss")));
 
                     stopwatch.Stop();
                     CntItemsBuild += 1;
@@ -803,7 +806,7 @@ namespace JaldeDor.ViewModel
                 ErrorMsg = ex.Message;
                 // Showing the button enables OpenError for the files written above.
                 ErrorBtnVisible = true;
-                _ = LogHelper.Error(new Exception(ex.Message));
+                LogHelper.Error(new Exception(ex.Message));
                 await Dispatcher.Yield();
             }
             catch (Exception ex)
@@ -811,7 +814,7 @@ namespace JaldeDor.ViewModel
                 ErrorMsg = ex.Message;
                 // Other errors hide the button because no error files were written for them.
                 ErrorBtnVisible = false;
-                _ = LogHelper.Error(ex);
+                LogHelper.Error(ex);
                 await Dispatcher.Yield();
             }
         }

@@ -1,6 +1,8 @@
 using JaldeDor.Commands;
 using JaldeDor.Data;
+using Dormetia.Core.Services;
 using JaldeDor.Models;
+using Dormetia.Core.Models;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -13,7 +15,6 @@ namespace JaldeDor.ViewModel
     /// </summary>
     public class CleanViewModel : INotifyPropertyChanged
     {
-        private SolutionItemDataService _solutionItemDataService = new SolutionItemDataService();
         private string path = @"C:\";
         private string fileName = "MyFolder";
         private bool canceled_;
@@ -140,11 +141,11 @@ namespace JaldeDor.ViewModel
             // other type clears the build folder with Force.
             if (solItemType == SolutionItemType.ItemType.Connection)
             {
-                _solutionItemDataService.CleanMetaFolder(MainSolutionPath, Path);
+                UnsupervisedMetadataFileService.CleanMetaFolder(MainSolutionPath, Path, new DnAMLRepositoryDataService(MainSolutionPath));
             }
             else
             {
-                _solutionItemDataService.CleanBuildFolder(MainSolutionPath, Path, Force);
+                BuildService.CleanBuildFolder(MainSolutionPath, Path, Force, new DnAMLRepositoryDataService(MainSolutionPath)).GetAwaiter().GetResult();
             }
             (obj as Window).Close();
         }

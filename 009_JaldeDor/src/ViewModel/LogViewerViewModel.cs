@@ -1,7 +1,6 @@
 using JaldeDor.Commands;
 using JaldeDor.Data;
-using JaldeDor.Properties;
-using JaldeDor.View;
+using Dormetia.Core.Services;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Editing;
 using System;
@@ -105,7 +104,6 @@ namespace JaldeDor.ViewModel
 
         private string _logDirectory = "Logs";
 
-        private SolutionItemDataService _solutionDataService = new SolutionItemDataService();
 
         #endregion
 
@@ -306,9 +304,9 @@ namespace JaldeDor.ViewModel
                 string logFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, _logDirectory, SelectedLogFile);
                 // If the file has gone since the list was built, nothing is read and LogContent
                 // keeps the previous file's text.
-                if(_solutionDataService.IsFileAndExists(logFilePath))
+                if(global::Utilities.FileHelper.IsFileAndExists(logFilePath))
                 {
-                    LogContent = _solutionDataService.ReadFile(logFilePath);
+                    LogContent = global::Utilities.FileHelper.ReadFile(logFilePath);
                 }
             }
             catch (Exception ex)

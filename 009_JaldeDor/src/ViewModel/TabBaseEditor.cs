@@ -1,9 +1,10 @@
 using JaldeDor.Commands;
 using JaldeDor.Models;
+using Dormetia.Core.Models;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
-using static JaldeDor.Models.SolutionItemType;
+using static Dormetia.Core.Models.SolutionItemType;
 
 namespace JaldeDor.ViewModel
 {

@@ -1,10 +1,10 @@
 using JaldeDor.Commands;
 using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Utils;
 using System.Windows.Input;
-using static JaldeDor.Models.SolutionItemType;
+using static Dormetia.Core.Models.SolutionItemType;
 using ICSharpCode.AvalonEdit.Editing;
 using JaldeDor.Data;
+using Dormetia.Core.Services;
 using PythonExecutor;
 using Utilities.Logging;
 
@@ -14,8 +14,7 @@ namespace JaldeDor.ViewModel
     {
         private bool _firsttime = true;
         private string _myStringContent;
-        private JaldeDor.Models.SolutionItemType.ItemType _myfileType;
-        private SolutionItemDataService _solutionItemDataService = new SolutionItemDataService();
+        private Dormetia.Core.Models.SolutionItemType.ItemType _myfileType;
         private ConfigDataService _confifDataService = new ConfigDataService();
         private string _resultString;
 
@@ -78,7 +77,7 @@ namespace JaldeDor.ViewModel
             }
         }
 
-        public JaldeDor.Models.SolutionItemType.ItemType MyFiletype
+        public Dormetia.Core.Models.SolutionItemType.ItemType MyFiletype
         {
             get { return _myfileType; }
             set
@@ -186,7 +185,7 @@ namespace JaldeDor.ViewModel
         {
             try
             {
-                var folderList = _solutionItemDataService.GetFolderListWithPythonInside(MainSolutionPath);
+                var folderList = PyxFormEditorService.GetFolderListWithPythonInside(MainSolutionPath);
                 Executor pythonExecutor = new Executor();
                 pythonExecutor.PythonExecutablePath = _confifDataService.GetBuildPyExePath();
                 // Every folder from the solution that holds Python files is added as a module

@@ -1,14 +1,10 @@
 using System.Xml.Serialization;
 using CsvFileConnector;
-using OracleConnector.MDE;
 using System.Collections.Frozen;
-using DBXConnector.Model;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using JaldeDor.ViewModel;
-using JaldeDor.CustomMessageBox;
-using DBXConnector.MDE;
 
 namespace JaldeDor.Views
 {
