@@ -449,7 +449,7 @@ namespace JaldeDor.ViewModel
         /// </summary>
         private void UpdateMyStringContent()
         {
-            var MyDbConnecktInfo = new OracleDatabaseConnectionInfo();
+            var MyDbConnecktInfo = new PostgreSQLConnectionInfo();
             if (!string.IsNullOrEmpty(ServerName)) MyDbConnecktInfo.Server = ServerName;
             if (!string.IsNullOrEmpty(DatabaseName)) MyDbConnecktInfo.Database = DatabaseName;
 
@@ -478,10 +478,10 @@ namespace JaldeDor.ViewModel
         /// </summary>
         private void ReadMyStringContent()
         {
-            var MyDbConnecktInfo = new OracleDatabaseConnectionInfo();
+            var MyDbConnecktInfo = new PostgreSQLConnectionInfo();
             if (!string.IsNullOrEmpty(MyStringContent))
             {
-                MyDbConnecktInfo = JsonConvert.DeserializeObject<OracleDatabaseConnectionInfo>(MyStringContent);
+                MyDbConnecktInfo = JsonConvert.DeserializeObject<PostgreSQLConnectionInfo>(MyStringContent);
                 if (MyDbConnecktInfo != null)
                 {
                     if (!string.IsNullOrEmpty(MyDbConnecktInfo.Server)) ServerName = MyDbConnecktInfo.Server;
