@@ -1,4 +1,5 @@
-using System.Data;
+using System.Data.Common;
+using Utilities.Logging;
 using System.Xml.Linq;
 
 namespace Utilities
@@ -77,21 +78,49 @@ namespace Utilities
         }
 
         /// <summary>
-        /// Reads all rows of a data reader as field name to value.
+        /// Opens the connection and closes it again: false, with the message in error and logged
+        /// under the source's name, when it fails.
         /// </summary>
-        public static List<IReadOnlyDictionary<string, object>> ReadRows(IDataReader reader)
+        public static bool TryOpen(Func<DbConnection> createConnection, string source, ref string error)
         {
-            var rows = new List<IReadOnlyDictionary<string, object>>();
-            while (reader.Read())
+            try
             {
-                var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                for (int i = 0; i < reader.FieldCount; i++)
-                {
-                    row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
-                }
-                rows.Add(row);
+                using var connection = createConnection();
+                connection.Open();
+                return true;
             }
-            return rows;
+            catch (Exception ex)
+            {
+                LogHelper.Debug(source + " connection failed: " + ex.Message);
+                error = ex.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Runs the metadata query on the connection and turns all its rows (field name to value)
+        /// into the objects' metadata, as FromRows.
+        /// </summary>
+        public static Dictionary<string, string> FromQuery(DbConnection connection, string sql, string connName, string connType)
+        {
+            using (connection)
+            {
+                connection.Open();
+                using var command = connection.CreateCommand();
+                command.CommandText = sql;
+                using var reader = command.ExecuteReader();
+                var rows = new List<IReadOnlyDictionary<string, object>>();
+                while (reader.Read())
+                {
+                    var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    for (int i = 0; i < reader.FieldCount; i++)
+                    {
+                        row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                    }
+                    rows.Add(row);
+                }
+                return FromRows(rows, connName, connType);
+            }
         }
 
         private static string Text(IReadOnlyDictionary<string, object> row, string field)

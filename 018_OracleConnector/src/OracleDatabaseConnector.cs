@@ -26,30 +26,13 @@ namespace OracleConnector
             ConnectionTimeout = 10
         }.ConnectionString;
 
-        public bool TestConnection(ref string error)
-        {
-            try
-            {
-                using var connection = new OracleConnection(ConnectionString);
-                connection.Open();
-                return true;
-            }
-            catch (Exception ex)
-            {
-                LogHelper.Debug("Oracle connection failed: " + ex.Message);
-                error = ex.Message;
-                return false;
-            }
-        }
+        public bool TestConnection(ref string error) =>
+            ConnectorMetadata.TryOpen(() => new OracleConnection(ConnectionString), "Oracle", ref error);
 
         public Dictionary<string, string> GetMetadataAsDictionary(string connName, string connType)
         {
-            using var connection = new OracleConnection(ConnectionString);
-            connection.Open();
             var query = string.IsNullOrWhiteSpace(_info.MetaDataQuery) ? OracleDatabaseConnectionInfo.DefaultSqlToGetMetadata : _info.MetaDataQuery;
-            using var command = new OracleCommand(query, connection);
-            using var reader = command.ExecuteReader();
-            return ConnectorMetadata.FromRows(ConnectorMetadata.ReadRows(reader), connName, connType);
+            return ConnectorMetadata.FromQuery(new OracleConnection(ConnectionString), query, connName, connType);
         }
 
         /// <summary>

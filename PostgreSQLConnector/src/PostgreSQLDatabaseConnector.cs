@@ -77,29 +77,13 @@ ORDER BY c.table_schema, c.table_name, c.ordinal_position";
 
         public bool TestConnection(ref string error)
         {
-            try
-            {
-                using var connection = new NpgsqlConnection(ConnectionString);
-                connection.Open();
-                IsConnected = true;
-                return true;
-            }
-            catch (Exception ex)
-            {
-                LogHelper.Debug("PostgreSQL connection failed: " + ex.Message);
-                error = ex.Message;
-                IsConnected = false;
-                return false;
-            }
+            IsConnected = ConnectorMetadata.TryOpen(() => new NpgsqlConnection(ConnectionString), "PostgreSQL", ref error);
+            return IsConnected;
         }
 
         public Dictionary<string, string> GetMetadataAsDictionary(string connName, string connType)
         {
-            using var connection = new NpgsqlConnection(ConnectionString);
-            connection.Open();
-            using var command = new NpgsqlCommand(string.IsNullOrWhiteSpace(SqlToGetMetadataAsXmlString) ? DefaultSqlToGetMetadata : SqlToGetMetadataAsXmlString, connection);
-            using var reader = command.ExecuteReader();
-            return ConnectorMetadata.FromRows(ConnectorMetadata.ReadRows(reader), connName, connType);
+            return ConnectorMetadata.FromQuery(new NpgsqlConnection(ConnectionString), string.IsNullOrWhiteSpace(SqlToGetMetadataAsXmlString) ? DefaultSqlToGetMetadata : SqlToGetMetadataAsXmlString, connName, connType);
         }
     }
 }

@@ -93,29 +93,13 @@ ORDER BY s.name, o.name, c.column_id";
 
         public bool TestConnection(ref string error)
         {
-            try
-            {
-                using var connection = new SqlConnection(ConnectionString);
-                connection.Open();
-                IsConnected = true;
-                return true;
-            }
-            catch (Exception ex)
-            {
-                LogHelper.Debug("SQL Server connection failed: " + ex.Message);
-                error = ex.Message;
-                IsConnected = false;
-                return false;
-            }
+            IsConnected = ConnectorMetadata.TryOpen(() => new SqlConnection(ConnectionString), "SQL Server", ref error);
+            return IsConnected;
         }
 
         public Dictionary<string, string> GetMetadataAsDictionary(string connName, string connType)
         {
-            using var connection = new SqlConnection(ConnectionString);
-            connection.Open();
-            using var command = new SqlCommand(string.IsNullOrWhiteSpace(SqlToGetMetadataAsXmlString) ? DefaultSqlToGetMetadata : SqlToGetMetadataAsXmlString, connection);
-            using var reader = command.ExecuteReader();
-            return ConnectorMetadata.FromRows(ConnectorMetadata.ReadRows(reader), connName, connType);
+            return ConnectorMetadata.FromQuery(new SqlConnection(ConnectionString), string.IsNullOrWhiteSpace(SqlToGetMetadataAsXmlString) ? DefaultSqlToGetMetadata : SqlToGetMetadataAsXmlString, connName, connType);
         }
     }
 }
