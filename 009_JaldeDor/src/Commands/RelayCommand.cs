@@ -5,26 +5,11 @@ namespace JaldeDor.Commands
     /// <summary>
     /// A command whose execution and availability are delegates taking the command parameter.
     /// </summary>
-    public class RelayCommand : ICommand
+    public class RelayCommand : RelayCommand<object>
     {
-        private readonly Action<object> _execute;
-        private readonly Predicate<object>? _canExecute;
-
-        public RelayCommand(Action<object> execute, Predicate<object>? canExecute = null)
+        public RelayCommand(Action<object> execute, Predicate<object>? canExecute = null) : base(execute, canExecute)
         {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecute = canExecute;
         }
-
-        public event EventHandler? CanExecuteChanged
-        {
-            add => CommandManager.RequerySuggested += value;
-            remove => CommandManager.RequerySuggested -= value;
-        }
-
-        public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter!) ?? true;
-
-        public void Execute(object? parameter) => _execute(parameter!);
     }
 
     /// <summary>
