@@ -507,9 +507,10 @@ public static class UnsupervisedMetadataFileService
                     FileInfo altPathInfo = new FileInfo(alternatePath);
                     // For "C:\s\Sources\db.con" the derived paths are "C:\s\Sources\db.con.build",
                     // "C:\s\Sources\Exceptions" and "C:\s\Sources\db.con.Meta".
-                    string altBuildDir = Path.Combine(altPathInfo.Directory?.ToString() ?? string.Empty, altPathInfo.Name + BuildFolderName);
-                    string altExceptionsDir = Path.Combine(altPathInfo.Directory?.ToString() ?? string.Empty, "Exceptions");
-                    string altMetaDir = Path.Combine(altPathInfo.Directory?.ToString() ?? string.Empty, altPathInfo.Name + MetaDataFolderName);
+                    string altDir = altPathInfo.Directory?.ToString() ?? string.Empty;
+                    string altBuildDir = Path.Combine(altDir, altPathInfo.Name + BuildFolderName);
+                    string altExceptionsDir = Path.Combine(altDir, "Exceptions");
+                    string altMetaDir = Path.Combine(altDir, altPathInfo.Name + MetaDataFolderName);
 
                     // Scenario: fileName.extension.xml (e.g., file.txt.xml) - specific file with extension.xml
                     if (altPathInfo.Extension.Equals(".xml", StringComparison.CurrentCultureIgnoreCase))
