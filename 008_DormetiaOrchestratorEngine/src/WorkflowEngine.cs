@@ -367,18 +367,18 @@ public sealed class WorkflowEngine
                                     }, ct);
 
                                     var recoverableIds = RewindableStepIds(step.Id);
-                                    await _events.WriteAsync(new WaitingForInputEvent
+                                    var waiting = new WaitingForInputEvent
                                     {
                                         StepId = step.Id,
                                         RewindableStepIds = recoverableIds,
                                         IsRecovery = true,
                                         ErrorMessage = $"The implementation/test loop did not converge after {step.MaxIterations} iterations. " +
                                                        "Please provide additional guidance for the developer, rewind to an earlier step, or abort."
-                                    }, ct);
+                                    };
 
                                     // This blocks until the user types guidance or "__skip__", or
                                     // until a rewind or abort cancels the wait through Interrupt.
-                                    nextStepMessage = await WaitForChatInputAsync(ct);
+                                    nextStepMessage = await WaitForChatInputAsync(waiting, ct);
 
                                     iterationCounts[step.Id] = 0;
 
@@ -454,17 +454,17 @@ public sealed class WorkflowEngine
                         await _processManager.StopAsync(step.Agent!);
 
                         var recoveryIds = RewindableStepIds(step.Id);
-                        await _events.WriteAsync(new WaitingForInputEvent
+                        var waiting = new WaitingForInputEvent
                         {
                             StepId = step.Id,
                             RewindableStepIds = recoveryIds,
                             IsRecovery = true,
                             ErrorMessage = result.ErrorMessage
-                        }, ct);
+                        };
 
                         // Any reply other than "__skip__" re-runs the same step with the reply as
                         // its user message.
-                        nextStepMessage = await WaitForChatInputAsync(ct);
+                        nextStepMessage = await WaitForChatInputAsync(waiting, ct);
                         if (nextStepMessage == "__skip__")
                         {
                             nextStepMessage = null;
@@ -997,13 +997,11 @@ public sealed class WorkflowEngine
                 };
 
             // Not yet complete — signal that chat input is expected, then wait
-            await _events.WriteAsync(new WaitingForInputEvent
+            message = await WaitForChatInputAsync(new WaitingForInputEvent
             {
                 StepId = step.Id,
                 RewindableStepIds = RewindableStepIds(step.Id)
             }, ct);
-
-            message = await WaitForChatInputAsync(ct);
         }
     }
 
@@ -1011,7 +1009,7 @@ public sealed class WorkflowEngine
     /// Only one chat wait is expected at a time. A new wait overwrites _pendingChatInput, and the
     /// finally block of an older wait would then clear the newer one.
     /// </summary>
-    private async Task<string> WaitForChatInputAsync(CancellationToken ct)
+    private async Task<string> WaitForChatInputAsync(WaitingForInputEvent waiting, CancellationToken ct)
     {
         CancellationTokenSource waitCts;
         lock (_interruptLock)
@@ -1030,6 +1028,9 @@ public sealed class WorkflowEngine
         using var reg = waitCts.Token.Register(() => tcs.TrySetCanceled(waitCts.Token));
         try
         {
+            // As with checkpoints, the wait is registered before the event goes out, so a reply
+            // arriving right after the event is not lost.
+            await _events.WriteAsync(waiting, ct);
             return await tcs.Task;
         }
         finally

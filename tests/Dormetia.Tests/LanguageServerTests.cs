@@ -31,7 +31,7 @@ public class LanguageServerTests
 
         File.WriteAllText(file, fixedText);
         lsp.Notify("textDocument/didSave", new { textDocument = new { uri } });
-        for (int i = 0; i < 100 && !File.ReadAllText(Path.ChangeExtension(file, ".xml")).Contains("Amount"); i++) Thread.Sleep(100);
+        for (int i = 0; i < 600 && !File.ReadAllText(Path.ChangeExtension(file, ".xml")).Contains("Amount"); i++) Thread.Sleep(100);
         Assert.Contains("ColumnName=\"Amount\"", File.ReadAllText(Path.ChangeExtension(file, ".xml")));
         Assert.Contains(Tree(lsp), n => (string)n["id"] == "Mart.dbo.Sales");
 

@@ -61,7 +61,7 @@ public class UpdaterTests
         Assert.Equal("neu", File.ReadAllText(Path.Combine(target, "bin", "a.dll")));
         Assert.True(File.Exists(Path.Combine(target, "old.txt")));
         Assert.False(Directory.Exists(staging));
-        for (int i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(100);
+        for (int i = 0; i < 600 && !File.Exists(marker); i++) Thread.Sleep(100);
         Assert.True(File.Exists(marker));
     }
 

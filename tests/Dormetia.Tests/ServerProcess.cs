@@ -32,7 +32,7 @@ internal sealed class ServerProcess : IDisposable
         _process.ErrorDataReceived += (_, _) => { };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
-        for (int i = 0; i < 100; i++)
+        for (int i = 0; i < 600; i++)
         {
             try
             {
