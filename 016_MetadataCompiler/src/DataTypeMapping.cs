@@ -23,6 +23,9 @@ namespace MetadataCompiler
             { "TIMESTAMP", "DATETIME" },
             { "TIMESTAMP WITHOUT TIME ZONE", "DATETIME" },
             { "TIMESTAMP WITH TIME ZONE", "DATETIME" },
+            { "SMALLDATETIME", "DATETIME" },
+            { "TIME WITHOUT TIME ZONE", "TIME" },
+            { "TIME WITH TIME ZONE", "TIME" },
             
             // BOOLEAN TYPES
             { "BIT", "BOOLEAN" },
@@ -39,6 +42,10 @@ namespace MetadataCompiler
             { "UROWID", "VARCHAR" },
             { "TEXT", "NVARCHAR" },
             { "CHARACTER VARYING", "NVARCHAR" },
+            { "CHARACTER", "CHAR" },
+            { "NTEXT", "NVARCHAR" },
+            { "SYSNAME", "NVARCHAR" },
+            { "JSONB", "JSON" },
             
             // DECIMAL TYPES
             { "NUMBER", "DECIMAL" },
@@ -55,6 +62,7 @@ namespace MetadataCompiler
             { "RAW", "VARBINARY" },
             { "BYTEA", "VARBINARY" },
             { "BYTE", "VARBINARY" },
+            { "IMAGE", "VARBINARY" },
             { "VARIANT", "BINARY" },
             
             { "UUID", "UNIQUEIDENTIFIER" },

@@ -241,7 +241,7 @@ namespace SapConnector
                             new XAttribute("NumericScale", IsNumeric ? column.Decimals : 0),
                             new XAttribute("Length", !IsNumeric ? column.Length : 0),
                             new XAttribute("IsNullable", column.NotNull ? "0" : "1"),
-                            new XAttribute("IsBK", column.Keyflag),
+                            new XAttribute("IsBK", column.Keyflag ? "1" : "0"),
                             new XAttribute(ns + "As4local", column.As4local),
                             new XAttribute(ns + "As4vers", column.As4vers),
                             new XAttribute(ns + "DataType", column.DataType),

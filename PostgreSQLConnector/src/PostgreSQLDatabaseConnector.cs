@@ -17,7 +17,13 @@ namespace PostgreSQLConnector
     CASE WHEN t.table_type = 'VIEW' THEN 'View' ELSE 'Table' END AS ""ObjectType"",
     c.column_name AS ""ColumnName"",
     c.ordinal_position AS ""Ordinal"",
-    upper(c.data_type) AS ""DataType"",
+    CASE
+        WHEN c.data_type IN ('character varying', 'character', 'text', 'json', 'jsonb', 'xml',
+            'smallint', 'integer', 'bigint', 'numeric', 'real', 'double precision', 'money',
+            'date', 'time without time zone', 'time with time zone', 'timestamp without time zone', 'timestamp with time zone', 'interval',
+            'boolean', 'bytea', 'uuid') THEN upper(c.data_type)
+        ELSE 'NVARCHAR'
+    END AS ""DataType"",
     CASE
         WHEN c.data_type IN ('character varying', 'character', 'text', 'json', 'jsonb', 'xml') THEN 'ALPHANUMERIC'
         WHEN c.data_type IN ('smallint', 'integer', 'bigint', 'numeric', 'real', 'double precision', 'money') THEN 'NUMERIC'
@@ -27,8 +33,8 @@ namespace PostgreSQLConnector
         WHEN c.data_type = 'uuid' THEN 'GUID'
         ELSE 'UNKNOWN'
     END AS ""BasisDataType"",
-    c.numeric_precision AS ""NumericPrecision"",
-    c.numeric_scale AS ""NumericScale"",
+    CASE WHEN c.data_type = 'numeric' THEN c.numeric_precision END AS ""NumericPrecision"",
+    CASE WHEN c.data_type = 'numeric' THEN c.numeric_scale END AS ""NumericScale"",
     c.character_maximum_length AS ""Length"",
     CASE WHEN c.is_nullable = 'YES' THEN 1 ELSE 0 END AS ""IsNullable"",
     CASE WHEN EXISTS (

@@ -19,7 +19,7 @@ namespace SqlDatabaseConnector
     c.column_id AS Ordinal,
     UPPER(t.name) AS DataType,
     CASE
-        WHEN t.name IN ('char', 'varchar', 'nchar', 'nvarchar', 'text', 'ntext', 'xml') THEN 'ALPHANUMERIC'
+        WHEN t.name IN ('char', 'varchar', 'nchar', 'nvarchar', 'sysname', 'text', 'ntext', 'xml') THEN 'ALPHANUMERIC'
         WHEN t.name IN ('tinyint', 'smallint', 'int', 'bigint', 'decimal', 'numeric', 'float', 'real', 'money', 'smallmoney') THEN 'NUMERIC'
         WHEN t.name IN ('date', 'time', 'datetime', 'datetime2', 'smalldatetime', 'datetimeoffset') THEN 'TIME'
         WHEN t.name = 'bit' THEN 'BOOLEAN'
@@ -27,9 +27,14 @@ namespace SqlDatabaseConnector
         WHEN t.name = 'uniqueidentifier' THEN 'GUID'
         ELSE 'UNKNOWN'
     END AS BasisDataType,
-    c.precision AS NumericPrecision,
-    c.scale AS NumericScale,
-    CASE WHEN t.name IN ('nchar', 'nvarchar') AND c.max_length > 0 THEN c.max_length / 2 ELSE c.max_length END AS Length,
+    CASE WHEN t.name IN ('decimal', 'numeric') THEN c.precision ELSE 0 END AS NumericPrecision,
+    CASE WHEN t.name IN ('decimal', 'numeric') THEN c.scale ELSE 0 END AS NumericScale,
+    CASE
+        WHEN t.name NOT IN ('char', 'varchar', 'nchar', 'nvarchar', 'sysname', 'binary', 'varbinary') THEN '0'
+        WHEN c.max_length = -1 THEN 'MAX'
+        WHEN t.name IN ('nchar', 'nvarchar', 'sysname') THEN CAST(c.max_length / 2 AS varchar(10))
+        ELSE CAST(c.max_length AS varchar(10))
+    END AS Length,
     CAST(c.is_nullable AS int) AS IsNullable,
     CASE WHEN EXISTS (SELECT 1 FROM sys.indexes i JOIN sys.index_columns ic ON ic.object_id = i.object_id AND ic.index_id = i.index_id
         WHERE i.object_id = o.object_id AND i.is_primary_key = 1 AND ic.column_id = c.column_id) THEN 1 ELSE 0 END AS IsPK,

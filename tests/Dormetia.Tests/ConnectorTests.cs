@@ -23,7 +23,7 @@ public class ConnectorTests
         using var command = new NpgsqlCommand($"""
             CREATE SCHEMA {schema};
             CREATE TABLE {schema}.customer (id integer PRIMARY KEY, email varchar(200) NOT NULL UNIQUE, amount numeric(18,2), created timestamp);
-            CREATE TABLE {schema}.orders (order_no bigint PRIMARY KEY, customer_id integer REFERENCES {schema}.customer(id), note text);
+            CREATE TABLE {schema}.orders (order_no bigint PRIMARY KEY, customer_id integer REFERENCES {schema}.customer(id), note text, code char(3), opens time, opens_tz timetz, extra jsonb);
             CREATE VIEW {schema}.big_customers AS SELECT id, email FROM {schema}.customer WHERE amount > 100;
             """, connection);
         command.ExecuteNonQuery();
@@ -80,6 +80,28 @@ public class ConnectorTests
         Assert.False(connector.TestConnection(ref error));
         Assert.Contains("error", error, StringComparison.OrdinalIgnoreCase);
         Assert.False(connector.IsConnected);
+    }
+
+    [Fact]
+    public void SqlServer_max_lengths_and_older_types_merge_into_the_model()
+    {
+        Dictionary<string, object> Row(string column, string type, string basis, string length) => new()
+        {
+            ["SchemaName"] = "dbo", ["ObjectName"] = "Doc", ["ObjectType"] = "Table", ["ColumnName"] = column, ["DataType"] = type,
+            ["BasisDataType"] = basis, ["NumericPrecision"] = 0, ["NumericScale"] = 0, ["Length"] = length, ["IsNullable"] = 1, ["IsPK"] = 0, ["IsBK"] = 0
+        };
+        var rows = new[]
+        {
+            Row("Body", "NVARCHAR", "ALPHANUMERIC", "MAX"), Row("Blob", "VARBINARY", "BINARY", "MAX"), Row("Changed", "SMALLDATETIME", "TIME", "0"),
+            Row("Memo", "NTEXT", "ALPHANUMERIC", "0"), Row("Owner", "SYSNAME", "ALPHANUMERIC", "128"), Row("Photo", "IMAGE", "BINARY", "0")
+        };
+        var dnaml = CoreTests.MergeConnection("Sql.consql", Utilities.ConnectorMetadata.FromRows(rows, "Sql", "SqlServer"));
+        Assert.Matches(@"Body\s+NVARCHAR\(MAX\)", dnaml);
+        Assert.Matches(@"Blob\s+VARBINARY\(MAX\)", dnaml);
+        Assert.Matches(@"Changed\s+DATETIME\s", dnaml);
+        Assert.Matches(@"Memo\s+NVARCHAR\s", dnaml);
+        Assert.Matches(@"Owner\s+NVARCHAR\(128\)", dnaml);
+        Assert.Matches(@"Photo\s+VARBINARY\s", dnaml);
     }
 
     [Fact]

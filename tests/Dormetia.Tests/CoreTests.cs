@@ -26,6 +26,18 @@ public class CoreTests
         return (solution, repo);
     }
 
+    /// <summary>Writes a connector's metadata beside its connection file in a new solution, merges it as the connection screens do, returns the source's DnAML.</summary>
+    internal static string MergeConnection(string connectionFile, IDictionary<string, string> metadata)
+    {
+        var (solution, repo) = NewSolution();
+        var sources = Path.Combine(solution, "Sources");
+        UnsupervisedMetadataFileService.WriteFile(sources, connectionFile, "{}");
+        foreach (var (key, xml) in metadata) UnsupervisedMetadataFileService.WriteFile(Path.Combine(sources, connectionFile + ".Meta"), key + ".xml", xml);
+        repo.MergeRepoFromPartialUnsupervisedMetadata(UnsupervisedMetadataFileService.GetSolutionUnsupervisedMetadataAsXmlString(solution, Path.Combine(sources, connectionFile)), false);
+        var folder = Path.Combine(solution, "DnAML-Model", "Objects", "Source", Path.GetFileNameWithoutExtension(connectionFile));
+        return string.Join("\n", Directory.GetFiles(folder, "*.dnaml", SearchOption.AllDirectories).Select(File.ReadAllText));
+    }
+
     private static IEnumerable<DnAMLTreeNode> Flatten(IEnumerable<DnAMLTreeNode> nodes) => nodes.SelectMany(n => new[] { n }.Concat(Flatten(n.Children)));
 
     [Fact]

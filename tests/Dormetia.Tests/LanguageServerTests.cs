@@ -112,6 +112,15 @@ public class LanguageServerTests
         Assert.DoesNotContain("password", (string)fields["fieldsJson"]);
         Assert.Contains(pg.Host, (string)fields["fieldsJson"]);
         Assert.Contains(Tree(lsp), n => ((string)n["id"]).StartsWith($"Source.Pg.{pg.Database}.{schema}.customer", StringComparison.Ordinal));
+        var dnaml = string.Join("\n", Directory.GetFiles(Path.Combine(solution, "DnAML-Model"), $"*{schema}*.dnaml", SearchOption.AllDirectories).Select(File.ReadAllText));
+        Assert.Matches(@"order_no""?\s+BIGINT\s+NOT NULL\s+PRIMARY KEY", dnaml);
+        Assert.Matches(@"customer_id""?\s+INT\s", dnaml);
+        Assert.Matches(@"amount""?\s+DECIMAL\(18,2\)", dnaml);
+        Assert.Matches(@"code""?\s+CHAR\(3\)", dnaml);
+        Assert.Matches(@"opens""?\s+TIME\s", dnaml);
+        Assert.Matches(@"opens_tz""?\s+TIME\s", dnaml);
+        Assert.Matches(@"extra""?\s+JSON\s", dnaml);
+        Assert.Contains("big_customers", dnaml);
 
         File.Delete(Path.Combine(solution, "Sources", "Files.concsv.Meta", "Source.Files.orders.xml"));
         File.WriteAllText(Path.Combine(solution, "Sources", "Files.concsv.Meta", "Source.Files.extra.xml"), "<Object Id=\"Source.Files.extra\" SourceName=\"Files\" ObjectName=\"extra\" ObjectType=\"Table\"><Column Id=\"Source.Files.extra.A\" ColumnName=\"A\" DataType=\"INT\"/></Object>");

@@ -103,7 +103,9 @@ public class RemoteConnectorTests
             MARA;A;0000;MATNR;0002;X;;X;CHAR;000040;000000;C;000080
             MARA;A;0000;BRGEW;0003;;;;QUAN;000013;000003;P;000007
             MARC;A;0000;WERKS;0001;X;;X;CHAR;000004;000000;C;000008
-            KNA1;A;0000;KUNNR;0001;X;;X;CHAR;000010;000000;C;000020
+            KNA1;A;0000;MANDT;0001;X;;X;CLNT;000003;000000;C;000006
+            KNA1;A;0000;KUNNR;0002;X;;X;CHAR;000010;000000;C;000020
+            KNA1;A;0000;NAME1;0003;;;;CHAR;000035;000000;C;000070
             """);
         return folder;
     }
@@ -121,7 +123,12 @@ public class RemoteConnectorTests
         Assert.Equal(("VARCHAR", "40", "0"), ((string)mara[1].Attribute("DataType"), (string)mara[1].Attribute("Length"), (string)mara[1].Attribute("IsNullable")));
 
         var byList = new SAPTableReader(new SAPConnectionInfo { AppServerHost = folder, Tables = ["KNA1", "ZSTRUCT", "NOPE"] });
-        Assert.Equal(new[] { "Source.ERP.KNA1" }, byList.GetMetadataAsDictionary("ERP", "SAP").Keys);
+        var kna1 = byList.GetMetadataAsDictionary("S4", "SAP");
+        Assert.Equal(new[] { "Source.S4.KNA1" }, kna1.Keys);
+        var dnaml = CoreTests.MergeConnection("S4.consap", kna1);
+        Assert.Matches(@"MANDT""?\s+\S+\s+NOT NULL\s+UNIQUE", dnaml);
+        Assert.Matches(@"KUNNR""?\s+VARCHAR\(10\)\s+NOT NULL\s+UNIQUE", dnaml);
+        Assert.DoesNotMatch(@"NAME1""?\s+\S+\s+NULL\s+UNIQUE", dnaml);
 
         var combined = new SAPTableReader(new SAPConnectionInfo { AppServerHost = folder, FilterExpression = "( TABNAME EQ 'KNA1' OR TABNAME EQ 'MARC' ) AND NOT TABNAME IN ('MARC')" });
         Assert.Equal(new[] { "Source.ERP.KNA1" }, combined.GetMetadataAsDictionary("ERP", "SAP").Keys);
