@@ -4,6 +4,7 @@ using Dormetia.KnowledgeStore;
 using Dormetia.KnowledgeStore.Extensions;
 using Dormetia.Mcp;
 using Microsoft.AspNetCore.Authentication;
+using ModelContextProtocol;
 
 // The MCP server: solution, repository, document and knowledge tools over HTTP, behind the API key
 // of the configuration (ApiKey or Dormetia:ApiKey). Started with --urls http://127.0.0.1:<port>.
@@ -26,7 +27,20 @@ builder.Services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly(typeof(Dormetia.Mcp.Tools.RepositoryTools).Assembly)
     .WithToolsFromAssembly(typeof(Dormetia.DocumentStore.Mcp.Tools.UploadDocumentTool).Assembly)
-    .WithToolsFromAssembly(typeof(Dormetia.KnowledgeStore.Mcp.Tools.KnowledgeSearchTool).Assembly);
+    .WithToolsFromAssembly(typeof(Dormetia.KnowledgeStore.Mcp.Tools.KnowledgeSearchTool).Assembly)
+    // The SDK shows the client only the messages of McpExceptions; a tool's own refusal (an
+    // empty or repeated name, an unknown solution or node) reaches it as one.
+    .WithRequestFilters(filters => filters.AddCallToolFilter(next => async (context, cancellationToken) =>
+    {
+        try
+        {
+            return await next(context, cancellationToken);
+        }
+        catch (Exception ex) when (ex is not McpException and not OperationCanceledException)
+        {
+            throw new McpException(ex.Message, ex);
+        }
+    }));
 
 var app = builder.Build();
 app.UseAuthentication();

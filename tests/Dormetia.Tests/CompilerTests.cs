@@ -1,7 +1,5 @@
 using System.Xml;
-using Irony.Parsing;
 using MetadataCompiler;
-using MetadataCompiler.Grammar;
 using MetadataCompiler.Utilities;
 using Xunit;
 using Compiler = MetadataCompiler.MetadataCompiler;
@@ -237,14 +235,5 @@ public class CompilerTests
         Assert.Equal(Ids(doc), Ids(again));
         Assert.Contains("Sales.Customer", Ids(again));
         Assert.Equal("", new DnaMlRenderer().Render(Compile("FOLDER F { TABLE T { COLUMNS { Id INT } } }")));
-    }
-
-    [Fact]
-    public void Grammar_syntax_description_lists_the_rules()
-    {
-        var text = new GrammarToSyntaxFormatter(new LanguageData(new DnAMLGrammar())).GenerateSyntaxDescription();
-        Assert.Contains("fieldDef ::= ", text);
-        Assert.Contains("createTableStmt ::= ", text);
-        Assert.Contains("TABLE", text);
     }
 }

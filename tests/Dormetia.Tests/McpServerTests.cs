@@ -63,6 +63,10 @@ public class McpServerTests
         Assert.Contains("repository_write_node", tools);
         Assert.Contains("upload_document", tools);
         Assert.Contains("search_knowledge", tools);
+        Assert.Contains("get_dnaml_reference", tools);
+        var reference = await Call(client, "get_dnaml_reference");
+        Assert.Contains("fieldDef ::= ", reference);
+        Assert.Contains("createTableStmt ::= ", reference);
 
         var basePath = Path.Combine(host.Folder, "solutions");
         var added = await CallJson(client, "solution_add", new { solutionName = "Demo", basePath });
@@ -76,7 +80,10 @@ public class McpServerTests
         await Call(client, "solution_delete", new { solutionName = "Neu", physicalDeletion = "true" });
         Assert.False(Directory.Exists(Path.Combine(basePath, "Neu")));
         Assert.Equal(0, (await CallJson(client, "solutions_list")).GetArrayLength());
-        Assert.True((await client.CallToolAsync("solution_delete", new Dictionary<string, object> { ["solutionName"] = "Neu" })).IsError);
+        var refused = await client.CallToolAsync("solution_delete", new Dictionary<string, object> { ["solutionName"] = "Neu" });
+        Assert.True(refused.IsError);
+        Assert.Contains("Solution 'Neu' is not registered.", refused.Content.OfType<TextContentBlock>().Single().Text);
+        Assert.Contains("solutionName", await Call(client, "solution_add", new { solutionName = " ", basePath }));
     }
 
     [Fact]
@@ -111,6 +118,10 @@ public class McpServerTests
         Assert.Contains("Source.Crm.public.lead", tree.GetRawText());
         var recursive = await CallJson(client, "repository_read_node_recursive", new { solutionName = "Demo", nodeId = "Source.Crm" });
         Assert.Contains("lead", recursive.GetProperty("content").GetString());
+        Assert.True((await CallJson(client, "repository_add_node_under_source", new { solutionName = "Demo", sourceName = "Erp", sourceType = "SqlServer", catalog = "", schema = "dbo", nodeName = "Orders" })).GetProperty("success").GetBoolean());
+        Assert.True((await CallJson(client, "repository_write_node", new { solutionName = "Demo", nodeId = "Source.Erp.dbo.Orders", dnamlContent = "Table \"dbo\".\"Orders\" [SourceName:'Erp'] { COLUMNS { No INT } }" })).GetProperty("success").GetBoolean());
+        var erpXml = System.Xml.Linq.XElement.Parse((await CallJson(client, "repository_read_node_recursive", new { solutionName = "Demo", nodeId = "Source.Erp", format = "xml" })).GetProperty("content").GetString());
+        Assert.Equal(new[] { "Id", "Name", "No" }, erpXml.Descendants("Object").SelectMany(o => o.Elements("Column")).Select(c => (string)c.Attribute("ColumnName")).Order());
 
         Assert.True((await CallJson(client, "repository_delete_node", new { solutionName = "Demo", nodeId = "Core.dv.Hub" })).GetProperty("success").GetBoolean());
         Assert.True((await CallJson(client, "repository_delete_source_recursive", new { solutionName = "Demo", nodeId = "Source.Crm" })).GetProperty("success").GetBoolean());
@@ -187,17 +198,18 @@ public class McpServerTests
         using var http = new HttpClient();
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.PostAsync(host.Server.BaseUrl, new StringContent("{}", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
 
+        // Pinned to a solution that the registry does not hold: its path is served, nothing else.
         var (solution, _) = CoreTests.NewSolution();
-        using var scoped = new Host(new Dictionary<string, string> { ["DORMETIA_SOLUTION_NAME"] = "Demo", ["DORMETIA_SOLUTION_PATH"] = solution });
+        using var scoped = new Host(new Dictionary<string, string> { ["DORMETIA_SOLUTION_NAME"] = "Solo", ["DORMETIA_SOLUTION_PATH"] = solution });
         File.WriteAllText(Path.Combine(scoped.Folder, "solutions.config"), $"""
             <configuration><configSections><section name="SolutionSection" type="Dormetia.Core.Models.ConfigSolutionConfigSection, Dormetia.Core"/></configSections>
-            <SolutionSection><Solutions><add Name="Demo" Path="{solution}"/><add Name="Other" Path="{solution}"/></Solutions></SolutionSection></configuration>
+            <SolutionSection><Solutions><add Name="Other" Path="{solution}"/></Solutions></SolutionSection></configuration>
             """);
         await using var client = await scoped.Connect();
-        Assert.Contains("Source.Erp.dbo.Customer", await Call(client, "repository_get_tree", new { solutionName = "Demo" }));
+        Assert.Contains("Source.Erp.dbo.Customer", await Call(client, "repository_get_tree", new { solutionName = "Solo" }));
         var other = await client.CallToolAsync("repository_get_tree", new Dictionary<string, object> { ["solutionName"] = "Other" });
         Assert.True(other.IsError);
         Assert.True((await client.CallToolAsync("solution_add", new Dictionary<string, object> { ["solutionName"] = "X", ["basePath"] = scoped.Folder })).IsError);
-        Assert.Equal("Demo", (await CallJson(client, "solutions_list")).EnumerateArray().Single().GetProperty("name").GetString());
+        Assert.Equal(0, (await CallJson(client, "solutions_list")).GetArrayLength());
     }
 }

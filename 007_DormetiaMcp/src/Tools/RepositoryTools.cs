@@ -1,5 +1,7 @@
 using Dormetia.Core.Models;
 using Dormetia.Core.Services;
+using MetadataCompiler.Grammar;
+using MetadataCompiler.Utilities;
 using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Server;
 using System;
@@ -40,7 +42,7 @@ namespace Dormetia.Mcp.Tools
                 // The scope check runs before the solution is resolved or any files are touched.
                 _scope.AssertAllowed(solutionName);
                 _logger.LogInformation("Tool: RepositoryGetTree - solution={Solution}, rebuild={Rebuild}", solutionName, rebuild);
-                var solutionInfo = _solutionService.ResolveSolution(solutionName);
+                var solutionInfo = ResolveSolution(solutionName);
                 InitRepoService(solutionName);
 
                 // Passing rebuild=true forces a full re-index. The other tools read the cached
@@ -75,7 +77,7 @@ namespace Dormetia.Mcp.Tools
                     throw new ArgumentNullException(nameof(nodeId));
                 _scope.AssertAllowed(solutionName);
                 _logger.LogInformation("Tool: RepositoryReadNode - solution={Solution}, id={Id}, format={Format}", solutionName, nodeId, format);
-                var solutionInfo = _solutionService.ResolveSolution(solutionName);
+                var solutionInfo = ResolveSolution(solutionName);
                 InitRepoService(solutionName);
 
                 var allNodes = _reposervice!.GetTree();
@@ -109,7 +111,7 @@ namespace Dormetia.Mcp.Tools
                     throw new ArgumentNullException(nameof(nodeId));
                 _scope.AssertAllowed(solutionName);
                 _logger.LogInformation("Tool: RepositoryReadNodeRecursive - solution={Solution}, id={Id}, format={Format}", solutionName, nodeId, format);
-                var solutionInfo = _solutionService.ResolveSolution(solutionName);
+                var solutionInfo = ResolveSolution(solutionName);
                 InitRepoService(solutionName);
 
                 var allNodes = _reposervice!.GetTree();
@@ -501,6 +503,14 @@ namespace Dormetia.Mcp.Tools
             }
         }
 
+        [McpServerTool]
+        [Description("Returns the DnAML syntax reference: every rule of the compiled DnAML grammar, in the form 'rule ::= definition'. Read it before writing DnAML with repository_write_node.")]
+        public string GetDnamlReference()
+        {
+            _logger.LogInformation("Tool: GetDnamlReference");
+            return new GrammarToSyntaxFormatter(new Irony.Parsing.LanguageData(new DnAMLGrammar())).GenerateSyntaxDescription();
+        }
+
         // Helper — initialise (or reuse) DnAMLRepositoryDataService for a solution
         private void InitRepoService(string solutionName)
         {
@@ -509,10 +519,18 @@ namespace Dormetia.Mcp.Tools
             // the old index.
             if (_reposervice is null || !string.Equals(_reposerviceSolutionName, solutionName, StringComparison.OrdinalIgnoreCase))
             {
-                var solutionInfo = _solutionService.ResolveSolution(solutionName);
+                var solutionInfo = ResolveSolution(solutionName);
                 _reposervice = new DnAMLRepositoryDataService(solutionInfo.MainSolutionPath);
                 _reposerviceSolutionName = solutionName;
             }
+        }
+
+        // Helper — the pinned solution at its pinned path (DORMETIA_SOLUTION_PATH), else the registered one
+        private SolutionInfo ResolveSolution(string solutionName)
+        {
+            if (_scope.IsPinned && !string.IsNullOrEmpty(_scope.PinnedPath))
+                return new SolutionInfo(_scope.PinnedName!, _scope.PinnedPath);
+            return _solutionService.ResolveSolution(solutionName);
         }
 
         // Helper — recursively find a DnAMLTreeNode by Id (case-insensitive)
@@ -613,10 +631,10 @@ namespace Dormetia.Mcp.Tools
             if (node.Children is null || node.Children.Count == 0)
                 return nodeXmlContent;
 
-            // When the parent has no XML of its own, the whole subtree is dropped, because there
-            // is no element to attach the children to.
+            // A parent without XML of its own (a schema or catalog node) still carries its
+            // children, in an element named after its node type that holds its Id.
             if (string.IsNullOrWhiteSpace(nodeXmlContent))
-                return string.Empty;
+                nodeXmlContent = new System.Xml.Linq.XElement(node.NodeType.ToString(), new System.Xml.Linq.XAttribute("Id", node.Id ?? "")).ToString();
 
             try
             {
