@@ -503,9 +503,10 @@ public partial class MetadataCompiler : INotifyPropertyChanged
     /// </summary>
     private void ShowCompilerErrors()
     {
-        // Both are reset first, so messages from a previous run never survive a clean parse.
+        // All three are reset first, so messages from a previous run never survive a clean parse.
         Error = string.Empty;
         Diagnostics = [];
+        ErrorLine = 0;
 
         if (_parseTree == null || _parseTree.ParserMessages.Count == 0)
         {
@@ -520,6 +521,12 @@ public partial class MetadataCompiler : INotifyPropertyChanged
             // once.
             Error += string.Format("Location:{0}; Error:{1}; State:{2};{3}", err.Location, err, err.ParserState, Environment.NewLine);
             Error += string.Format("{0}{1}", GetLineFromSource(Source, err), Environment.NewLine);
+
+            // ErrorLine is the first error's line as the message shows it, counted from 1.
+            if (ErrorLine == 0)
+            {
+                ErrorLine = err.Location.Line + 1;
+            }
 
             // Line and Column are taken from Irony's location without adjustment.
             diagnostics.Add(new CompilerDiagnostic

@@ -18,7 +18,7 @@ public static class DnAmlDiagnosticsService
         }
         catch (Exception ex)
         {
-            return [ToDiagnostic(compiler.ErrorLine, 0, ex.Message, DiagnosticSeverity.Error)];
+            return [ToDiagnostic(compiler.ErrorLine - 1, 0, ex.Message, DiagnosticSeverity.Error)];
         }
 
         if (compiler.Diagnostics.Count > 0)
@@ -29,9 +29,10 @@ public static class DnAmlDiagnosticsService
 
         return string.IsNullOrWhiteSpace(compiler.Error)
             ? []
-            : [ToDiagnostic(compiler.ErrorLine, 0, compiler.Error.Trim(), DiagnosticSeverity.Error)];
+            : [ToDiagnostic(compiler.ErrorLine - 1, 0, compiler.Error.Trim(), DiagnosticSeverity.Error)];
     }
 
+    // ErrorLine counts from 1, as the compiler's message shows it; LSP lines count from 0.
     private static Diagnostic ToDiagnostic(int line, int column, string message, DiagnosticSeverity severity) => new()
     {
         Range = new OmniSharp.Extensions.LanguageServer.Protocol.Models.Range(Math.Max(0, line), Math.Max(0, column), Math.Max(0, line), Math.Max(0, column) + 1),

@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.Text.Json;
+using Newtonsoft.Json;
 using OmniSharp.Extensions.LanguageServer.Protocol.Server;
 using OmniSharp.Extensions.LanguageServer.Server;
 using NLog;
@@ -20,8 +22,8 @@ public sealed record PyxEditorComputePreviewParams(
     string GrammarType,
     string FileSourcePath,
     string PythonExecutablePath,
-    bool   EmptyWorkFolder = true,
-    int    MaxElements     = 10
+    [property: DefaultValue(true), JsonProperty(DefaultValueHandling = DefaultValueHandling.Populate)] bool EmptyWorkFolder = true,
+    [property: DefaultValue(10), JsonProperty(DefaultValueHandling = DefaultValueHandling.Populate)] int MaxElements = 10
 );
 /// <summary>
 /// Error is returned alongside the content fields rather than in place of them.

@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using MetadataCompiler;
+using Newtonsoft.Json;
 
 namespace Dormetia.LanguageServer;
 
@@ -15,5 +17,5 @@ public sealed record XsltEditorComputePreviewParams(
     , string XsltString
     , string GrammarType
     , string FileSourcePath
-    , int MaxElements = 10
+    , [property: DefaultValue(10), JsonProperty(DefaultValueHandling = DefaultValueHandling.Populate)] int MaxElements = 10
     );

@@ -74,6 +74,8 @@ public class CompilerTests
         var compiler = new Compiler("FOLDER F {\n  TABLE T {\n    COLUMNS { Id INTT }\n  }\n}", SupportedGrammarType.DnAML, "Metadata");
         Assert.Equal("", compiler.GetMetadataAsXmlString());
         Assert.Contains("Syntax error", compiler.Error);
+        Assert.Contains("Location:(3:", compiler.Error);
+        Assert.Equal(3, compiler.ErrorLine);
         var diagnostic = Assert.Single(compiler.Diagnostics);
         Assert.Equal(2, diagnostic.Line);
         Assert.Equal(MetadataCompiler.Model.CompilerDiagnosticSeverity.Error, diagnostic.Severity);

@@ -56,6 +56,9 @@ public class LanguageServerTests
         Assert.True((bool)lsp.Request("dormetia/repositoryAddNodeUnderSource", new { sourceName = "Crm", sourceType = "PostgreSQL", catalog = "", schema = "public", nodeName = "lead" })["success"]);
 
         var tree = Tree(lsp);
+        Assert.False((bool)lsp.Request("dormetia/repositoryAddNodeUnderFolder", new { folderName = "Core", schema = "dv", nodeName = " " })["success"]);
+        Assert.False((bool)lsp.Request("dormetia/repositoryAddNodeUnderSource", new { sourceName = "Crm", sourceType = "PostgreSQL", catalog = "", schema = "public", nodeName = " " })["success"]);
+        Assert.Equal(tree.Select(n => (string)n["id"]), Tree(lsp).Select(n => (string)n["id"]));
         Assert.Contains(tree, n => (string)n["id"] == "Core.dv.Hub" && (string)n["nodeType"] == "Object");
         Assert.Contains(tree, n => (string)n["id"] == "Source.Crm.public.lead");
         Assert.Contains(tree, n => (string)n["id"] == "Source.Crm" && (string)n["sourceType"] == "PostgreSQL");
@@ -160,12 +163,14 @@ public class LanguageServerTests
         var filtered = (string)lsp.Request("dormetia/xsltEditor/filterMetadata", new { metadataXml = metadata, xPathString = "//Object[@ObjectName='Customer']" })["xmlContent"];
         Assert.DoesNotContain("Sales", filtered);
         Assert.Contains("Customer", (string)lsp.Request("dormetia/xsltEditor/formatMetadataForDisplay", new { xmlContent = filtered })["xmlContent"]);
+        // Without maxElements the preview stops after its default of 10 elements.
+        var twelve = (string)lsp.Request("dormetia/xsltEditor/filterMetadata", new { metadataXml = "<Metadata>" + string.Concat(Enumerable.Range(1, 12).Select(i => $"<Object ObjectName=\"O{i}\"/>")) + "</Metadata>", xPathString = "//Object" })["xmlContent"];
         var preview = lsp.Request("dormetia/xsltEditor/computePreview", new
         {
-            filteredMetadataXml = filtered, fullMetadataXml = metadata, grammarType = "None", fileSourcePath = item, maxElements = 5,
+            filteredMetadataXml = twelve, fullMetadataXml = metadata, grammarType = "None", fileSourcePath = item,
             xsltString = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:output method=\"text\"/><xsl:template match=\"/\">T:<xsl:value-of select=\"//Object/@ObjectName\"/></xsl:template></xsl:stylesheet>"
         });
-        Assert.Contains("T:Customer", (string)preview["previewContent"]);
+        Assert.Equal(Enumerable.Range(1, 10).Select(i => $"T:O{i}"), ((string)preview["previewContent"]).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
 
         lsp.Notify("pyxEditor/getContent", new { content = "" });
         var pyx = (string)lsp.WaitFor("pyxEditor/getContentResult")["content"];
@@ -179,12 +184,15 @@ public class LanguageServerTests
         Assert.Contains("Customer", (string)lsp.Request("pyxEditor/updateMetadata", new { forceRegenerate = false })["xmlContent"]);
         Assert.DoesNotContain("Sales", (string)lsp.Request("pyxEditor/filterMetadata", new { metadataXml = metadata, xPathString = "//Object[@ObjectName='Customer']" })["xmlContent"]);
         Assert.Contains("Customer", (string)lsp.Request("pyxEditor/formatMetadataForDisplay", new { xmlContent = filtered })["xmlContent"]);
+        // The script prints its work folder, which the preview empties unless told otherwise.
         var pyPreview = lsp.Request("pyxEditor/computePreview", new
         {
-            filteredMetadataXml = filtered, fullMetadataXml = metadata, pyString = "def generate(m):\n    return 'N:' + m['ObjectName']\n",
+            filteredMetadataXml = filtered, fullMetadataXml = metadata, pyString = "import os\ndef generate(m):\n    return 'N:' + m['ObjectName'] + ' ' + os.getcwd()\n",
             pyFilename = "", grammarType = "None", fileSourcePath = pyItem, pythonExecutablePath = "python3"
         });
-        Assert.Contains("N:Customer", (string)pyPreview["previewContent"]);
+        var pyOutput = ((string)pyPreview["previewContent"]).Trim();
+        Assert.StartsWith("N:Customer ", pyOutput);
+        Assert.False(Directory.Exists(pyOutput["N:Customer ".Length..]));
     }
 
     [Fact]

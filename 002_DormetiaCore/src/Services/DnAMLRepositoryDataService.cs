@@ -263,9 +263,8 @@ namespace Dormetia.Core.Services
             try
             {
                 this.InitializeIndex();
-                this._index.CreateNewObject(folderName, null, schema, objectName, null, null);
-
-                return (true);
+                // Null when nothing was created, e.g. for a blank object name.
+                return (this._index.CreateNewObject(folderName, null, schema, objectName, null, null) != null);
             }
             catch
             {
@@ -278,9 +277,8 @@ namespace Dormetia.Core.Services
             try
             {
                 this.InitializeIndex();
-                this._index.CreateNewObject("Source", catalog, schema, objectName, sourceName, sourceType);
-
-                return (true);
+                // Null when nothing was created, e.g. for a blank object name.
+                return (this._index.CreateNewObject("Source", catalog, schema, objectName, sourceName, sourceType) != null);
             }
             catch
             {
