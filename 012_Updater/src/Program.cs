@@ -40,9 +40,8 @@ namespace Updater
             {
                 foreach (string srcPath in Directory.GetFiles(sourceDir, "*", SearchOption.AllDirectories))
                 {
-                    // Expects sourceDir without a trailing separator: for "C:\s" and
-                    // "C:\s\bin\a.dll", skipping 4 + 1 characters leaves "bin\a.dll".
-                    string relativePath = srcPath.Substring(sourceDir.Length + 1);
+                    // For "C:\s" (or "C:\s\") and "C:\s\bin\a.dll" this leaves "bin\a.dll".
+                    string relativePath = Path.GetRelativePath(sourceDir, srcPath);
                     string dstPath = Path.Combine(targetDir, relativePath);
 
                     string dstDir = Path.GetDirectoryName(dstPath);

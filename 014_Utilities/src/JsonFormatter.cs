@@ -8,9 +8,9 @@ namespace Utilities
 
         public string DoFormat(string JsonStr)
         {
-            // The input is serialized as one string value, so the result is that text quoted and
-            // escaped.
-            var GenericFormattedStr = JsonConvert.SerializeObject(JsonStr, Formatting.Indented);
+            // Dates and decimals are left as they are written.
+            var settings = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Decimal };
+            var GenericFormattedStr = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(JsonStr, settings), Formatting.Indented);
             return GenericFormattedStr;
         }
     }

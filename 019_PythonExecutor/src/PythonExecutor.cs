@@ -175,7 +175,7 @@ namespace PythonExecutor
                     $"\r\n" +
                     $"import script\r\n" +
                     $"\r\n" +
-                    $"metadata = json.loads(r'''{jsonMetadata.Replace("'", "\"")}''')\r\n" +
+                    $"metadata = json.loads(r'''{jsonMetadata.Replace("'", "\\u0027")}''')\r\n" +
                     $"\r\n" +
                     $"try:\r\n" +
                     $"    result = script.generate(metadata)\r\n" +

@@ -106,6 +106,11 @@ public class CoreBuildTests
         Assert.Same(issue, issue.Children[0].Parent);
         Assert.Equal("#00B050", BestPracticeAnalyzer.Compute("<Metadata><Object Id=\"S.A\"><Column ColumnName=\"Id\" IsPK=\"1\"/></Object></Metadata>", k => k)[0].StatusBrush);
         Assert.Throws<ArgumentNullException>(() => BestPracticeAnalyzer.Compute(xml, null));
+
+        // Rule 3: a view's origins and a reference's primary object name source objects as <source>.<object>.
+        var rule3 = BestPracticeAnalyzer.Compute(CompilerTests.Compile(CompilerTests.Model).OuterXml, key => key)[2];
+        Assert.Equal(new[] { "Mart.CustomerOrders" }, rule3.Children.OfType<BpaObjectNode>().Where(n => n.Description == "UCDnaML.BPA.Rule3.NotUsed").Select(n => n.ObjectId));
+        Assert.Equal(3, rule3.Children.Count);
     }
 
     [Fact]

@@ -16,9 +16,9 @@ public class PythonExecutorTests
         Assert.Equal("42", plain.Output);
 
         var generated = executor.Execute("def generate(m):\n    return ','.join(o['Name'] for o in m['Objects'])\n",
-            "{\"Objects\": [{\"Name\": \"A\"}, {\"Name\": \"B\"}]}", emptyWorkFolder: true);
+            "{\"Objects\": [{\"Name\": \"Customer's orders\"}, {\"Name\": \"B\"}]}", emptyWorkFolder: true);
         Assert.Equal(0, generated.ExitCode);
-        Assert.Equal("A,B", generated.Output);
+        Assert.Equal("Customer's orders,B", generated.Output);
     }
 
     [Fact]
@@ -56,7 +56,7 @@ public class UpdaterTests
         File.WriteAllText(app, $"#!/bin/sh\necho gestartet > '{marker}'\n");
         File.SetUnixFileMode(app, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-        var run = RunUpdater(target, staging, app);
+        var run = RunUpdater(target, staging + Path.DirectorySeparatorChar, app);
         Assert.Equal(0, run.ExitCode);
         Assert.Equal("neu", File.ReadAllText(Path.Combine(target, "bin", "a.dll")));
         Assert.True(File.Exists(Path.Combine(target, "old.txt")));

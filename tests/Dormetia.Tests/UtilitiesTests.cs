@@ -33,14 +33,21 @@ public class UtilitiesTests
     }
 
     [Fact]
-    public void Transform_reports_broken_stylesheet_and_json_marker_quotes_result()
+    public void Transform_reports_broken_stylesheet_and_json_marker_indents_result()
     {
         var xt = new XmlTransformation();
         Assert.Equal("", xt.Transform("<xsl:stylesheet", Metadata, out var error));
         Assert.NotEqual("", error);
 
-        var json = xt.Transform(Stylesheet.Replace("<xsl:output", "<!-- Formatter=Json --><xsl:output"), "<Metadata><Object Name=\"A\"/></Metadata>", out error);
-        Assert.Equal("\"select id, name from A where id = 1;\"", json);
+        var jsonStylesheet = """
+            <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform"><!-- Formatter=Json -->
+              <xsl:output method="text"/>
+              <xsl:template match="/">{"table":"<xsl:value-of select="//Object/@Name"/>","since":"2024-01-31T00:00:00","rate":1.10}</xsl:template>
+            </xsl:stylesheet>
+            """;
+        var json = xt.Transform(jsonStylesheet, Metadata, out error);
+        Assert.Equal("", error);
+        Assert.Equal("{\n  \"table\": \"A\",\n  \"since\": \"2024-01-31T00:00:00\",\n  \"rate\": 1.10\n}", json.Replace("\r", ""));
     }
 
     [Fact]
@@ -67,7 +74,7 @@ public class UtilitiesTests
     }
 
     [Fact]
-    public void Formatters_lay_out_xml_sql_json_and_dnaml()
+    public void Formatters_lay_out_xml_sql_and_dnaml()
     {
         var xml = new XmlFormatter().DoFormat("<a><b x=\"1\"/></a>");
         Assert.Contains("\n  <b x=\"1\" />", xml.Replace("\r", ""));
@@ -77,8 +84,6 @@ public class UtilitiesTests
         Assert.Equal("SELECT\n\ta,\n\tb\nFROM\n\tt\nINNER JOIN\n\tu\nON\n\tt.id = u.id\nWHERE\n\ta > 1\nORDER BY\n\tb\n;\n", sql.Replace("\r", ""));
         var ddl = new SQLFormatter().DoFormat("create table t (id int not null, name varchar(20))");
         Assert.Equal("CREATE TABLE\n\tt (\n\t\tid INT NOT NULL,\n\t\tname VARCHAR(20)\n\t)\n;\n", ddl.Replace("\r", ""));
-
-        Assert.Equal("\"{\\\"a\\\":1}\"", new JsonFormatter().DoFormat("{\"a\":1}"));
 
         var dnaml = DnAMLFormatter.Format("Source S { Object A { Column X, Column Y } }");
         var lines = dnaml.Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries);

@@ -450,7 +450,10 @@ public static class BestPracticeAnalyzer
             string? objType = (string?)obj.Attribute("ObjectType");
 
             // The lookup is case-insensitive, matching the comparer of the sets it is built from.
-            bool isUsed = usedIds.Contains(objId);
+            // Origins and references name a source object without its "Source." prefix
+            // (Shop.Product for Source.Shop.Product).
+            bool isUsed = usedIds.Contains(objId)
+                          || (objId.StartsWith("Source.", StringComparison.OrdinalIgnoreCase) && usedIds.Contains(objId.Substring("Source.".Length)));
             if (!isUsed)
             {
                 var node = new BpaObjectNode
