@@ -600,7 +600,7 @@ public sealed class WorkflowEngine
         // line.
         var instruction = sb.ToString().TrimEnd();
 
-        return await agent.SendAndStreamAsync(instruction, step.Id, _events, step.Timeout, ct);
+        return await SendInterruptibleAsync(agent, instruction, step, ct);
     }
 
     /// <summary>
@@ -634,8 +634,7 @@ public sealed class WorkflowEngine
         string? userMessage,
         CancellationToken ct)
     {
-        // The auto-mode runner is not armed with an interrupt source. A rewind or abort during its
-        // sends only takes effect through the workflow token or at the next interruptible wait.
+        // Each send is armed with an interrupt source, so a rewind cancels the running send.
         var agentId = step.Agent ?? throw new InvalidOperationException(
             $"Step '{step.Id}' has type=agent but no agent field.");
         var agent = await _processManager.GetOrStartAsync(agentId, ct);
@@ -654,7 +653,7 @@ public sealed class WorkflowEngine
 
         while (true)
         {
-            var result = await agent.SendAndStreamAsync(message, step.Id, _events, step.Timeout, ct);
+            var result = await SendInterruptibleAsync(agent, message, step, ct);
             // A failed send is returned as-is. The failure's own display and payload replace
             // anything accumulated so far.
             if (!result.Success) return result;
@@ -723,8 +722,7 @@ public sealed class WorkflowEngine
         string? lastDisplay = null;
         bool consensusReached = false;
 
-        // Debate turns are not interruptible through _interruptCts either. Only the workflow token
-        // cancels them.
+        // Each turn is armed with an interrupt source, so a rewind cancels the running turn.
         for (int round = 1; round <= rounds; round++)
         {
             var isLastRound = round == rounds;
@@ -751,7 +749,7 @@ public sealed class WorkflowEngine
                 stepInstruction: step.Instruction);
 
             var agentProcA = await _processManager.GetOrStartAsync(agentA, ct);
-            var resultA = await agentProcA.SendAndStreamAsync(instrA, step.Id, _events, step.Timeout, ct);
+            var resultA = await SendInterruptibleAsync(agentProcA, instrA, step, ct);
             if (!resultA.Success) return resultA;
 
             // Blank responses add nothing to the history, but the debate still proceeds.
@@ -784,7 +782,7 @@ public sealed class WorkflowEngine
                 stepInstruction: step.Instruction);
 
             var agentProcB = await _processManager.GetOrStartAsync(agentB, ct);
-            var resultB = await agentProcB.SendAndStreamAsync(instrB, step.Id, _events, step.Timeout, ct);
+            var resultB = await SendInterruptibleAsync(agentProcB, instrB, step, ct);
             if (!resultB.Success) return resultB;
 
             if (!string.IsNullOrWhiteSpace(resultB.Display))
@@ -953,32 +951,8 @@ public sealed class WorkflowEngine
 
         while (true)
         {
-            // Arm a per-send interrupt CTS so Interrupt() can abort this turn
-            CancellationTokenSource turnCts;
-            lock (_interruptLock)
-            {
-                // Each turn gets its own linked source registered as _interruptCts. Interrupt
-                // cancels only the active turn, and the workflow token still cancels through the
-                // link.
-                turnCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                _interruptCts = turnCts;
-            }
-
-            StepResult result;
-            try
-            {
-                result = await agent.SendAndStreamAsync(message, step.Id, _events, step.Timeout, turnCts.Token);
-            }
-            finally
-            {
-                lock (_interruptLock)
-                {
-                    // The slot is cleared only if it still holds this turn's source, so a newer
-                    // registration is not wiped.
-                    if (ReferenceEquals(_interruptCts, turnCts)) _interruptCts = null;
-                }
-                turnCts.Dispose();
-            }
+            // The send is armed so Interrupt() can abort this turn
+            var result = await SendInterruptibleAsync(agent, message, step, ct);
 
             if (!result.Success) return result;
 
@@ -1002,6 +976,36 @@ public sealed class WorkflowEngine
                 StepId = step.Id,
                 RewindableStepIds = RewindableStepIds(step.Id)
             }, ct);
+        }
+    }
+
+    /// <summary>
+    /// Sends one message to the agent with its own linked source registered as _interruptCts, so
+    /// Interrupt (a rewind or abort) cancels only this send, and the workflow token still cancels
+    /// through the link.
+    /// </summary>
+    private async Task<StepResult> SendInterruptibleAsync(AgentProcessHandle agent, string message, WorkflowStep step, CancellationToken ct)
+    {
+        CancellationTokenSource sendCts;
+        lock (_interruptLock)
+        {
+            sendCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            _interruptCts = sendCts;
+        }
+
+        try
+        {
+            return await agent.SendAndStreamAsync(message, step.Id, _events, step.Timeout, sendCts.Token);
+        }
+        finally
+        {
+            lock (_interruptLock)
+            {
+                // The slot is cleared only if it still holds this send's source, so a newer
+                // registration is not wiped.
+                if (ReferenceEquals(_interruptCts, sendCts)) _interruptCts = null;
+            }
+            sendCts.Dispose();
         }
     }
 
@@ -1088,10 +1092,10 @@ public sealed class WorkflowEngine
     }
 
     /// <summary>
-    /// Interrupt cancels whichever wait or chat turn is registered and also cancels every
-    /// checkpoint and chat TCS. If nothing interruptible is active, the request waits until a step
-    /// next checks the workflow token, and the pending rewind may then be cleared at the top of the
-    /// loop.
+    /// Interrupt cancels whichever wait or agent send is registered and also cancels every
+    /// checkpoint and chat TCS. Between two of them (e.g. while an agent process starts) nothing
+    /// is registered: the request then waits until a step next checks the workflow token, and the
+    /// pending rewind may be cleared at the top of the loop.
     /// </summary>
     private void Interrupt()
     {

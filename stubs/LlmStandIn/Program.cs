@@ -101,8 +101,8 @@ Decision Decide(List<string>? toolResults, string userText, List<string> tools)
     if (tool != null)
     {
         var start = userText.IndexOf('{');
-        var end = userText.LastIndexOf('}');
-        var arguments = start >= 0 && end > start ? JsonNode.Parse(userText[start..(end + 1)])!.AsObject() : new JsonObject();
+        var reader = new Utf8JsonReader(System.Text.Encoding.UTF8.GetBytes(start >= 0 ? userText[start..] : ""));
+        var arguments = start >= 0 ? JsonNode.Parse(ref reader)!.AsObject() : new JsonObject();
         return new Decision(string.Empty, tool, arguments, callId);
     }
     return new Decision(userText, null, new JsonObject(), callId);

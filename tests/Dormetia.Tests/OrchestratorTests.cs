@@ -159,6 +159,35 @@ public class OrchestratorTests
     }
 
     [Fact]
+    public void Rewind_during_a_running_agent_extract_or_debate_step_reruns_it_with_the_message()
+    {
+        using var world = World();
+        foreach (var id in new[] { "sleeper", "sleeper2" })
+            world.WriteAgent(id, new { agentId = id, systemPrompt = new { type = "inline", text = "You are " + id }, llm = new { providerId = "generic" }, bash = new { enabled = true, shell = "bash", allowedCommands = new[] { "sleep", "echo" }, timeoutSeconds = 120 } });
+        const string sleep = "bash_execute {\"command\": \"sleep 60\"}";
+        using var run = new Run(world, new
+        {
+            workflowId = "wf4", displayName = "Rewind",
+            steps = new object[]
+            {
+                new { id = "s0", type = "agent", agent = "sleeper", instruction = sleep },
+                new { id = "s1", type = "extract", agent = "sleeper", instruction = sleep },
+                new { id = "s2", type = "debate", agents = new[] { "sleeper", "sleeper2" }, rounds = 1, instruction = sleep }
+            }
+        }, "Los");
+
+        // The rewind's message comes first in the step's instruction, so its command replaces the sleep.
+        foreach (var step in new[] { "s0", "s1", "s2" })
+        {
+            run.Until(e => (string)e["type"] == "tool_call" && (string)e["stepId"] == step);
+            run.Send(new { type = "rewind", stepId = step, message = $"bash_execute {{\"command\": \"echo again-{step}\"}}" });
+            Assert.Equal(step, (string)run.Until(e => (string)e["type"] == "workflow_rewound")["targetStepId"]);
+            run.Until(e => (string)e["type"] == "display" && (string)e["stepId"] == step && ((string)e["content"]).Contains($"again-{step}"));
+        }
+        Assert.True((bool)run.Completed()["success"]);
+    }
+
+    [Fact]
     public void Conditions_compare_paths_and_literals()
     {
         var results = new Dictionary<string, StepResult>
