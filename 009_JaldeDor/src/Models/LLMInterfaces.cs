@@ -9,4 +9,10 @@ namespace JaldeDor.Models
         Ollama,
         OpenAi
     }
+
+    public enum MessageFrom
+    {
+        User,
+        Dormetia
+    }
 }

@@ -2,7 +2,6 @@ using JaldeDor.Commands;
 using JaldeDor.Data;
 using Dormetia.Core.Services;
 using Dormetia.Core.Extensions;
-using JaldeDor.Models;
 using Dormetia.Core.Models;
 using JaldeDor.Validator;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -363,7 +362,7 @@ namespace JaldeDor.ViewModel
         private bool CanSave(object? obj)
         {
             if (FolderPath != null)
-                if (Directory.Exists(FolderPath + "\\" + ConnName + "." + FileExtension!.ToLower()))
+                if (System.IO.File.Exists(FolderPath + "\\" + ConnName + "." + FileExtension!.ToLower()))
                 {
                     MessageBox.Show((string)Application.Current.FindResource("WindowAddConnPostgreSqlDatabase.MsgBox.ConnExists.Text"));
                     return false;

@@ -2,7 +2,6 @@ using JaldeDor.Commands;
 using JaldeDor.Data;
 using Dormetia.Core.Services;
 using Dormetia.Core.Extensions;
-using JaldeDor.Models;
 using Dormetia.Core.Models;
 using JaldeDor.Validator;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -502,7 +501,7 @@ namespace JaldeDor.ViewModel
             {
                 // A name that already exists in the folder makes Save unavailable. The message box
                 // appears each time this check runs and finds the name.
-                if (Directory.Exists(FolderPath + "\\" + ConnName + "." + FileExtension.ToLower())) //check if the connection exists in select path
+                if (System.IO.File.Exists(FolderPath + "\\" + ConnName + "." + FileExtension.ToLower())) //check if the connection exists in select path
                 {
                     System.Windows.MessageBox.Show(System.Windows.Application.Current.FindResource("WindowAddConnSapERP.MsgBox.ConnExists.Text") as string);
                     return false;

@@ -2,7 +2,6 @@ using JaldeDor.Commands;
 using JaldeDor.Data;
 using Dormetia.Core.Services;
 using Dormetia.Core.Extensions;
-using JaldeDor.Models;
 using Dormetia.Core.Models;
 using JaldeDor.Validator;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -386,7 +385,7 @@ namespace JaldeDor.ViewModel
         private bool CanSave(object obj)
         {
             // test if the target connection file already exists, if so return false and give feedback.
-            if (FolderPath != null && Directory.Exists(FolderPath + @"\" + ConnName + "." + FileExtension.ToLower()))
+            if (FolderPath != null && System.IO.File.Exists(FolderPath + @"\" + ConnName + "." + FileExtension.ToLower()))
             {
                 // the target file (incl. path) already exists, return false and give feedback.
                 MessageBox.Show((string)Application.Current.FindResource("WindowAddConnSqlDatabase.MsgBox.ConnExists.Text"));

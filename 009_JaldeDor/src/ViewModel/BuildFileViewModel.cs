@@ -1,6 +1,5 @@
 using JaldeDor.Data;
 using Dormetia.Core.Services;
-using JaldeDor.Models;
 using Dormetia.Core.Models;
 using JaldeDor.Utilities;
 using CommunityToolkit.Mvvm.Input;

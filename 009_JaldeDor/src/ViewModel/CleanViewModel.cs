@@ -1,7 +1,6 @@
 using JaldeDor.Commands;
 using JaldeDor.Data;
 using Dormetia.Core.Services;
-using JaldeDor.Models;
 using Dormetia.Core.Models;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;

@@ -122,7 +122,8 @@ namespace JaldeDor.ViewModel
             var type = SolutionItemType.GetItemTypeFromFileExtension(Path.GetExtension(path).TrimStart('.'));
             TabBase tab = type switch
             {
-                SolutionItemType.ItemType.XML or SolutionItemType.ItemType.Metadata => new TabBaseXmlEditor { MyStringContent = content, MyFiletype = type },
+                // The provider comes first, so the text is parsed into the tab's tree document.
+                SolutionItemType.ItemType.XML or SolutionItemType.ItemType.Metadata => new TabBaseXmlEditor { MyXmlContent = new System.Windows.Data.XmlDataProvider(), MyStringContent = content, MyFiletype = type },
                 SolutionItemType.ItemType.Python => new TabBasePyEditor { MyStringContent = content, MyFiletype = type },
                 _ => new TabBaseEditor { MyStringContent = content, MyFiletype = type }
             };
@@ -148,9 +149,16 @@ namespace JaldeDor.ViewModel
             ShowWindow(new BuildFileWindow(), vm);
         }
 
+        /// <summary>
+        /// A connection file (.consql, .conpostgresql, .consap, ...) cleans its metadata folder,
+        /// any other file its build folder.
+        /// </summary>
         private void Clean()
         {
-            var type = SolutionItemType.GetItemTypeFromFileExtension(Path.GetExtension(SelectedFile!).TrimStart('.'));
+            var extension = Path.GetExtension(SelectedFile!).TrimStart('.');
+            var type = SolutionItemType.GetConnTypeFromFileExtension(extension) != SolutionItemType.ConnType.Other
+                ? SolutionItemType.ItemType.Connection
+                : SolutionItemType.GetItemTypeFromFileExtension(extension);
             ShowWindow(new CleanWindow(), new CleanViewModel(Path.GetFileName(SelectedFile!), SelectedFile!, type, MainSolutionPath));
         }
 
@@ -163,16 +171,24 @@ namespace JaldeDor.ViewModel
 
         /// <summary>
         /// Streams the answer of the Azure OpenAI deployment named in the application settings; the
-        /// session lasts as long as the window.
+        /// session lasts as long as the window. A failure (e.g. no endpoint set) is shown in the
+        /// chat output.
         /// </summary>
         private async Task SendChatAsync()
         {
-            var settings = System.Configuration.ConfigurationManager.AppSettings;
-            var chat = _chat ??= new AzureOpenAI(settings["AzureOpenAIKey"] ?? string.Empty, settings["AzureOpenAIUrl"] ?? string.Empty,
-                settings["AzureOpenAIModel"] ?? string.Empty, settings["AzureOpenAIDeployment"] ?? string.Empty);
             ChatOutput += $"> {ChatInput}{Environment.NewLine}";
-            await foreach (var part in chat.ChatAsync(ChatInput))
-                ChatOutput += part;
+            try
+            {
+                var settings = System.Configuration.ConfigurationManager.AppSettings;
+                var chat = _chat ??= new AzureOpenAI(settings["AzureOpenAIKey"] ?? string.Empty, settings["AzureOpenAIUrl"] ?? string.Empty,
+                    settings["AzureOpenAIModel"] ?? string.Empty, settings["AzureOpenAIDeployment"] ?? string.Empty);
+                await foreach (var part in chat.ChatAsync(ChatInput))
+                    ChatOutput += part;
+            }
+            catch (Exception ex)
+            {
+                ChatOutput += "Fehler: " + ex.Message;
+            }
             ChatOutput += Environment.NewLine;
             ChatInput = string.Empty;
         }

@@ -1,5 +1,4 @@
 using JaldeDor.Commands;
-using JaldeDor.Models;
 using Dormetia.Core.Models;
 using System;
 using System.Collections.Generic;
