@@ -1,4 +1,8 @@
 using System.Text.Json;
+using Dormetia.Agent.Runtime.Config;
+using Dormetia.Agent.Runtime.Events;
+using Dormetia.Agent.Runtime.LLM;
+using Dormetia.Agent.Runtime.ToolLoop;
 
 /// <summary>Raw deserialization target for messages received from the server.</summary>
 internal sealed class IncomingMessage
@@ -35,30 +39,13 @@ internal static class JsonOptions
 /// </summary>
 internal sealed class JsonrpcDispatcher
 {
-    /// <summary>The message types the dispatcher understands.</summary>
-    public static class MessageTypes
-    {
-        /// <summary>A user turn: Message runs through the tool-use loop.</summary>
-        public const string Message = "message";
-        /// <summary>Content becomes the step protocol appended to the system prompt.</summary>
-        public const string Protocol = "protocol";
-        public const string StartSession = "start_session";
-        public const string ResumeSession = "resume_session";
-        public const string ListSessions = "list_sessions";
-        public const string EndSession = "end_session";
-        /// <summary>History is put in front of the session's messages.</summary>
-        public const string History = "history";
-        /// <summary>A checkpoint's decision (and Message as feedback) given to the agent as a turn.</summary>
-        public const string Checkpoint = "checkpoint";
-    }
+    private readonly ToolUseLoop _loop;
+    private readonly IConversationManager _conversation;
+    private readonly AgentConfig _config;
+    private readonly EventStream _events;
 
-    private readonly Dormetia.Agent.Runtime.ToolLoop.ToolUseLoop _loop;
-    private readonly Dormetia.Agent.Runtime.LLM.IConversationManager _conversation;
-    private readonly Dormetia.Agent.Runtime.Config.AgentConfig _config;
-    private readonly Dormetia.Agent.Runtime.Events.EventStream _events;
-
-    public JsonrpcDispatcher(Dormetia.Agent.Runtime.ToolLoop.ToolUseLoop loop, Dormetia.Agent.Runtime.LLM.IConversationManager conversation,
-        Dormetia.Agent.Runtime.Config.AgentConfig config, Dormetia.Agent.Runtime.Events.EventStream events)
+    public JsonrpcDispatcher(ToolUseLoop loop, IConversationManager conversation,
+        AgentConfig config, EventStream events)
     {
         _loop = loop;
         _conversation = conversation;
@@ -80,7 +67,7 @@ internal sealed class JsonrpcDispatcher
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
-                await _events.WriteAsync(new Dormetia.Agent.Runtime.Events.ErrorEvent { Agent = _config.AgentId, Message = ex.Message, Recoverable = true }, ct);
+                await _events.WriteAsync(new ErrorEvent { Agent = _config.AgentId, Message = ex.Message, Recoverable = true }, ct);
             }
         }
     }
@@ -89,38 +76,38 @@ internal sealed class JsonrpcDispatcher
     {
         switch (message.Type)
         {
-            case MessageTypes.Message:
+            case "message":
                 await EnsureSessionAsync(message, ct);
                 await _loop.RunAsync(message.Message ?? string.Empty, _config, ct);
                 break;
-            case MessageTypes.Protocol:
+            case "protocol":
                 _loop.SetStepProtocol(message.Content);
                 break;
-            case MessageTypes.StartSession:
+            case "start_session":
                 await _conversation.StartSessionAsync(SolutionOf(message), ct);
                 await SessionEventAsync("started", ct);
                 break;
-            case MessageTypes.ResumeSession:
+            case "resume_session":
                 await _conversation.ResumeSessionAsync(message.SessionId ?? throw new InvalidDataException("sessionId is required."), ct);
                 await SessionEventAsync("resumed", ct);
                 break;
-            case MessageTypes.ListSessions:
-                await _events.WriteAsync(new Dormetia.Agent.Runtime.Events.SessionEvent
+            case "list_sessions":
+                await _events.WriteAsync(new SessionEvent
                 {
                     Action = "list", SessionId = _conversation.ActiveSessionId,
                     Sessions = await _conversation.ListSessionsAsync(SolutionOf(message), ct)
                 }, ct);
                 break;
-            case MessageTypes.EndSession:
+            case "end_session":
                 await _conversation.EndSessionAsync(ct);
                 await SessionEventAsync("ended", ct);
                 break;
-            case MessageTypes.History:
+            case "history":
                 await EnsureSessionAsync(message, ct);
                 await _conversation.InjectHistoryAsync((message.History ?? []).Select(h =>
-                    new Dormetia.Agent.Runtime.LLM.LlmMessage { Role = h.Role, Content = h.Content }), ct);
+                    new LlmMessage { Role = h.Role, Content = h.Content }), ct);
                 break;
-            case MessageTypes.Checkpoint:
+            case "checkpoint":
                 await EnsureSessionAsync(message, ct);
                 await _loop.RunAsync($"Checkpoint {message.CheckpointId}: {message.Decision}. {message.Message}".TrimEnd(' ', '.'), _config, ct);
                 break;
@@ -144,5 +131,5 @@ internal sealed class JsonrpcDispatcher
         message.SolutionName ?? Environment.GetEnvironmentVariable("DORMETIA_SOLUTION_NAME") ?? "default";
 
     private Task SessionEventAsync(string action, CancellationToken ct) =>
-        _events.WriteAsync(new Dormetia.Agent.Runtime.Events.SessionEvent { Action = action, SessionId = _conversation.ActiveSessionId }, ct);
+        _events.WriteAsync(new SessionEvent { Action = action, SessionId = _conversation.ActiveSessionId }, ct);
 }

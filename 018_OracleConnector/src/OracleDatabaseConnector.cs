@@ -37,19 +37,17 @@ namespace OracleConnector
 
         /// <summary>
         /// Reads the rows of the metadata query from an XML file instead of a database: every
-        /// element that carries an ObjectName, as a child element (ROWSET/ROW exports) or as an
-        /// attribute, is one row.
+        /// element with an ObjectName child (ROWSET/ROW exports) is one row, its child elements
+        /// the fields.
         /// </summary>
         public Dictionary<string, string> GetMetadataAsDictionary(string connName, string connType, string xmlFilePath)
         {
             var doc = XDocument.Load(xmlFilePath);
             var rows = doc.Descendants()
-                .Where(e => e.Element("ObjectName") != null || e.Attribute("ObjectName") != null)
+                .Where(e => e.Element("ObjectName") != null)
                 .Select(e => (IReadOnlyDictionary<string, object>)e.Elements().Where(c => !c.HasElements)
-                    .Select(c => (c.Name.LocalName, Value: (object)c.Value))
-                    .Concat(e.Attributes().Select(a => (a.Name.LocalName, Value: (object)a.Value)))
-                    .GroupBy(f => f.LocalName, StringComparer.OrdinalIgnoreCase)
-                    .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase));
+                    .GroupBy(c => c.Name.LocalName, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => (object)g.First().Value, StringComparer.OrdinalIgnoreCase));
             return ConnectorMetadata.FromRows(rows, connName, connType);
         }
     }

@@ -14,12 +14,6 @@ namespace ICSharpCode.AvalonEdit
         }
 
         public Editing.TextArea TextArea { get; } = new();
-
-        public string Text
-        {
-            get => TextArea.Text;
-            set => TextArea.Text = value;
-        }
     }
 }
 

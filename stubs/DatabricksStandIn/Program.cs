@@ -30,7 +30,7 @@ app.MapGet("/api/2.1/unity-catalog/schemas", (string catalog_name) =>
 {
     var folder = Path.Combine(data, catalog_name);
     return Directory.Exists(folder)
-        ? Results.Json(new { schemas = Directory.GetDirectories(folder).Order().Select(d => new { name = Path.GetFileName(d), catalog_name, full_name = catalog_name + "." + Path.GetFileName(d) }) })
+        ? Results.Json(new { schemas = Directory.GetDirectories(folder).Order().Select(d => new { name = Path.GetFileName(d) }) })
         : NotFound("Catalog '" + catalog_name + "'");
 });
 
@@ -43,9 +43,6 @@ app.MapGet("/api/2.1/unity-catalog/tables", (string catalog_name, string schema_
     {
         var table = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
         table["name"] ??= Path.GetFileNameWithoutExtension(file);
-        table["catalog_name"] = catalog_name;
-        table["schema_name"] = schema_name;
-        table["full_name"] = $"{catalog_name}.{schema_name}.{table["name"]}";
         tables.Add(table);
     }
     return Results.Json(new JsonObject { ["tables"] = tables });

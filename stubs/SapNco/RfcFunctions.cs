@@ -8,12 +8,10 @@ namespace SAP.Middleware.Connector
     public interface IRfcStructure
     {
         string GetString(string name);
-        void SetValue(string name, object value);
     }
 
     public interface IRfcTable : IEnumerable<IRfcStructure>
     {
-        int Count { get; }
         void Append();
         void SetValue(string name, object value);
     }
@@ -35,7 +33,7 @@ namespace SAP.Middleware.Connector
     internal class RfcTable : List<IRfcStructure>, IRfcTable
     {
         public void Append() => Add(new RfcStructure());
-        public void SetValue(string name, object value) => this[^1].SetValue(name, value);
+        public void SetValue(string name, object value) => ((RfcStructure)this[^1]).SetValue(name, value);
     }
 
     internal class ReadTableFunction : IRfcFunction

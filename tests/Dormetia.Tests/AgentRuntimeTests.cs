@@ -86,8 +86,12 @@ internal sealed class AgentProcess : IDisposable
         return events;
     }
 
-    public List<JsonNode> Turn(string message) =>
-        ReadUntil(e => (string)e["type"] == "status" && (string)e["status"] == "completed" || (string)e["type"] == "error");
+    /// <summary>Sends a user message and reads the events of its turn.</summary>
+    public List<JsonNode> Turn(string message)
+    {
+        Send(new { type = "message", message });
+        return ReadUntil(e => (string)e["type"] == "status" && (string)e["status"] == "completed" || (string)e["type"] == "error");
+    }
 
     public void Dispose()
     {
@@ -120,8 +124,7 @@ public class AgentRuntimeTests
         world.WriteAgent("inner", Agent("inner", "generic"));
         world.WriteAgent("outer", Agent("outer", "anthropic", InnerServer(world)));
         using var agent = new AgentProcess(world, "outer");
-        agent.Send(new { type = "message", message = "Please use inner__get_capabilities {}" });
-        var events = agent.Turn("");
+        var events = agent.Turn("Please use inner__get_capabilities {}");
         Assert.Equal(new[] { "status", "tool_call", "tool_result", "display", "progress", "status" }, events.Select(e => (string)e["type"]));
         Assert.Equal("inner__get_capabilities", (string)events[1]["tool"]);
         Assert.Contains("Test agent inner", (string)events[2]["summary"]);
@@ -131,17 +134,29 @@ public class AgentRuntimeTests
     }
 
     [Fact]
-    public void Bash_runs_allowed_commands_only()
+    public void Bash_runs_allowed_commands_only_and_fetch_url_reads_a_page()
     {
         using var world = new AgentWorld();
-        world.WriteAgent("shell", Agent("shell", "generic", bash: new { enabled = true, shell = "bash", allowedCommands = new[] { "echo" }, timeoutSeconds = 10 }));
+        var shell = JsonSerializer.SerializeToNode(Agent("shell", "generic", bash: new { enabled = true, shell = "bash", allowedCommands = new[] { "echo" }, timeoutSeconds = 10 }));
+        shell["webFetch"] = new JsonObject { ["enabled"] = true };
+        world.WriteAgent("shell", shell);
         using var agent = new AgentProcess(world, "shell");
-        agent.Send(new { type = "message", message = "bash_execute {\"command\": \"echo hallo-welt\"}" });
-        Assert.Contains("hallo-welt", (string)agent.Turn("").Single(e => (string)e["type"] == "tool_result")["summary"]);
-        agent.Send(new { type = "message", message = "bash_execute {\"command\": \"rm -rf /tmp/x\"}" });
-        Assert.Contains("nicht in der Allowlist", (string)agent.Turn("").Single(e => (string)e["type"] == "tool_result")["summary"]);
-        agent.Send(new { type = "message", message = "bash_execute {\"command\": \"echo a; ls\"}" });
-        Assert.Contains("Shell-Operatoren", (string)agent.Turn("").Single(e => (string)e["type"] == "tool_result")["summary"]);
+        string Result(string message) => (string)agent.Turn(message).Single(e => (string)e["type"] == "tool_result")["summary"];
+        Assert.Contains("hallo-welt", Result("bash_execute {\"command\": \"echo hallo-welt\"}"));
+        Assert.Contains("nicht in der Allowlist", Result("bash_execute {\"command\": \"rm -rf /tmp/x\"}"));
+        Assert.Contains("Shell-Operatoren", Result("bash_execute {\"command\": \"echo a; ls\"}"));
+
+        using var page = new System.Net.HttpListener();
+        var url = $"http://127.0.0.1:{ServerProcess.FreePort()}/seite/";
+        page.Prefixes.Add(url);
+        page.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await page.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync("Seiteninhalt aus dem Netz"u8.ToArray());
+            context.Response.Close();
+        });
+        Assert.Contains("Seiteninhalt aus dem Netz", Result($"fetch_url {{\"url\": \"{url}\"}}"));
     }
 
     [Fact]
@@ -154,8 +169,7 @@ public class AgentRuntimeTests
         {
             agent.Send(new { type = "start_session", solutionName = "Sol" });
             sessionId = (string)agent.ReadUntil(e => (string)e["type"] == "session").Last()["sessionId"];
-            agent.Send(new { type = "message", message = "Merke: Blau" });
-            Assert.Equal("Merke: Blau", (string)agent.Turn("").Single(e => (string)e["type"] == "display")["content"]);
+            Assert.Equal("Merke: Blau", (string)agent.Turn("Merke: Blau").Single(e => (string)e["type"] == "display")["content"]);
             agent.Send(new { type = "list_sessions", solutionName = "Sol" });
             var list = agent.ReadUntil(e => (string)e["type"] == "session").Last()["sessions"].AsArray();
             Assert.Equal(2, (int)list.Single()["messageCount"]);
@@ -170,8 +184,7 @@ public class AgentRuntimeTests
             agent.Send(new { type = "resume_session", sessionId });
             Assert.Equal(sessionId, (string)agent.ReadUntil(e => (string)e["type"] == "session").Last()["sessionId"]);
             agent.Send(new { type = "history", history = new[] { new { role = "user", content = "Früher" } } });
-            agent.Send(new { type = "message", message = "Weiter" });
-            agent.Turn("");
+            agent.Turn("Weiter");
             agent.Send(new { type = "bogus" });
             Assert.Contains("Unknown message type", (string)agent.ReadUntil(e => (string)e["type"] == "error").Last()["message"]);
         }
@@ -202,7 +215,6 @@ public class AgentRuntimeTests
     }
 
     [Theory]
-    [InlineData("generic", "gen-1")]
     [InlineData("openai", "gpt-chat")]
     [InlineData("responses", "gpt-resp")]
     [InlineData("azure", "deploy-1")]

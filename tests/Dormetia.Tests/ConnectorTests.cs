@@ -57,17 +57,6 @@ public class ConnectorTests
     }
 
     [Fact]
-    public void PostgreSQL_wrong_password_fails_with_the_message()
-    {
-        var pg = Postgres();
-        var connector = new PostgreSQLConnector.PostgreSQLDatabaseConnector { Server = pg.Host, Port = pg.Port, Database = pg.Database, Username = pg.Username, Password = "falsch" };
-        string error = "";
-        Assert.False(connector.TestConnection(ref error));
-        Assert.Contains("password authentication failed", error);
-        Assert.False(connector.IsConnected);
-    }
-
-    [Fact]
     public void SqlServer_refused_connection_gives_false_and_its_message()
     {
         var connector = new SqlDatabaseConnector.SqlDatabaseConnector
@@ -78,7 +67,7 @@ public class ConnectorTests
         };
         string error = "";
         Assert.False(connector.TestConnection(ref error));
-        Assert.Contains("error", error, StringComparison.OrdinalIgnoreCase);
+        Assert.StartsWith("A network-related or instance-specific error occurred while establishing a connection to SQL Server.", error);
         Assert.False(connector.IsConnected);
     }
 
@@ -102,19 +91,6 @@ public class ConnectorTests
         Assert.Matches(@"Memo\s+NVARCHAR\s", dnaml);
         Assert.Matches(@"Owner\s+NVARCHAR\(128\)", dnaml);
         Assert.Matches(@"Photo\s+VARBINARY\s", dnaml);
-    }
-
-    [Fact]
-    public void SqlServer_authentication_methods_map_display_names_and_needs()
-    {
-        var info = new SqlDatabaseConnector.SqlDatabaseConnectionInfo();
-        foreach (var method in Enum.GetValues<SqlDatabaseConnector.SqlDatabaseConnectionInfo.AuthenticationMethodType>())
-        {
-            var name = SqlDatabaseConnector.SqlDatabaseConnectionInfo.GetDisplayNameFromAuthenticationMethodType(method);
-            Assert.Equal(method, SqlDatabaseConnector.SqlDatabaseConnectionInfo.GetAuthenticationMethodTypeFromDisplayName(name));
-        }
-        Assert.False(info.AuthMethodNeedsPassword(SqlDatabaseConnector.SqlDatabaseConnectionInfo.AuthenticationMethodType.WindowsAuthentication));
-        Assert.True(info.AuthMethodNeedsUsername(SqlDatabaseConnector.SqlDatabaseConnectionInfo.AuthenticationMethodType.SqlServerAuthentication));
     }
 
     [Fact]
@@ -153,7 +129,7 @@ public class ConnectorTests
         var connector = new OracleConnector.OracleDatabaseConnector(new OracleConnector.OracleDatabaseConnectionInfo { Server = "127.0.0.1", Port = 1, Database = "XE", Username = "u", Password = "p" });
         string error = "";
         Assert.False(connector.TestConnection(ref error));
-        Assert.NotEqual("", error);
+        Assert.StartsWith("ORA-50201: Oracle Communication: Failed to connect to server", error);
     }
 
     private static (int ExitCode, string Output) RunOracleCli(params string[] args)

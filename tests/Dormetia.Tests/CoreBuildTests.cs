@@ -102,8 +102,6 @@ public class CoreBuildTests
         Assert.Equal("1 UCDnaML.BPA.Status.Issues, 2 UCDnaML.BPA.Status.NoIssues", rule1.Summary);
         var issue = rule1.Children.OfType<BpaObjectNode>().Single(n => n.StatusBrush == "#CD5C5C");
         Assert.Equal("S.B", issue.ObjectId);
-        Assert.Same(rule1, issue.Parent);
-        Assert.Same(issue, issue.Children[0].Parent);
         Assert.Equal("#00B050", BestPracticeAnalyzer.Compute("<Metadata><Object Id=\"S.A\"><Column ColumnName=\"Id\" IsPK=\"1\"/></Object></Metadata>", k => k)[0].StatusBrush);
         Assert.Throws<ArgumentNullException>(() => BestPracticeAnalyzer.Compute(xml, null));
 

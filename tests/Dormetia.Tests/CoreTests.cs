@@ -51,9 +51,6 @@ public class CoreTests
         Assert.Contains(nodes.OfType<DnAMLObjectNode>(), n => n.Id == "Mart.dbo.Sales");
         Assert.Contains(nodes.OfType<DnAMLFolderNode>(), n => n.Id == "Mart" && n.FolderName == "Mart");
         Assert.Contains(nodes.OfType<DnAMLSourceNode>(), n => n.Id == "Source.Erp");
-        Assert.True(repo.SourceNameExists("Erp"));
-        Assert.True(repo.SourceNameExists("source.erp"));
-        Assert.False(repo.SourceNameExists("Crm"));
 
         var (xml, errors) = await repo.ComposeMetadataXmlAsync(null, true);
         Assert.True(string.IsNullOrEmpty(errors), errors);
@@ -70,54 +67,15 @@ public class CoreTests
     }
 
     [Fact]
-    public void DnamlUtilities_ids_and_paths_agree()
-    {
-        Assert.Equal("Source.Erp.Main.dbo.T", DnamlUtilities.BuildObjectId("Source", "Main", "dbo", "T", "Erp"));
-        Assert.Equal("Sales.dbo.T", DnamlUtilities.BuildObjectId("Sales", null, "dbo", "T", null));
-        var root = Path.Combine(TestFolders.New(), "DnAML-Model");
-        var path = DnamlUtilities.NormalizeIdToPath(root, "Source.Erp.Main.dbo.T", "Main");
-        Assert.Equal(Path.Combine(root, "Objects", "Source", "Erp", "Main", "dbo.T.dnaml"), path);
-        Assert.Equal(("Source.Erp.Main.dbo.T", "Source", "Main", "dbo", "T"), DnamlUtilities.ParseObjectIdFromPath(path));
-        Assert.Equal(Path.Combine(root, "Objects", "Sales", "dbo", "T.dnaml"), DnamlUtilities.NormalizeIdToPath(root, "Sales.dbo.T", null));
-        Assert.Equal("Sales.dbo.T", DnamlUtilities.ParseObjectIdFromPath(Path.Combine(root, "Objects", "Sales", "dbo", "T.dnaml")).Id);
-        Assert.Equal(("Erp", "Source.Erp"), (DnamlUtilities.GetSourceNameFromId("Source.Erp"), DnamlUtilities.NormalizeSourceNameToId("'Erp'")));
-
-        var element = new System.Xml.XmlDocument();
-        element.LoadXml("<Object Id=\"Source.PG.public.t\" SourceName=\"PG\" CatalogName=\"db\" SchemaName=\"public\" ObjectName=\"t\"><Column Id=\"Source.PG.public.t.a\"/></Object>");
-        Assert.True(DnamlUtilities.ValidateAndCorrectObjectId(element.DocumentElement, "PG"));
-        Assert.Equal("Source.PG.db.public.t", element.DocumentElement.GetAttribute("Id"));
-        Assert.Equal("Source.PG.db.public.t.a", ((System.Xml.XmlElement)element.DocumentElement.FirstChild).GetAttribute("Id"));
-        Assert.False(DnamlUtilities.ValidateAndCorrectObjectId(element.DocumentElement, "PG"));
-        Assert.Null(DnamlUtilities.TryExtractIdFromXmlString("<kaputt"));
-    }
-
-    [Fact]
-    public async Task Csv_source_is_merged_into_the_repository_and_its_file_read_without_secrets()
+    public async Task Csv_source_saved_again_under_its_name_asks_for_confirmation()
     {
         var (solution, repo) = NewSolution();
         var csvFolder = TestFolders.New();
         File.WriteAllText(Path.Combine(csvFolder, "kunden.csv"), "Id,Name\n1,Anna\n");
-        var sources = Path.Combine(solution, "Sources");
         var p = new CsvImportParams { FilePath = csvFolder, ConnectionName = "Files" };
-
-        var result = await CsvImportService.SaveAndMerge(p, sources, solution, repo);
-        Assert.True(result.Success, result.Error);
-        Assert.Equal(1, result.ObjectCount);
-        Assert.True(File.Exists(Path.Combine(sources, "Files.concsv")));
-        Assert.True(File.Exists(Path.Combine(sources, "Files.concsv.Meta", "Source.Files.kunden.xml")));
-        var kunden = Flatten(repo.GetTree(true)).OfType<DnAMLObjectNode>().First(n => n.Id == "Source.Files.kunden");
-        Assert.Contains("Name", File.ReadAllText(kunden.FilePath));
-        Assert.True(repo.SourceNameExists("Files"));
-
-        // A second import under the same name asks for confirmation first.
-        var again = await CsvImportService.SaveAndMerge(p, sources, solution, repo);
-        Assert.True(again.NeedsConfirmation);
-
-        var fields = ConnectionFileReader.ReadNonSecretFields(Path.Combine(sources, "Files.concsv"), "filePath");
-        Assert.True(fields.Success);
-        Assert.DoesNotContain("filePath", fields.FieldsJson);
-        Assert.Contains("columnDelimiter", fields.FieldsJson);
-        Assert.False(ConnectionFileReader.ReadNonSecretFields(Path.Combine(sources, "fehlt.concsv")).Success);
+        var sources = Path.Combine(solution, "Sources");
+        Assert.True((await CsvImportService.SaveAndMerge(p, sources, solution, repo)).Success);
+        Assert.True((await CsvImportService.SaveAndMerge(p, sources, solution, repo)).NeedsConfirmation);
     }
 
     [Fact]

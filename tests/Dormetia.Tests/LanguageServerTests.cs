@@ -9,7 +9,7 @@ public class LanguageServerTests
 
     private static IEnumerable<JsonNode> Flatten(JsonNode node) => new[] { node }.Concat(node["children"].AsArray().SelectMany(Flatten));
 
-    private static List<JsonNode> Tree(LspClient lsp) => lsp.Request("dormetia/repositoryGetTree", new { rebuild = true }).AsArray().SelectMany(Flatten).ToList();
+    internal static List<JsonNode> Tree(LspClient lsp) => lsp.Request("dormetia/repositoryGetTree", new { rebuild = true }).AsArray().SelectMany(Flatten).ToList();
 
     [Fact]
     public void Diagnostics_follow_the_text_and_save_writes_the_metadata()
@@ -31,7 +31,9 @@ public class LanguageServerTests
 
         File.WriteAllText(file, fixedText);
         lsp.Notify("textDocument/didSave", new { textDocument = new { uri } });
-        for (int i = 0; i < 600 && !File.ReadAllText(Path.ChangeExtension(file, ".xml")).Contains("Amount"); i++) Thread.Sleep(100);
+        // The save rewrites the file, so it may be missing for a moment.
+        var xml = Path.ChangeExtension(file, ".xml");
+        for (int i = 0; i < 600 && !(File.Exists(xml) && File.ReadAllText(xml).Contains("Amount")); i++) Thread.Sleep(100);
         Assert.Contains("ColumnName=\"Amount\"", File.ReadAllText(Path.ChangeExtension(file, ".xml")));
         Assert.Contains(Tree(lsp), n => (string)n["id"] == "Mart.dbo.Sales");
 
@@ -84,7 +86,7 @@ public class LanguageServerTests
         var multi = lsp.Request("dormetia/generateDocumentationMarkdownMulti", new { });
         Assert.Contains("Technical View", (string)multi["technical"]);
         Assert.Contains("Business View", (string)multi["business"]);
-        Assert.NotNull((string)multi["glossary"]);
+        Assert.Contains("_No glossary terms defined._", (string)multi["glossary"]);
     }
 
     [Fact]
@@ -151,7 +153,7 @@ public class LanguageServerTests
             grammarType = "None", outputEncoding = "UTF8", filenameOrXPath = "out.txt", filenameAsXPath = false, copyOutputToExtraFolder = "", extraFolderAsXPath = false
         })["content"];
         Assert.Equal("//Object", (string)lsp.Request("dormetia/xsltEditor/parseContent", new { content })["xPathString"]);
-        Assert.NotNull(lsp.Request("dormetia/xsltEditor/defaultContent", new { })["grammarType"]);
+        Assert.Equal((string)defaults["supportedGrammarTypes"][0], (string)lsp.Request("dormetia/xsltEditor/defaultContent", new { })["grammarType"]);
         var item = Path.Combine(solution, "t.xsltx");
         File.WriteAllText(item, content);
         Assert.True((bool)lsp.Request("dormetia/xsltEditor/writeScript", new { filePath = item, xsltString = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:output method=\"text\"/></xsl:stylesheet>" })["success"]);

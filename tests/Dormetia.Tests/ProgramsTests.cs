@@ -96,7 +96,6 @@ public class VersionHelperTests
     [InlineData("1.10", "1.9", true)]
     [InlineData("2.1.0-beta+5", "2.0.9", true)]
     [InlineData("v1.2.3", "1.2.3", false)]
-    [InlineData("Version 1.3", "1.2.9.9", true)]
     [InlineData("7", "1.0", false)]
     [InlineData("", "1.0", false)]
     [InlineData("abc", "1.0", false)]

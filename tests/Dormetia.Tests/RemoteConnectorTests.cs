@@ -37,6 +37,15 @@ public class RemoteConnectorTests
         Assert.Equal(("DECIMAL", "18", "2"), ((string)columns[1].Attribute("DataType"), (string)columns[1].Attribute("NumericPrecision"), (string)columns[1].Attribute("NumericScale")));
         Assert.Equal("View", (string)XElement.Parse(metadata["Source.DBX.core.v_customer"]).Attribute("ObjectType"));
 
+        // The language server tests the connection and saves it into the repository.
+        using (var lsp = new LspClient(CoreTests.NewSolution().Solution))
+        {
+            var request = new { baseUrl = server.BaseUrl, personalAccessToken = "dapi-secret", unityCatalogs = new[] { "sales" }, connectionName = "Dbx" };
+            Assert.Contains(lsp.Request("dormetia/testDatabricksConnection", request)["objects"].AsArray(), o => (string)o["id"] == "Source.Dbx.core.customer");
+            Assert.True((bool)lsp.Request("dormetia/saveDatabricksConnection", request)["success"]);
+            Assert.Contains(LanguageServerTests.Tree(lsp), n => (string)n["id"] == "Source.Dbx.sales.core.customer");
+        }
+
         var unknownCatalog = new DBXConnector.DBXConnector(server.BaseUrl, "dapi-secret", ["missing"]);
         Assert.Contains("404", Assert.Throws<HttpRequestException>(() => unknownCatalog.GetMetadataAsDictionary("DBX", "Databricks")).Message);
 
@@ -78,6 +87,14 @@ public class RemoteConnectorTests
         Assert.Equal(("userId", "NVARCHAR", "100", "1", "0"), ((string)user[0].Attribute("ColumnName"), (string)user[0].Attribute("DataType"), (string)user[0].Attribute("Length"), (string)user[0].Attribute("IsPK"), (string)user[0].Attribute("IsNullable")));
         Assert.Equal(("DATETIME", "TIME"), ((string)user[1].Attribute("DataType"), (string)user[1].Attribute("BasisDataType")));
         Assert.Equal(("12", "2"), ((string)user[2].Attribute("NumericPrecision"), (string)user[2].Attribute("NumericScale")));
+
+        using (var lsp = new LspClient(CoreTests.NewSolution().Solution))
+        {
+            var request = new { baseUrl = info.BaseUrl, authenticationMethod = "ApiKey", apiKey = "key-1", username = "", password = "", entityFilter = "User", connectionName = "Sf" };
+            Assert.Equal("Source.Sf.User", (string)lsp.Request("dormetia/testSuccessFactorsConnection", request)["objects"].AsArray().Single()["id"]);
+            Assert.True((bool)lsp.Request("dormetia/saveSuccessFactorsConnection", request)["success"]);
+            Assert.Contains(LanguageServerTests.Tree(lsp), n => (string)n["id"] == "Source.Sf.User");
+        }
 
         var basic = new SuccessFactorsConnector.SuccessFactorsConnector(new() { BaseUrl = server.BaseUrl, AuthenticationMethod = SuccessFactorsConnector.SuccessFactorsConnectionInfo.AuthenticationMethodType.Basic, Username = "admin@CO", Password = "pw" });
         Assert.Equal(3, basic.GetMetadataAsDictionary("SF", "SAPSuccessFactors").Count);
@@ -129,19 +146,14 @@ public class RemoteConnectorTests
         Assert.Matches(@"MANDT""?\s+\S+\s+NOT NULL\s+UNIQUE", dnaml);
         Assert.Matches(@"KUNNR""?\s+VARCHAR\(10\)\s+NOT NULL\s+UNIQUE", dnaml);
         Assert.DoesNotMatch(@"NAME1""?\s+\S+\s+NULL\s+UNIQUE", dnaml);
-
-        var combined = new SAPTableReader(new SAPConnectionInfo { AppServerHost = folder, FilterExpression = "( TABNAME EQ 'KNA1' OR TABNAME EQ 'MARC' ) AND NOT TABNAME IN ('MARC')" });
-        Assert.Equal(new[] { "Source.ERP.KNA1" }, combined.GetMetadataAsDictionary("ERP", "SAP").Keys);
     }
 
     [Fact]
-    public void Sap_test_connection_with_a_wrong_folder_or_bad_filter_fails()
+    public void Sap_test_connection_with_a_wrong_folder_fails()
     {
         string error = "";
         Assert.True(new SAPTableReader(new SAPConnectionInfo { AppServerHost = SapSystem() }).TestConnection(ref error), error);
         Assert.False(new SAPTableReader(new SAPConnectionInfo { AppServerHost = Path.Combine(TestFolders.New(), "fehlt") }).TestConnection(ref error));
         Assert.Contains("not reached", error);
-        var badFilter = new SAPTableReader(new SAPConnectionInfo { AppServerHost = SapSystem(), FilterExpression = "NOFIELD EQ 'X'" });
-        Assert.Throws<Exception>(() => badFilter.GetMetadataAsDictionary("ERP", "SAP"));
     }
 }

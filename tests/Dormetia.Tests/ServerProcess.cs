@@ -10,16 +10,23 @@ internal sealed class ServerProcess : IDisposable
     private readonly Process _process;
     public string BaseUrl { get; }
 
+    /// <summary>A loopback port that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     public ServerProcess(string dll, params string[] args) : this(dll, new Dictionary<string, string>(), args)
     {
     }
 
     public ServerProcess(string dll, IDictionary<string, string> environment, params string[] args)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = FreePort();
         BaseUrl = $"http://127.0.0.1:{port}";
         var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));

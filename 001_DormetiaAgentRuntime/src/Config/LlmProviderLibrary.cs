@@ -18,8 +18,7 @@ public sealed class LlmProvider
 }
 
 /// <summary>
-/// The LLM providers of llm-providers.json ({"providers": [...]}); an ApiKey of the form
-/// "env:NAME" is read from that environment variable.
+/// The LLM providers of llm-providers.json ({"providers": [...]}).
 /// </summary>
 public sealed class LlmProviderLibrary
 {
@@ -33,16 +32,13 @@ public sealed class LlmProviderLibrary
     public static LlmProviderLibrary Load(string path)
     {
         using var doc = JsonDocument.Parse(File.ReadAllText(path));
-        var list = doc.RootElement.ValueKind == JsonValueKind.Array ? doc.RootElement : doc.RootElement.GetProperty("providers");
-        return new LlmProviderLibrary(list.Deserialize<List<LlmProvider>>(AgentConfigLoader.JsonOptions) ?? []);
+        return new LlmProviderLibrary(doc.RootElement.GetProperty("providers").Deserialize<List<LlmProvider>>(AgentConfigLoader.JsonOptions) ?? []);
     }
 
     public LlmProvider Resolve(string providerId)
     {
         if (!_providers.TryGetValue(providerId ?? string.Empty, out var provider))
             throw new InvalidOperationException($"LLM provider '{providerId}' is not defined.");
-        if (provider.ApiKey is { } key && key.StartsWith("env:", StringComparison.Ordinal))
-            provider.ApiKey = Environment.GetEnvironmentVariable(key[4..]);
         return provider;
     }
 }

@@ -7,9 +7,8 @@ using Dormetia.Orchestrator.Models;
 namespace Dormetia.Orchestrator.Process;
 
 /// <summary>
-/// One agent runtime process per agent id, started on first use. The runtime is
-/// DORMETIA_AGENT_RUNTIME (a .dll run with dotnet, or a program), else Dormetia.Agent.Runtime.dll
-/// beside the orchestrator.
+/// One agent runtime process per agent id, started on first use: the Dormetia.Agent.Runtime.dll
+/// that DORMETIA_AGENT_RUNTIME names, run with dotnet.
 /// </summary>
 public sealed class AgentProcessManager : IAsyncDisposable
 {
@@ -56,7 +55,7 @@ public sealed class AgentProcessManager : IAsyncDisposable
     private static string RuntimePath() =>
         Environment.GetEnvironmentVariable("DORMETIA_AGENT_RUNTIME") is { Length: > 0 } configured
             ? configured
-            : Path.Combine(AppContext.BaseDirectory, "Dormetia.Agent.Runtime.dll");
+            : throw new InvalidOperationException("DORMETIA_AGENT_RUNTIME does not name the agent runtime (Dormetia.Agent.Runtime.dll).");
 }
 
 /// <summary>
@@ -78,9 +77,7 @@ public sealed class AgentProcessHandle : IDisposable
 
     internal static AgentProcessHandle Start(string agentId, string runtime)
     {
-        var psi = runtime.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
-            ? new ProcessStartInfo("dotnet") { ArgumentList = { runtime, agentId } }
-            : new ProcessStartInfo(runtime) { ArgumentList = { agentId } };
+        var psi = new ProcessStartInfo("dotnet") { ArgumentList = { runtime, agentId } };
         psi.UseShellExecute = false;
         psi.RedirectStandardInput = true;
         psi.RedirectStandardOutput = true;

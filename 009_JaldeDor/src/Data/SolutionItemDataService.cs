@@ -9,14 +9,11 @@ namespace JaldeDor.Data
     public class SolutionItemDataService
     {
         /// <summary>
-        /// Writes the file (creating its folder); with append the content is added to an existing file.
+        /// Writes the file (creating its folder), replacing one that exists; every caller passes
+        /// append false.
         /// </summary>
-        public void AddFile(string filePath, string content, bool append, string mainSolutionPath, string encoding = "UTF8")
-        {
-            if (append && File.Exists(filePath))
-                content = global::Utilities.FileHelper.ReadFile(filePath) + content;
+        public void AddFile(string filePath, string content, bool append, string mainSolutionPath, string encoding = "UTF8") =>
             global::Utilities.FileHelper.WriteFile(filePath, content, encoding);
-        }
 
         public void AddFile(string folderPath, string fileName, string content, bool append, string mainSolutionPath) =>
             AddFile(Path.Combine(folderPath, global::Utilities.FileHelper.SanitizeFileName(fileName)), content, append, mainSolutionPath);

@@ -104,7 +104,6 @@ namespace JaldeDor.ViewModel
 
         private string _logDirectory = "Logs";
 
-
         #endregion
 
         #region Constructors

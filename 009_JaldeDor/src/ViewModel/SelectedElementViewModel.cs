@@ -4,8 +4,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace JaldeDor.ViewModel
 {
     /// <summary>
-    /// The XML node selected in the XML editor's tree, with its attributes for the detail view and
-    /// the editor's callback that creates new nodes.
+    /// The XML node selected in the XML editor's tree, with the editor's callback that creates new
+    /// nodes.
     /// </summary>
     public class SelectedElementViewModel : ObservableObject
     {
@@ -15,9 +15,6 @@ namespace JaldeDor.ViewModel
         }
 
         public XmlNode? DataModel { get; }
-
-        public IEnumerable<XmlAttribute> Attributes =>
-            DataModel?.Attributes?.Cast<XmlAttribute>() ?? Enumerable.Empty<XmlAttribute>();
 
         public Func<XmlNodeType, XmlNode>? AddXmlNode { get; set; }
     }
