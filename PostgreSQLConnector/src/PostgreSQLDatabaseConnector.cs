@@ -17,22 +17,8 @@ namespace PostgreSQLConnector
     CASE WHEN t.table_type = 'VIEW' THEN 'View' ELSE 'Table' END AS ""ObjectType"",
     c.column_name AS ""ColumnName"",
     c.ordinal_position AS ""Ordinal"",
-    CASE
-        WHEN c.data_type IN ('character varying', 'character', 'text', 'json', 'jsonb', 'xml',
-            'smallint', 'integer', 'bigint', 'numeric', 'real', 'double precision', 'money',
-            'date', 'time without time zone', 'time with time zone', 'timestamp without time zone', 'timestamp with time zone', 'interval',
-            'boolean', 'bytea', 'uuid') THEN upper(c.data_type)
-        ELSE 'NVARCHAR'
-    END AS ""DataType"",
-    CASE
-        WHEN c.data_type IN ('character varying', 'character', 'text', 'json', 'jsonb', 'xml') THEN 'ALPHANUMERIC'
-        WHEN c.data_type IN ('smallint', 'integer', 'bigint', 'numeric', 'real', 'double precision', 'money') THEN 'NUMERIC'
-        WHEN c.data_type IN ('date', 'time without time zone', 'time with time zone', 'timestamp without time zone', 'timestamp with time zone', 'interval') THEN 'TIME'
-        WHEN c.data_type = 'boolean' THEN 'BOOLEAN'
-        WHEN c.data_type = 'bytea' THEN 'BINARY'
-        WHEN c.data_type = 'uuid' THEN 'GUID'
-        ELSE 'UNKNOWN'
-    END AS ""BasisDataType"",
+    CASE WHEN b.basis = 'UNKNOWN' THEN 'NVARCHAR' ELSE upper(c.data_type) END AS ""DataType"",
+    b.basis AS ""BasisDataType"",
     CASE WHEN c.data_type = 'numeric' THEN c.numeric_precision END AS ""NumericPrecision"",
     CASE WHEN c.data_type = 'numeric' THEN c.numeric_scale END AS ""NumericScale"",
     c.character_maximum_length AS ""Length"",
@@ -52,6 +38,15 @@ namespace PostgreSQLConnector
 FROM information_schema.columns c
 JOIN information_schema.tables t
     ON t.table_schema = c.table_schema AND t.table_name = c.table_name
+CROSS JOIN LATERAL (SELECT CASE
+        WHEN c.data_type IN ('character varying', 'character', 'text', 'json', 'jsonb', 'xml') THEN 'ALPHANUMERIC'
+        WHEN c.data_type IN ('smallint', 'integer', 'bigint', 'numeric', 'real', 'double precision', 'money') THEN 'NUMERIC'
+        WHEN c.data_type IN ('date', 'time without time zone', 'time with time zone', 'timestamp without time zone', 'timestamp with time zone', 'interval') THEN 'TIME'
+        WHEN c.data_type = 'boolean' THEN 'BOOLEAN'
+        WHEN c.data_type = 'bytea' THEN 'BINARY'
+        WHEN c.data_type = 'uuid' THEN 'GUID'
+        ELSE 'UNKNOWN'
+    END AS basis) b
 WHERE c.table_schema NOT IN ('pg_catalog', 'information_schema')
 ORDER BY c.table_schema, c.table_name, c.ordinal_position";
 
