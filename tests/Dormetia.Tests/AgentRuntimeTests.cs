@@ -212,6 +212,12 @@ public class AgentRuntimeTests
         Assert.Equal("ephemeral", next.Messages[^2].CacheControl);
         Assert.Equal("ephemeral", next.ProviderMetadata["system_cache_control"]);
         Assert.Equal(4, (await store.LoadMessagesAsync(manager.ActiveSessionId)).Count);
+
+        // A tool result whose call is summarised is summarised with it.
+        await manager.StartSessionAsync("Sol");
+        await manager.InjectHistoryAsync([new LlmMessage { Role = "user", Content = new string('d', 200) }, new LlmMessage { Role = "assistant", Content = new string('e', 40) },
+            new LlmMessage { Role = "tool", Content = "r", ToolCallId = "t1" }, new LlmMessage { Role = "assistant", Content = "ok" }]);
+        Assert.Equal("assistant", (await manager.PrepareRequestAsync("f")).Messages[1].Role);
     }
 
     [Theory]

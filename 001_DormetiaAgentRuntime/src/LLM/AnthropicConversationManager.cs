@@ -218,6 +218,12 @@ public sealed class AnthropicConversationManager : IConversationManager
             else { budgetSpent = true; toSummarize.Insert(0, _history[i]); }
         }
 
+        while (toKeep.Count > 0 && toKeep[0].Role == "tool")
+        {
+            toSummarize.Add(toKeep[0]);
+            toKeep.RemoveAt(0);
+        }
+
         if (toSummarize.Count == 0) return;
 
         // Tool messages and tool calls are dropped from the transcript, so tool results survive
@@ -234,8 +240,8 @@ public sealed class AnthropicConversationManager : IConversationManager
             [],
             ct);
 
-        // The summary is stored as an assistant message and put first. The kept tail may begin
-        // with a tool message whose matching call was summarised away.
+        // The summary is stored as an assistant message and put first. The kept tail never begins
+        // with a tool message, so every kept tool result keeps its matching call.
         _history = [new LlmMessage { Role = "assistant", Content = "[Conversation summary]\n" + summaryResponse.Content }, .. toKeep];
     }
 
