@@ -163,9 +163,10 @@ public sealed class ToolCallDispatcher
             {
                 await process.WaitForExitAsync(cts.Token);
             }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            catch (OperationCanceledException)
             {
                 try { process.Kill(entireProcessTree: true); } catch { }
+                if (ct.IsCancellationRequested) throw;
                 return Error(call, $"Timeout nach {_bash.TimeoutSeconds}s — Prozess wurde abgebrochen.");
             }
 
@@ -200,11 +201,12 @@ public sealed class ToolCallDispatcher
 
     /// <summary>
     /// Detects shell syntax that would run further commands besides the allowlisted one
-    /// (command separators, pipes, command/process substitution, line breaks).
+    /// or touch other files (command separators, pipes, redirections, command/process
+    /// substitution, line breaks).
     /// </summary>
     private static bool ContainsShellOperator(string command, string? shell)
     {
-        if (command.IndexOfAny(['&', '|', ';', '`', '\n', '\r']) >= 0)
+        if (command.IndexOfAny(['&', '|', ';', '`', '\n', '\r', '<', '>']) >= 0)
             return true;
         if (command.Contains("$(") || command.Contains("<(") || command.Contains(">("))
             return true;
