@@ -99,7 +99,7 @@ public sealed class ToolUseLoop
                         Agent = agentId,
                         Tool  = tc.ToolName,
                         Args  = tc.Arguments.ValueKind == JsonValueKind.String
-                            ? JsonSerializer.Deserialize<JsonElement>(tc.Arguments.GetString() ?? "{}")
+                            ? (TryParseJson(tc.Arguments.GetString() ?? "{}", out var parsedArgs) ? (JsonElement?)parsedArgs : null)
                             : tc.Arguments.ValueKind != JsonValueKind.Undefined ? tc.Arguments : null
                     }, ct);
                 }
