@@ -396,6 +396,7 @@ namespace Dormetia.Core.Models
                 {
                     _childCnt = value;
                     OnPropertyChanged();
+                    OnPropertyChanged(nameof(BadgeText));
                 }
             }
         }
