@@ -193,7 +193,11 @@ public class SolutionItem : ObservableRecipient
                         }
                     }
                     break;
-                // DnAML matches no case, so it keeps the previous icon, extension and ConnType.
+                case SolutionItemType.ItemType.DnAML:
+                    FAIcon = "FileCodeOutline";
+                    FileExtension = SolutionItemType.GetFileExtensionFromItemType(SolutionItemType.ItemType.DnAML);
+                    ConnType = SolutionItemType.ConnType.None;
+                    break;
                 case SolutionItemType.ItemType.Other:
                     FAIcon = "File";
                     ConnType = SolutionItemType.ConnType.None;
