@@ -1434,6 +1434,9 @@ namespace Dormetia.Core.Services
                 }
                 
                 // 👉 Refresh die entsprechenden Index-Einträge für alte und neue ID
+                var renamedObject = _objects.FirstOrDefault(o => string.Equals(o.Id, preview.OldId, StringComparison.OrdinalIgnoreCase));
+                if (RemoveObjectFromIndexInternal(preview.OldId))
+                    _objects.Add((preview.NewId, newDnamlFile, newXmlFile, renamedObject.Folder, renamedObject.Catalog, renamedObject.Schema, renamedObject.ObjectName, renamedObject.SourceName, renamedObject.LastWrite));
                 RefreshInternal(preview.OldId);
                 RefreshInternal(preview.NewId);
             }
@@ -1861,7 +1864,7 @@ namespace Dormetia.Core.Services
 
             // Gruppiere alle Objects nach FolderName
             foreach (var folderGroup in _objects
-                .GroupBy(x => x.Folder, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(x => x.Folder ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
             {
                 // "Source" is a system folder. Its objects are nested by source and catalog

@@ -1695,7 +1695,7 @@ namespace JaldeDor.Data
 
             // Group all objects by folder name - Sort consistently
             foreach (var folderGroup in _objects
-                .GroupBy(o => o.folder, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(o => o.folder ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
             {
                 var isSource = folderGroup.Key.Equals("Source", StringComparison.OrdinalIgnoreCase);
