@@ -121,6 +121,9 @@ public class CoreBuildTests
         var zip = await templates.CreateTemplateFromSolutionAsync(item, new TemplateModel { Name = name, Description = "Demo" }, true);
         Assert.True(File.Exists(zip));
         Assert.Contains(await templates.GetLocalCatalogAsync(), t => t.Name == name && t.IsLocal);
+        // A name that is the templates folder itself is refused, and the stored templates stay.
+        await Assert.ThrowsAsync<ArgumentException>(() => templates.CreateTemplateFromSolutionAsync(item, new TemplateModel { Name = "." }, true));
+        Assert.Contains(await templates.GetLocalCatalogAsync(), t => t.Name == name);
 
         var copy = Path.Combine(TestFolders.New(), "import.zip");
         File.Copy(zip, copy);

@@ -907,6 +907,8 @@ namespace Dormetia.Core.Services
             // This folder is only a staging area for metadata.json and the inner Template.zip. It
             // is deleted after the outer package is built.
             var targetFolder = Path.Combine(localRoot, metadata.Name);
+            if (!IsDirectlyInsideFolder(targetFolder, localRoot))
+                throw new ArgumentException("metadata.Name is not a valid template name.", nameof(metadata));
             if (!Directory.Exists(targetFolder)) Directory.CreateDirectory(targetFolder);
 
             var metadataFile = Path.Combine(targetFolder, "metadata.json");
