@@ -215,7 +215,16 @@ namespace Dormetia.Core.Services
                 return result;
 
             // Split filtered metadata into individual elements
-            List<string> xmlResultList = _xmlt.ConvertXmlStringToXmlStringList(filteredMetadataXml);
+            List<string> xmlResultList;
+            try
+            {
+                xmlResultList = _xmlt.ConvertXmlStringToXmlStringList(filteredMetadataXml);
+            }
+            catch (Exception ex)
+            {
+                result.ErrorContent += ex.Message + Environment.NewLine;
+                return result;
+            }
 
             if (xmlResultList == null || xmlResultList.Count == 0)
                 return result;
