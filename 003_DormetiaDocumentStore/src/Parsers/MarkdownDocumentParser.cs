@@ -42,9 +42,9 @@ public class MarkdownDocumentParser : IDocumentParser
             if (block.Count < 2) continue;
 
             var headers = SplitRow(block[0]);
-            // Drops separator rows made only of '|', '-' and spaces; the first line always becomes
+            // Drops separator rows made only of '|', '-', ':' and spaces; the first line always becomes
             // the headers.
-            var rows    = block.Skip(1).Where(l => !l.Replace("|", "").Replace("-", "").Replace(" ", "").Equals(string.Empty)).Select(SplitRow).ToList();
+            var rows    = block.Skip(1).Where(l => !l.Replace("|", "").Replace("-", "").Replace(":", "").Replace(" ", "").Equals(string.Empty)).Select(SplitRow).ToList();
 
             tables.Add(new DocumentTable { Headers = headers, Rows = rows });
         }
