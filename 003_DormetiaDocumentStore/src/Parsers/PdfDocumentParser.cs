@@ -1,6 +1,7 @@
 using Dormetia.DocumentStore.Models;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Dormetia.DocumentStore.Parsers;
@@ -35,8 +36,14 @@ public class PdfDocumentParser : IDocumentParser
             if (!string.IsNullOrWhiteSpace(pageText))
                 pageTexts.Add(pageText);
 
+            // Layout text keeps one line per baseline and marks wide gaps between words with two spaces.
+            var layoutText = string.Join("\n", page.GetWords()
+                .GroupBy(w => Math.Round(w.BoundingBox.Bottom))
+                .OrderByDescending(g => g.Key)
+                .Select(g => JoinLine(g.OrderBy(w => w.BoundingBox.Left).ToList())));
+
             // Detect tabular rows: lines containing a multi-space gap between cells
-            var tableRows = pageText
+            var tableRows = layoutText
                 .Split('\n')
                 .Where(l => Regex.IsMatch(l, @"\S+\s{2,}\S+"))
                 .Select(l => Regex.Split(l.Trim(), @"\s{2,}").Select(c => c.Trim()).ToList())
@@ -63,5 +70,18 @@ public class PdfDocumentParser : IDocumentParser
             RawText    = string.Join("\n", pageTexts),
             Tables     = tables
         });
+    }
+
+    private static string JoinLine(List<Word> words)
+    {
+        var sb = new StringBuilder(words[0].Text);
+        for (var i = 1; i < words.Count; i++)
+        {
+            var prev = words[i - 1];
+            var gap = words[i].BoundingBox.Left - prev.BoundingBox.Right;
+            var charWidth = prev.BoundingBox.Width / Math.Max(prev.Text.Length, 1);
+            sb.Append(gap > charWidth ? "  " : " ").Append(words[i].Text);
+        }
+        return sb.ToString();
     }
 }
