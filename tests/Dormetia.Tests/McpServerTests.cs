@@ -134,7 +134,7 @@ public class McpServerTests
     [Fact]
     public async Task Documents_are_uploaded_listed_read_searched_and_deleted()
     {
-        using var host = new Host();
+        using var host = new Host("--DocumentStore:MaxFileSizeMb", "1");
         await using var client = await host.Connect();
         Assert.Contains("Uploaded: notes.md", await Call(client, "upload_document", new { filename = "notes.md", content = "# Kunden\n\nDie Kundentabelle hat einen Business Key.\n\n| Feld | Typ |\n|---|---|\n| Id | INT |\n", fileType = "md" }));
         Assert.Contains("Rows: 2", await Call(client, "upload_document", new { filename = "orders.csv", content = "No,Total\n1,9.5\n2,7\n", fileType = "csv" }));
@@ -158,6 +158,11 @@ public class McpServerTests
         Assert.Contains("monatlich", await Call(client, "read_document", new { documentId = "supply" }));
         Assert.Contains("zehn Jahren", await Call(client, "read_document", new { documentId = "policy" }));
         Assert.Contains("Id | INT", await Call(client, "read_document", new { documentId = "notes" }));
+        // An oversized upload keeps the stored file; a re-upload that fails to parse drops the old content.
+        Assert.Contains("1 MB", await Call(client, "upload_document", new { filename = "notes.md", content = new string('x', 1_100_000), fileType = "md" }));
+        Assert.StartsWith("# Kunden", File.ReadAllText(Path.Combine(host.Folder, "documents", "raw", "notes.md")));
+        Assert.Contains("parsing failed", await Call(client, "upload_document", new { filename = "supply.docx", content = Convert.ToBase64String(new byte[] { 1, 2, 3 }), fileType = "docx" }));
+        Assert.DoesNotContain("monatlich", await Call(client, "read_document", new { documentId = "supply" }));
         var search = await Call(client, "search_documents", new { query = "Business Key Kunden" });
         Assert.Contains("ID=notes", search);
         Assert.DoesNotContain("ID=policy", search);

@@ -75,6 +75,7 @@ public sealed class FileSystemDocumentStore : IDocumentStore
         // parsed-directory path, which TryGetParsedDocDir guards.
         var safeFileName = SanitizeFileName(docId) + ext;
         var rawPath = Path.Combine(RawDir, safeFileName);
+        var tempPath = rawPath + ".tmp";
 
         // Write raw file
         if (contentIsBase64 || fileType.IsBinary())
@@ -82,17 +83,26 @@ public sealed class FileSystemDocumentStore : IDocumentStore
             // Binary types are always decoded from base64, whatever contentIsBase64 says;
             // malformed input throws FormatException before anything is written.
             var bytes = Convert.FromBase64String(content);
-            await File.WriteAllBytesAsync(rawPath, bytes);
+            await File.WriteAllBytesAsync(tempPath, bytes);
         }
         else
         {
-            await File.WriteAllTextAsync(rawPath, content, System.Text.Encoding.UTF8);
+            await File.WriteAllTextAsync(tempPath, content, System.Text.Encoding.UTF8);
         }
 
+        // The size check runs on a temporary copy, so an oversized upload throws without touching
+        // an existing raw file and adds no manifest entry.
+        try
+        {
+            ValidateFileSize(new FileInfo(tempPath));
+        }
+        catch
+        {
+            File.Delete(tempPath);
+            throw;
+        }
+        File.Move(tempPath, rawPath, overwrite: true);
         var fileInfo = new FileInfo(rawPath);
-        // The size check runs after the file is on disk, so an oversized upload throws but leaves
-        // its raw file behind and adds no manifest entry.
-        ValidateFileSize(fileInfo);
 
         var parser = GetParser(ext);
         return await ParseAndStoreAsync(docId, safeFileName,
@@ -246,6 +256,13 @@ public sealed class FileSystemDocumentStore : IDocumentStore
         {
             meta.ParseSucceeded = false;
             meta.ParseError = ex.Message;
+
+            // Drop content and embedding left by an earlier upload of the same id.
+            if (TryGetParsedDocDir(docId, out var staleDir) &&
+                File.Exists(Path.Combine(staleDir, "content.json")))
+                File.Delete(Path.Combine(staleDir, "content.json"));
+            var staleEmbed = Path.Combine(EmbedDir, docId + ".json");
+            if (File.Exists(staleEmbed)) File.Delete(staleEmbed);
         }
 
         // The manifest is updated last, so a listed document already has its parsed content
