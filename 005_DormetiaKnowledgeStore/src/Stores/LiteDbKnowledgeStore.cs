@@ -68,7 +68,7 @@ public class LiteDbKnowledgeStore : IKnowledgeStore, IDisposable
         // Entries with no embedding are skipped, so they stay invisible to semantic search until
         // reindexed or approved.
         List<KnowledgeEntry> candidates = _entries.FindAll()
-            .Where(e => e.Embedding is not null && PassesFilter(e, filter))
+            .Where(e => e.Embedding is not null && e.Embedding.Length > 0 && PassesFilter(e, filter))
             .ToList();
 
         if (candidates.Count == 0) return [];
