@@ -31,13 +31,11 @@ public class ApiKeyAuthHandler : AuthenticationHandler<AuthenticationSchemeOptio
         // Get API key from configuration (key: ApiKey)
         var expectedApiKey = _configuration[SchemeName] ?? _configuration["Dormetia:ApiKey"];
 
-        // If no API key configured, allow all requests
+        // If no API key configured, reject all requests
         if (string.IsNullOrWhiteSpace(expectedApiKey))
         {
-            Logger.LogWarning("No API key configured — MCP server is running without authentication!");
-            var claims = new ClaimsIdentity(SchemeName);
-            return Task.FromResult(AuthenticateResult.Success(
-                new AuthenticationTicket(new ClaimsPrincipal(claims), SchemeName)));
+            Logger.LogWarning("No API key configured — MCP server is rejecting all requests!");
+            return Task.FromResult(AuthenticateResult.Fail("No API key configured"));
         }
 
         // Check for API key header

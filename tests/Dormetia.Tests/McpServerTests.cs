@@ -202,6 +202,8 @@ public class McpServerTests
         await Assert.ThrowsAnyAsync<Exception>(() => host.Connect("falsch"));
         using var http = new HttpClient();
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.PostAsync(host.Server.BaseUrl, new StringContent("{}", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
+        using (var keyless = new Host("--ApiKey", ""))
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.PostAsync(keyless.Server.BaseUrl, new StringContent("{}", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
 
         // Pinned to a solution that the registry does not hold: its path is served, nothing else.
         var (solution, _) = CoreTests.NewSolution();
