@@ -1338,7 +1338,7 @@ namespace Dormetia.Core.Services
                 this.DeleteDnAMLCache();
 
                 // 7. Write the metadataXml
-                this.ComposeAndWriteMetadataXmlAsync(null, true);
+                this.ComposeAndWriteMetadataXmlAsync(null, true).GetAwaiter().GetResult();
             }
             catch (DnamlCompilationException dcex)
             {
@@ -1730,8 +1730,8 @@ namespace Dormetia.Core.Services
                 {
                     foreach (var sourceElem in sourcesElem.Elements().Where(e => e.Name.LocalName.Equals("Source", StringComparison.OrdinalIgnoreCase)))
                     {
-                        string id = sourceElem.Attribute("Id")?.Value;
-                        string name = sourceElem.Attribute("Name")?.Value;
+                        string id = sourceElem.AttributeIgnoreCase("Id")?.Value;
+                        string name = sourceElem.AttributeIgnoreCase("Name")?.Value;
 
                         // Both the Id and the normalized Name go into one set, so an object
                         // matches whichever of the two forms its stored source id uses.
@@ -1753,7 +1753,7 @@ namespace Dormetia.Core.Services
 
                 foreach (var folderElem in folderElements)
                 {
-                    string id = folderElem.Attribute("Id")?.Value;
+                    string id = folderElem.AttributeIgnoreCase("Id")?.Value;
                     if (!string.IsNullOrWhiteSpace(id))
                         xmlFolderIds.Add(id);
                 }
@@ -1765,7 +1765,7 @@ namespace Dormetia.Core.Services
                     .Where(e => e.Name.LocalName.Equals("Object", StringComparison.OrdinalIgnoreCase) &&
                                !e.Ancestors().Any(a => a.Name.LocalName.Equals("Object", StringComparison.OrdinalIgnoreCase))))
                 {
-                    string id = objElem.Attribute("Id")?.Value;
+                    string id = objElem.AttributeIgnoreCase("Id")?.Value;
                     string parentName = objElem.AttributeIgnoreCase("SourceName")?.Value;
 
                     // validate the id and repair, if needed
