@@ -1313,6 +1313,23 @@ namespace JaldeDor.Data
                     }
                 }
 
+                // Move the index entry from the old id to the new id, then refresh it
+                var objIdx = _objects.FindIndex(o => string.Equals(o.id, preview.OldId, StringComparison.OrdinalIgnoreCase));
+                var folderIdx = _folders.FindIndex(f => string.Equals(f.id, preview.OldId, StringComparison.OrdinalIgnoreCase));
+                var sourceIdx = _sources.FindIndex(s => string.Equals(s.id, preview.OldId, StringComparison.OrdinalIgnoreCase));
+                if (objIdx >= 0)
+                {
+                    var oldObj = _objects[objIdx];
+                    RemoveObjectFromIndexInternal(preview.OldId);
+                    _objects.Add((preview.NewId, preview.NewFile, newXmlPath, oldObj.folder, oldObj.catalog, oldObj.schema, oldObj.objectName, oldObj.rest));
+                }
+                else if (folderIdx >= 0)
+                    _folders[folderIdx] = (preview.NewId, preview.NewFile, newXmlPath, preview.NewId, _folders[folderIdx].lastWriteTime);
+                else if (sourceIdx >= 0)
+                    _sources[sourceIdx] = (preview.NewId, preview.NewFile, newXmlPath, DnamlUtilities.GetSourceNameFromId(preview.NewId), _sources[sourceIdx].sourceType, _sources[sourceIdx].lastWriteTime);
+                else if (!string.IsNullOrWhiteSpace(_glossary.id) && string.Equals(_glossary.id, preview.OldId, StringComparison.OrdinalIgnoreCase))
+                    _glossary = (preview.NewId, preview.NewFile, newXmlPath, _glossary.name, _glossary.lastWriteTime);
+
                 // Refresh Index internal
                 RefreshInternal(preview.OldId);
                 RefreshInternal(preview.NewId);
