@@ -549,6 +549,13 @@ namespace JaldeDor.Data
             // 2) Zielordner = <LocalTemplates>/<TemplateName>
             string targetFolder = Path.GetFullPath(Path.Combine(localRoot, metadata.Name));
             EnsureInsideRoot(targetFolder, Path.GetFullPath(localRoot));
+            if (string.Equals(
+                    targetFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                    Path.GetFullPath(localRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                    StringComparison.OrdinalIgnoreCase))
+            {
+                throw new ArgumentException("metadata.Name must not resolve to the templates folder", nameof(metadata));
+            }
             if (!Directory.Exists(targetFolder))
             {
                 Directory.CreateDirectory(targetFolder);
