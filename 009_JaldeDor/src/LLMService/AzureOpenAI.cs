@@ -203,9 +203,9 @@ public class AzureOpenAI
 
             if (_chatClient == null) await InitSession();
 
-            _messages.Add(new UserChatMessage("Are you ready? Answer only with YES or NO."));
+            List<ChatMessage> probeMessages = new List<ChatMessage>(_messages) { new UserChatMessage("Are you ready? Answer only with YES or NO.") };
 
-            foreach (StreamingChatCompletionUpdate response in _chatClient.CompleteChatStreaming(_messages))
+            foreach (StreamingChatCompletionUpdate response in _chatClient.CompleteChatStreaming(probeMessages))
             {
                 if (response.ContentUpdate.Count > 0)
                 {
