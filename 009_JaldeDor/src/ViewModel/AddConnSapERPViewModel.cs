@@ -184,6 +184,7 @@ namespace JaldeDor.ViewModel
                     // Empty segments are removed, so "A,,B," yields the list [A, B]. The raw text,
                     // including any quotes, is kept as entered.
                     _sapERPConnection.Tables = value.Split(",", StringSplitOptions.RemoveEmptyEntries).ToList();
+                    MyMetadataContent = null;
                     ConnPossible = false;
                     TestCommand.NotifyCanExecuteChanged();
                 }
@@ -202,6 +203,7 @@ namespace JaldeDor.ViewModel
                 {
                     SetProperty(ref _filterExpression, value);
                     _sapERPConnection.FilterExpression = value;
+                    MyMetadataContent = null;
                     ConnPossible = false;
                     TestCommand.NotifyCanExecuteChanged();
                 }
@@ -942,6 +944,7 @@ namespace JaldeDor.ViewModel
                 // Any read failure clears ConnPossible, so the next Save will not query SAP
                 // without a new test.
                 ConnPossible = false;
+                MyMetadataContent = null;
                 ErrorMsg = ex.Message;
 
                 LogHelper.Error(ex);
