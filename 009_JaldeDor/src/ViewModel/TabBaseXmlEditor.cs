@@ -169,6 +169,8 @@ namespace JaldeDor.ViewModel
 
                 MyXmlContent.Document = xmlDoc;
                 DataModel = xmlDoc;
+                // A stored search walks the replaced document, so the next search runs again.
+                prevXPath = null;
                 MyXmlContent.Refresh();
                 // The old selection points into the replaced document, so it is dropped.
                 SelectedElement = new SelectedElementViewModel(null);
@@ -451,8 +453,11 @@ namespace JaldeDor.ViewModel
                         xPath = DataModel.DocumentElement.Name + xPath + "/*";
                         var asd = new XmlNamespaceManager(DataModel.NameTable);
                         asd.AddNamespace(DataModel.DocumentElement.Name, s);
+                        if (DataModel.DocumentElement.Attributes["xmlns:xsd"] != null)
+                        {
                         s=  DataModel.DocumentElement.Attributes["xmlns:xsd"].Value;
                             asd.AddNamespace(DataModel.DocumentElement.Name,s);
+                        }
                         nodeList = DataModel.SelectNodes(xPath,asd);
                     }
                     else
@@ -477,6 +482,7 @@ namespace JaldeDor.ViewModel
                 }
                 catch  //Catches exception thrown if xPath is invalid
                 {
+                    enumerator = null;
                     CanMoveNext = false;
                 }
             }
