@@ -355,6 +355,7 @@ namespace IxsaNex
             var files = Directory.GetFiles(sourceDir, "*", SearchOption.AllDirectories);
             int total = files.Length;
             int done = 0;
+            bool copyFailed = false;
 
             UpdateStatus($"Replacing files in Application Directory '{targetDir}' ...");
             foreach (var sourceFile in files)
@@ -371,6 +372,7 @@ namespace IxsaNex
                 if (!await CopyWithRetryAsync(sourceFile, destFile, maxRetries: 10, delayMs: 1000))
                 {
                     UpdateStatus($"Warning: Failed to copy {relativePath}");
+                    copyFailed = true;
                 }
                 done++;
                 ProgressBar.Value = (double)done / total * 100.0;
@@ -399,6 +401,13 @@ namespace IxsaNex
                 catch
                 {
                 }
+            }
+
+            if (copyFailed)
+            {
+                ShowError("Error: Some files could not be replaced. The update is incomplete.");
+                BtnClose.IsEnabled = true;
+                return;
             }
 
             UpdateStatus($"Update completed successfully!");
