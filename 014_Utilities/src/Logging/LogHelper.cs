@@ -159,10 +159,9 @@ namespace Utilities.Logging
                 // catch-all one.
                 foreach (var rule in config.LoggingRules)
                 {
-                    // This only enables levels from the new minimum up to Fatal and disables
-                    // nothing below it, so lowering to Debug takes effect while raising from Debug
-                    // to Warn leaves Debug and Info enabled until the configuration is reloaded.
-                    rule.EnableLoggingForLevels(level, LogLevel.Fatal);
+                    // This enables levels from the new minimum up to Fatal and disables every
+                    // level below it, so both lowering and raising the minimum take effect.
+                    rule.SetLoggingLevels(level, LogLevel.Fatal);
                 }
                 // Loggers that already exist cache their enabled levels, so without this
                 // reconfigure they would ignore the changed rules.
