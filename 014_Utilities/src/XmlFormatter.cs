@@ -73,6 +73,10 @@ namespace Utilities
         {
             XmlDocument xmlDocument = new XmlDocument { PreserveWhitespace = true };
             xmlDocument.LoadXml(xmlDoc.OuterXml.ToString());
+            // Whitespace between elements is dropped so that the writer indents anew; whitespace
+            // that is an element's only content, as in <xsl:text> </xsl:text>, stays.
+            foreach (XmlNode whitespace in xmlDocument.SelectNodes("//*[*]/text()[normalize-space()='']")!.Cast<XmlNode>().ToList())
+                if (whitespace.NodeType == XmlNodeType.Whitespace) whitespace.ParentNode!.RemoveChild(whitespace);
             StringBuilder stringBuilder = new StringBuilder();
             XmlWriterSettings settings = new XmlWriterSettings
             {

@@ -80,6 +80,7 @@ public class UtilitiesTests
     {
         var xml = new XmlFormatter().DoFormat("<a><b x=\"1\"/></a>");
         Assert.Contains("\n  <b x=\"1\" />", xml.Replace("\r", ""));
+        Assert.Equal("<a>\n  <b />\n  <t> </t>\n</a>", new XmlFormatter().DoFormat("<a>\n      <b/>   <t> </t></a>").Replace("\r", ""));
         Assert.Equal("<a", new XmlFormatter().DoFormat("<a")); // broken XML comes back unchanged
 
         var dnaml = DnAMLFormatter.Format("Source S { Object A { Column X, Column Y } }");
