@@ -160,9 +160,9 @@ namespace Utilities
                 {
                     return result.ToString();
                 }
-                else if (result is XmlNodeList xmlNodeList)
+                else if (result is XPathNodeIterator nodeIterator)
                 {
-                    return string.Join(", ", xmlNodeList.Cast<XmlNode>().Select(node => node.InnerXml));
+                    return string.Join(", ", nodeIterator.Cast<XPathNavigator>().Select(node => node.InnerXml));
                 }
                 else if (result != null)
                 {

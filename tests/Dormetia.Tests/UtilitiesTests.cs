@@ -62,6 +62,7 @@ public class UtilitiesTests
         Assert.Equal("", xt.FilterXmlWithXPath(Metadata, "//Object[")); // a syntax error gives nothing
         Assert.Throws<InvalidOperationException>(() => xt.FilterXmlWithXPath("<a>", "//a"));
         Assert.Equal("3", xt.ApplyXPath(Metadata, "count(//Column) + count(//Object[@Name='B'])"));
+        Assert.Equal("B", xt.ApplyXPath(Metadata, "//Object[@Name='B']/@Name"));
     }
 
     [Fact]
