@@ -330,7 +330,7 @@ namespace MetadataCompiler
                 {
                     var consumerName = consumerNode.GetAttributeValueIgnoreCase("Name") ?? "Unknown";
                     var consumerType = consumerNode.GetAttributeValueIgnoreCase("Type") ?? "";
-                    var consumerTechnology = consumerNode.GetAttributeValueIgnoreCase("type") ?? "";
+                    var consumerTechnology = consumerNode.GetAttributeValueIgnoreCase("Technology") ?? "";
 
                     sb.AppendLine($"| {EscapeMarkdown(consumerName)} | {EscapeMarkdown(consumerType)} | {EscapeMarkdown(consumerTechnology)} |");
                 }
