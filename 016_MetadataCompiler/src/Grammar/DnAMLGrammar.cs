@@ -207,6 +207,7 @@ namespace MetadataCompiler.Grammar
       var term = new NonTerminal("term");
       var tuple = new NonTerminal("tuple");
       var binExpr = new NonTerminal("binExpr");
+      var unExpr = new NonTerminal("unExpr");
       var asOpt = new NonTerminal("asOpt");
       var aliasOpt = new NonTerminal("aliasOpt");
       var unOp = new NonTerminal("unOp");
@@ -467,8 +468,9 @@ namespace MetadataCompiler.Grammar
 
       exprList.Rule = MakePlusRule(exprList, comma, expression);
 
-      expression.Rule = term | binExpr;
+      expression.Rule = term | unExpr | binExpr;
       term.Rule = Id | stringLit | number | tuple;
+      unExpr.Rule = unOp + term;
       tuple.Rule = "(" + exprList + ")";
       unOp.Rule = kwNot | "+" | "-" | "~";
       // This rule is ambiguous on its own. The operator precedences registered below decide the
