@@ -574,7 +574,7 @@ public class MergeMetadataXmlDnaML
             if (srcChild.Name == "Source")
             {
                 StringBuilder oms = new StringBuilder();
-                oms.Append(GetDnAMLCreateSourceStmt(srcChild, null));
+                oms.Append(GetDnAMLCreateSourceStmt(srcChild, null).TrimEnd(','));
                 if (!string.IsNullOrEmpty(mDnAML))
                 {
                     // Each later section is joined with a comma and a newline, so top-level
@@ -1332,7 +1332,7 @@ public class MergeMetadataXmlDnaML
         {
             // ggf. Catalog ergänzen
             if (!string.IsNullOrWhiteSpace(catalogName))
-                return QuoteNameAsNeeded(catalogName) + "." + QuoteNameAsNeeded(objectName);
+                return QuoteNameAsNeeded(catalogName) + "." + ProcessAndQuoteName(objectName);
 
             return ProcessAndQuoteName(objectName);
         }
@@ -1733,6 +1733,7 @@ public class MergeMetadataXmlDnaML
                     refDefListStr += Environment.NewLine;
                 }
 
+                sbr.Clear();
                 AppendBlockComments(sbr, (XmlElement)refsChild, "BeforeBlock", indent);
                 sbr.Append($"{indent}References {refsOptStr}");
                 sbr.Append(BuildHeaderTrailingInline((XmlElement)refsChild));
