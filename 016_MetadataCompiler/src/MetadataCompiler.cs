@@ -1058,12 +1058,12 @@ public partial class MetadataCompiler : INotifyPropertyChanged
                             // The source end is resolved against the columns of the full
                             // definition and rewritten to that column's complete Id, such as
                             // Sales.Customer.CustomerId.
-                            XmlNode foundSourceIdColumn = targetObject.SelectNodes("Column").Cast<XmlNode>().FirstOrDefault(col => col.GetAttributeValueIgnoreCase("Id").EndsWith(sourceIdSuffix));
+                            XmlNode foundSourceIdColumn = targetObject.SelectNodes("Column").Cast<XmlNode>().FirstOrDefault(col => col.GetAttributeValueIgnoreCase("Id").EndsWith("." + sourceIdSuffix));
                             // The target end is resolved against the object that owns this Origins
                             // element (origin object, then Origins, then its owner). When no
                             // column Id ends with the suffix, that end of the mapping keeps its
                             // original value.
-                            XmlNode foundTargetIdColumn = (source.ParentNode.ParentNode?.SelectNodes("Column").Cast<XmlNode>().FirstOrDefault(col => col.GetAttributeValueIgnoreCase("Id").EndsWith(targetIdSuffix)));
+                            XmlNode foundTargetIdColumn = (source.ParentNode.ParentNode?.SelectNodes("Column").Cast<XmlNode>().FirstOrDefault(col => col.GetAttributeValueIgnoreCase("Id").EndsWith("." + targetIdSuffix)));
 
                             if (foundSourceIdColumn != null)
                             {

@@ -66,6 +66,13 @@ public class CompilerTests
         var comment = (XmlElement)doc.SelectSingleNode("//Comment");
         Assert.Equal(("Source", "Source.Sales", "InsideBlockTop"), (comment.GetAttribute("OwnerType"), comment.GetAttribute("OwnerId"), comment.GetAttribute("Anchor")));
         Assert.Equal(" Alle Kunden ", comment.InnerText);
+
+        // A mapping resolves each end to the column of that exact name, and a default may be negative.
+        var mapping = (XmlElement)Compile("""
+            SOURCES { SOURCE S { TABLE T { COLUMNS { CustomerId INT, Id INT } } } },
+            FOLDER F { VIEW V { COLUMNS { OrderId INT, Id INT DEFAULT -1 }, ORIGINS UNION { OBJECT Source.S.T { Id = Id } } } }
+            """).SelectSingleNode("//Mapping");
+        Assert.Equal(("Source.S.T.Id", "F.V.Id"), (mapping.GetAttribute("SourceId"), mapping.GetAttribute("TargetId")));
     }
 
     [Fact]
