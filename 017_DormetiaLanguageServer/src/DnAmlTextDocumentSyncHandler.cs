@@ -140,14 +140,14 @@ public sealed class DnAmlTextDocumentSyncHandler : TextDocumentSyncHandlerBase
         var compiler = new global::MetadataCompiler.MetadataCompiler(
             text, SupportedGrammarType.DnAML, "Metadata", parentName, (XmlDocument?)null, (XmlDocument?)null);
         // If compilation throws, the result is empty XML with whatever error the compiler
-        // recorded.
+        // recorded, or the exception's message when it recorded none.
         try
         {
             return (compiler.GetMetadataAsXmlString(), compiler.Error);
         }
-        catch
+        catch (Exception ex)
         {
-            return (string.Empty, compiler.Error);
+            return (string.Empty, string.IsNullOrWhiteSpace(compiler.Error) ? ex.Message : compiler.Error);
         }
     }
 }

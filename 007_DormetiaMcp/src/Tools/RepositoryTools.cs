@@ -198,9 +198,9 @@ namespace Dormetia.Mcp.Tools
                         xml = mc.GetMetadataAsXmlString();
                         err = mc.Error;
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        err = mc.Error;
+                        err = string.IsNullOrWhiteSpace(mc.Error) ? ex.Message : mc.Error;
                     }
                     return (xml, err);
                 });
