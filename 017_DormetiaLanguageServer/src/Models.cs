@@ -9,7 +9,7 @@ namespace Dormetia.LanguageServer
     public sealed record AddSourceParams(string SourceName, string SourceType, bool Confirm = false);
     public sealed record AddNodeUnderFolderParams(string FolderName, string Schema, string NodeName);
     public sealed record AddNodeUnderSourceParams(string SourceName, string SourceType, string Catalog, string Schema, string NodeName);
-    public sealed record EditResultDto(bool Success, string? Error = null, bool Exists = false);
+    public sealed record EditResultDto(bool Success, string? Error = null, bool NeedsConfirmation = false);
 
     public sealed record TreeNodeDto(
         string Id,

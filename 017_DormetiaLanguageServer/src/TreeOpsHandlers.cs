@@ -88,7 +88,7 @@ internal static class TreeOpsHandlers
         string type = request.SourceType.Trim();
 
         // A source with this name may already exist:
-        //   - With Confirm=false we report Exists=true so the client can ask the
+        //   - With Confirm=false we report NeedsConfirmation=true so the client can ask the
         //     user to confirm reusing the existing source.
         //   - With Confirm=true (user already agreed) we treat it as success.
         if (repo.SourceNameExists(name))
@@ -97,7 +97,7 @@ internal static class TreeOpsHandlers
                 return new EditResultDto(false,
                     $"Eine Source namens '{name}' existiert bereits (manuell angelegt oder aus einem Metadaten-Import). " +
                     $"Fortfahren verwendet die bestehende Source weiter, es wird keine zweite/doppelte Source angelegt.",
-                    Exists: true);
+                    NeedsConfirmation: true);
             // Reusing the existing source creates nothing, so the index is not refreshed.
             return new EditResultDto(true);
         }

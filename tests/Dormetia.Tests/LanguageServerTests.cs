@@ -53,7 +53,7 @@ public class LanguageServerTests
         Assert.False((bool)lsp.Request("dormetia/repositoryAddFolder", new { folderName = "Core" })["success"]);
         Assert.True((bool)lsp.Request("dormetia/repositoryAddNodeUnderFolder", new { folderName = "Core", schema = "dv", nodeName = "Hub" })["success"]);
         var existing = lsp.Request("dormetia/repositoryAddSource", new { sourceName = "Erp", sourceType = "SqlServer" });
-        Assert.Equal((false, true), ((bool)existing["success"], (bool)existing["exists"]));
+        Assert.Equal((false, true), ((bool)existing["success"], (bool)existing["needsConfirmation"]));
         Assert.True((bool)lsp.Request("dormetia/repositoryAddSource", new { sourceName = "Crm", sourceType = "PostgreSQL" })["success"]);
         Assert.True((bool)lsp.Request("dormetia/repositoryAddNodeUnderSource", new { sourceName = "Crm", sourceType = "PostgreSQL", catalog = "", schema = "public", nodeName = "lead" })["success"]);
 
