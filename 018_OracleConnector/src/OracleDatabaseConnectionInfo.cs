@@ -33,7 +33,7 @@ namespace OracleConnector
         /// built by joining parts with dots, for example "Source.DB1.HR.EMP.ID". A data type
         /// missing from the basis type list is mapped to 'UNKNOWN'. IsBK is set when a column is in
         /// the first valid, non-constraint, user-created unique index of its table (the one whose
-        /// name sorts first), or when it matches another constraint column. The column aliases are
+        /// name sorts first), or when it belongs to a unique constraint. The column aliases are
         /// the field names that the result rows carry, so renaming one changes the output.
         /// </summary>
         public static string DefaultSqlToGetMetadata = @"WITH
@@ -114,7 +114,7 @@ TabCatalogColumns AS (
         ON co.""SchemaName"" = atc.OWNER
         AND co.""ObjectName"" = atc.TABLE_NAME
     LEFT JOIN TabBasisDataTypes bdt
-        ON bdt.DataType = DATA_TYPE
+        ON bdt.DataType = atc.DATA_TYPE OR (bdt.DataType = 'TIMESTAMP' AND atc.DATA_TYPE LIKE 'TIMESTAMP(%')
     LEFT JOIN ALL_CONSTRAINTS ac
         ON ac.OWNER = atc.OWNER AND ac.TABLE_NAME = atc.TABLE_NAME AND ac.CONSTRAINT_TYPE = 'P'
     LEFT JOIN ALL_CONS_COLUMNS acc
@@ -138,10 +138,13 @@ TabCatalogColumns AS (
             AND ic.INDEX_NAME = i.INDEX_NAME
     ) ic
         ON atc.OWNER = ic.OWNER AND atc.TABLE_NAME = ic.TABLE_NAME AND atc.COLUMN_NAME = ic.COLUMN_NAME
-    LEFT JOIN ALL_CONS_COLUMNS auc
-        ON atc.OWNER = auc.OWNER AND atc.TABLE_NAME = auc.TABLE_NAME AND atc.COLUMN_NAME = auc.COLUMN_NAME AND auc.COLUMN_NAME <> acc.COLUMN_NAME
-    LEFT JOIN ALL_CONSTRAINTS auc_c
-        ON auc.CONSTRAINT_NAME = auc_c.CONSTRAINT_NAME AND auc_c.CONSTRAINT_TYPE = 'U'
+    LEFT JOIN (
+        SELECT DISTINCT auc.OWNER, auc.TABLE_NAME, auc.COLUMN_NAME
+        FROM ALL_CONS_COLUMNS auc
+        INNER JOIN ALL_CONSTRAINTS auc_c
+            ON auc.OWNER = auc_c.OWNER AND auc.CONSTRAINT_NAME = auc_c.CONSTRAINT_NAME AND auc_c.CONSTRAINT_TYPE = 'U'
+    ) auc
+        ON atc.OWNER = auc.OWNER AND atc.TABLE_NAME = auc.TABLE_NAME AND atc.COLUMN_NAME = auc.COLUMN_NAME
 )
 SELECT
 /* Source */
