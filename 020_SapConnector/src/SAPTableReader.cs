@@ -189,9 +189,9 @@ namespace SapConnector
                 {
                     LogHelper.Debug($"Processing SAP table: {table.Tabname}");
                     // Ids take the form "Source.<connName>.<Tabname>", for example
-                    // "Source.SAP.MARA". dict.Add throws on a repeated id, such as a table listed
-                    // twice or several DD02L rows with the same name. XAttribute rejects a null
-                    // value, so a null connType fails when the SourceType attribute is built.
+                    // "Source.SAP.MARA". A repeated id, such as a table listed twice or several
+                    // DD02L rows with the same name, keeps only its first entry. A null connType
+                    // is written as an empty SourceType attribute.
                     string id = definitionname + table.Tabname;
                     string schema = "SAP";
                     string objectName = table.Tabname;
@@ -203,7 +203,7 @@ namespace SapConnector
                         new XAttribute(XNamespace.Xmlns + "original", ns.NamespaceName),
                         new XAttribute("Id", id),
                         new XAttribute("SourceName", connName),
-                        new XAttribute("SourceType", connType),
+                        new XAttribute("SourceType", connType ?? ""),
                         new XAttribute("SchemaName", schema),
                         new XAttribute("ObjectName", objectName),
                         new XAttribute("ObjectType", "Table"),
@@ -254,7 +254,8 @@ namespace SapConnector
                             metadataXml.Add(columnElement);
                         }
                     }
-                    dict.Add(id, metadataXml.ToString());
+                    if (!dict.ContainsKey(id))
+                        dict.Add(id, metadataXml.ToString());
                 }
 
                 return dict;

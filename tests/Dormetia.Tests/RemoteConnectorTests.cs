@@ -142,6 +142,7 @@ public class RemoteConnectorTests
         var byList = new SAPTableReader(new SAPConnectionInfo { AppServerHost = folder, Tables = ["KNA1", "ZSTRUCT", "NOPE"] });
         var kna1 = byList.GetMetadataAsDictionary("S4", "SAP");
         Assert.Equal(new[] { "Source.S4.KNA1" }, kna1.Keys);
+        Assert.Single(new SAPTableReader(new SAPConnectionInfo { AppServerHost = folder, Tables = ["KNA1", "KNA1"] }).GetMetadataAsDictionary("S4"));
         var dnaml = CoreTests.MergeConnection("S4.consap", kna1);
         Assert.Matches(@"MANDT""?\s+\S+\s+NOT NULL\s+UNIQUE", dnaml);
         Assert.Matches(@"KUNNR""?\s+VARCHAR\(10\)\s+NOT NULL\s+UNIQUE", dnaml);
