@@ -1153,14 +1153,13 @@ namespace Dormetia.Core.Services
                         
                         // SCHRITT 8 & 9: Pfadwechsel-Erkennung
                         returnId = repoElementId;
-                        // This holds the id read from the new XML, despite what its name suggests.
-                        string newXmlContent = DnamlUtilities.TryExtractIdFromXmlString(xmlContent);
+                        string newId = DnamlUtilities.TryExtractIdFromXmlString(xmlContent);
 
                         // Use BACKUP-Metadata to detect path changes
-                        if (!string.IsNullOrWhiteSpace(repoElementId) && !string.IsNullOrWhiteSpace(newXmlContent) && !string.Equals(repoElementId, newXmlContent, System.StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrWhiteSpace(repoElementId) && !string.IsNullOrWhiteSpace(newId) && !string.Equals(repoElementId, newId, System.StringComparison.OrdinalIgnoreCase))
                         {
                             // Path changed: Id in XML is different from original
-                            Utilities.Logging.LogHelper.Debug($"Detected rename: {repoElementId} -> {newXmlContent}");
+                            Utilities.Logging.LogHelper.Debug($"Detected rename: {repoElementId} -> {newId}");
                             
                             try
                             {
@@ -1168,14 +1167,14 @@ namespace Dormetia.Core.Services
                                 // the old id is still indexed. The preview therefore resolves the
                                 // old file, and ApplyRenameInternal moves that freshly saved
                                 // content to the new path.
-                                var preview = PreviewRenameInternal(repoElementId, newXmlContent);
+                                var preview = PreviewRenameInternal(repoElementId, newId);
                                 if (preview == null)
                                     throw new Exception($"No files affected by rename");
                                 // References in other files are rewritten as part of this call.
                                 ApplyRenameInternal(preview);
 
                                 Utilities.Logging.LogHelper.Debug("Rename completed successfully");
-                                returnId = newXmlContent;
+                                returnId = newId;
 
                                 // Delete backups on success
                                 if (System.IO.File.Exists(fileBackup)) System.IO.File.Delete(fileBackup);
@@ -1773,14 +1772,13 @@ namespace Dormetia.Core.Services
         /// </summary>
         private DnAMLSourceNode BuildSourcesTree()
         {
-            // Despite its name, this variable points to the Sources group file. The group node
-            // gets that file's path only if the file exists.
-            string gloss = Path.Combine(_root, "Sources", "Sources.dnaml");
+            // The group node gets the Sources group file's path only if the file exists.
+            string sourcesGroupFile = Path.Combine(_root, "Sources", "Sources.dnaml");
             var sourcesNode = new DnAMLSourceNode
             {
                 Id = "Sources",
                 DisplayName = "Sources",
-                FilePath = File.Exists(gloss) ? gloss : null,
+                FilePath = File.Exists(sourcesGroupFile) ? sourcesGroupFile : null,
                 FAIcon = "plug",
                 ToolTipp = "Sourcegroup"
             };
