@@ -271,7 +271,7 @@ public class MergeMetadataXmlDnaML
         StringBuilder oms = new StringBuilder();
         foreach (XmlNode srcChild in srcsChild.ChildNodes)
         {
-            var has_i_N_OA = false;
+            var hasIdAndName = false;
             if (srcChild.Attributes != null)
             {
                 if (!srcChild.HasAttributeIgnoreCase("Id") || !srcChild.HasAttributeIgnoreCase("Name"))
@@ -279,10 +279,10 @@ public class MergeMetadataXmlDnaML
                     continue;
                 }
 
-                has_i_N_OA = true;
+                hasIdAndName = true;
             }
 
-            if (has_i_N_OA)
+            if (hasIdAndName)
             {
                 if (oms != null && oms.Length > 0)
                     oms.AppendLine();

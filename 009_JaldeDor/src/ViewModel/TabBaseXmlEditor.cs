@@ -451,14 +451,14 @@ namespace JaldeDor.ViewModel
                     {
                          var s= DataModel.DocumentElement.Attributes["xmlns:xsi"].Value;
                         xPath = DataModel.DocumentElement.Name + xPath + "/*";
-                        var asd = new XmlNamespaceManager(DataModel.NameTable);
-                        asd.AddNamespace(DataModel.DocumentElement.Name, s);
+                        var namespaceManager = new XmlNamespaceManager(DataModel.NameTable);
+                        namespaceManager.AddNamespace(DataModel.DocumentElement.Name, s);
                         if (DataModel.DocumentElement.Attributes["xmlns:xsd"] != null)
                         {
                         s=  DataModel.DocumentElement.Attributes["xmlns:xsd"].Value;
-                            asd.AddNamespace(DataModel.DocumentElement.Name,s);
+                            namespaceManager.AddNamespace(DataModel.DocumentElement.Name,s);
                         }
-                        nodeList = DataModel.SelectNodes(xPath,asd);
+                        nodeList = DataModel.SelectNodes(xPath,namespaceManager);
                     }
                     else
                     {
