@@ -17,7 +17,7 @@ internal sealed class AgentWorld : IDisposable
 {
     public ServerProcess Llm { get; } = new(TestFolders.ProjectOutput(Path.Combine("stubs", "LlmStandIn"), "LlmStandIn.dll"));
     public string ConfigDir { get; }
-    public static string RuntimeDll => TestFolders.ProjectOutput("001_DormetiaAgentRuntime", "Dormetia.Agent.Runtime.dll");
+    public static string RuntimeDll => TestFolders.ProjectOutput("Dormetia.Agent.Runtime", "Dormetia.Agent.Runtime.dll");
 
     public AgentWorld()
     {

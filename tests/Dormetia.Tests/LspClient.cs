@@ -20,7 +20,7 @@ internal sealed class LspClient : IDisposable
     public LspClient(string solutionPath)
     {
         var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(TestFolders.ProjectOutput("017_DormetiaLanguageServer", "Dormetia.LanguageServer.dll"));
+        psi.ArgumentList.Add(TestFolders.ProjectOutput("Dormetia.LanguageServer", "Dormetia.LanguageServer.dll"));
         if (solutionPath != null) psi.Environment["DORMETIA_SOLUTION_PATH"] = solutionPath;
         else psi.Environment.Remove("DORMETIA_SOLUTION_PATH");
         _process = Process.Start(psi)!;

@@ -25,7 +25,7 @@ public class McpServerTests
 
         public Host(IDictionary<string, string> environment, params string[] extra)
         {
-            Server = new ServerProcess(TestFolders.ProjectOutput("007_DormetiaMcp", "Dormetia.Mcp.dll"), environment, new[]
+            Server = new ServerProcess(TestFolders.ProjectOutput("Dormetia.Mcp", "Dormetia.Mcp.dll"), environment, new[]
             {
                 "--ApiKey", "key-1",
                 "--Dormetia:SolutionsConfig", Path.Combine(Folder, "solutions.config"),

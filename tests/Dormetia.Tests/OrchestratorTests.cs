@@ -19,7 +19,7 @@ public class OrchestratorTests
             var file = Path.Combine(TestFolders.New(), "workflow.json");
             File.WriteAllText(file, JsonSerializer.Serialize(workflow));
             var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add(TestFolders.ProjectOutput("008_DormetiaOrchestratorEngine", "Dormetia.Orchestrator.dll"));
+            psi.ArgumentList.Add(TestFolders.ProjectOutput("Dormetia.Orchestrator", "Dormetia.Orchestrator.dll"));
             psi.ArgumentList.Add(file);
             psi.ArgumentList.Add(message);
             foreach (var (k, v) in world.Environment) psi.Environment[k] = v;
