@@ -3873,9 +3873,9 @@ public partial class MetadataCompiler : INotifyPropertyChanged
                             }
 
                             bool colNameExists = false;
-                            foreach (object attr in column.Attributes)
+                            foreach (XmlAttribute attr in column.Attributes)
                             {
-                                if (((XmlAttribute)attr).Name.ToString() == "ColumnName")
+                                if (attr.Name == "ColumnName")
                                 {
                                     colNameExists = true;
                                 }

@@ -43,7 +43,7 @@ namespace Utilities
             {
                 LogHelper.Debug("Fehler beim Formatieren: " + ex.Message);
 
-                return xmlDoc.OuterXml.ToString();
+                return xmlDoc.OuterXml;
             }
         }
 
@@ -72,7 +72,7 @@ namespace Utilities
         private string FormatXmlDocument(XmlDocument xmlDoc)
         {
             XmlDocument xmlDocument = new XmlDocument { PreserveWhitespace = true };
-            xmlDocument.LoadXml(xmlDoc.OuterXml.ToString());
+            xmlDocument.LoadXml(xmlDoc.OuterXml);
             // Whitespace between elements is dropped so that the writer indents anew; whitespace
             // that is an element's only content, as in <xsl:text> </xsl:text>, stays.
             foreach (XmlNode whitespace in xmlDocument.SelectNodes("//*[*]/text()[normalize-space()='']")!.Cast<XmlNode>().ToList())

@@ -340,7 +340,7 @@ namespace Utilities
                 // Jeden Kindknoten als XML-String übernehmen
                 foreach (XmlNode childNode in rootelem.ChildNodes)
                 {
-                    var childXml = childNode.OuterXml.ToString();
+                    var childXml = childNode.OuterXml;
                     resultXml.Add(childXml);
                 }
             }
@@ -350,14 +350,14 @@ namespace Utilities
                 {
                     foreach (XmlNode childNode in rootelem.ChildNodes)
                     {
-                        var childXml = childNode.OuterXml.ToString();
+                        var childXml = childNode.OuterXml;
                         resultXml.Add(childXml);
                     }
                 }
             }        
             else
             {
-                var childXml = rootelem.OuterXml.ToString();
+                var childXml = rootelem.OuterXml;
                 resultXml.Add(childXml);
             }
 
