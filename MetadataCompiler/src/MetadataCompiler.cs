@@ -1017,13 +1017,15 @@ public partial class MetadataCompiler : INotifyPropertyChanged
                 // Schritt 2: Zielobjekt mit Column-Nodes suchen
                 XmlNode targetObject = null;
 
-                // not(ancestor::Object) limits the search to top-level definitions, so copies
-                // already nested inside Origins or wrappers are never used as the source. The
-                // compiled tree is searched before ExistingMetadata.
-                targetObject = root.SelectSingleNode($"//Object[@Id='{sourceId}'][not(ancestor::Object)][Column]");
+                // The search is limited to top-level definitions, so copies already nested inside
+                // Origins are never used as the source. Without a RootName the first Object is the
+                // tree's top element and holds the later definitions, so that one Object ancestor
+                // is allowed; copies in the wrappers of any other Object stay out. The compiled
+                // tree is searched before ExistingMetadata.
+                targetObject = root.SelectSingleNode($"//Object[@Id='{sourceId}'][not(ancestor::Object[ancestor::*]) and not(ancestor::Origins)][Column]");
                 if (targetObject == null && this.ExistingMetadata != null)
                 {
-                    targetObject = this.ExistingMetadata.SelectSingleNode($"//Object[@Id='{sourceId}'][not(ancestor::Object)][Column]");
+                    targetObject = this.ExistingMetadata.SelectSingleNode($"//Object[@Id='{sourceId}'][not(ancestor::Object[ancestor::*]) and not(ancestor::Origins)][Column]");
                 }
 
                 if (targetObject != null)

@@ -160,6 +160,11 @@ public class CompilerTests
         var broken = new Compiler("CREATE TABLE t (a STRING)", SupportedGrammarType.SqlFabricDwh, "Metadata");
         Assert.Equal("", broken.GetMetadataAsXmlString());
         Assert.Equal(1, Assert.Single(broken.Diagnostics).Line + 1);
+
+        // Without a root name, a view's origin naming the second table still gets its columns.
+        var rootless = new XmlDocument();
+        rootless.LoadXml(new Compiler("CREATE TABLE a (x INT); CREATE TABLE b (y INT); CREATE VIEW v AS SELECT y FROM b", SupportedGrammarType.Sql89, null, "Src").GetMetadataAsXmlString());
+        Assert.NotNull(rootless.SelectSingleNode("//Object[@Id='Src.v']/Origins/Object[@Id='Src.b']/Column[@ColumnName='y']"));
     }
 
     [Fact]
