@@ -158,38 +158,40 @@ namespace MetadataCompiler
                 .OrderByDescending(k => k.Length)
                 .Take(50);
 
-            // Each pass runs on the output of the previous one, so a shorter term can also match
-            // inside markup already inserted for a longer term, such as its tooltip text.
-            foreach (string termName in sortedTerms)
+            // All terms go into one pattern, longer ones first, and one pass replaces them in the
+            // given text, so no term can match inside markup inserted for another term, such as
+            // its tooltip text.
+            // Keys come from term.Name with case-insensitive lookup, so a term stored under
+            // "Sales" also answers "sales"; this filter keeps only entries whose stored name
+            // matches the key exactly.
+            var linkedTerms = sortedTerms.Where(termName => _glossaryTerms[termName].Name == termName).ToList();
+            if (linkedTerms.Count == 0)
+                return result;
+
+            // Create a more efficient pattern without nested quantifiers
+            // Use word boundary and case-insensitive matching
+            string pattern = @"\b(?:" + string.Join("|", linkedTerms.Select(Regex.Escape)) + @")\b";
+
+            // Apply regex replacement with timeout protection
+            try
             {
-                var term = _glossaryTerms[termName];
-                // Keys come from term.Name with case-insensitive lookup, so a term stored under
-                // "Sales" also answers "sales"; this check keeps only entries whose stored name
-                // matches the key exactly.
-                if (term.Name != termName) continue;
-
-                // Create a more efficient pattern without nested quantifiers
-                // Use word boundary and case-insensitive matching
-                string pattern = @"\b" + Regex.Escape(termName) + @"\b";
-                // Term name and definition are escaped before they go into the markup, so a
-                // definition holding < or & cannot break the tooltip span. The input text itself
-                // is not escaped here.
-                string replacement = $"<span class=\"glossary-term\">{SecurityElement.Escape(termName)}<span class=\"glossary-tooltip\">{SecurityElement.Escape(term.Definition ?? "")}<span class=\"tooltip-arrow\"></span></span></span>";
-
-                // Apply regex replacement with timeout protection
-                try
+                // The 100 ms timeout bounds the replacement; on timeout the text is returned
+                // without links.
+                result = Regex.Replace(result, pattern, m =>
                 {
-                    // The 100 ms timeout bounds each replacement; on timeout the term is skipped
-                    // and result keeps the text from earlier terms, so links already applied stay
-                    // in place.
-                    result = Regex.Replace(result, pattern, m => replacement, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(100));
-                }
-                catch (RegexMatchTimeoutException)
-                {
-                    // If regex times out, skip this term
-                    LogHelper.Debug($"Regex timeout for glossary term: {termName}", "ApplyGlossaryLinks");
-                    continue;
-                }
+                    // Term name and definition are escaped before they go into the markup, so a
+                    // definition holding < or & cannot break the tooltip span. The input text
+                    // itself is not escaped here. A match that the key comparison does not fold
+                    // to a key (culture-specific casing) stays as it is.
+                    if (!_glossaryTerms.TryGetValue(m.Value, out var term))
+                        return m.Value;
+                    return $"<span class=\"glossary-term\">{SecurityElement.Escape(term.Name)}<span class=\"glossary-tooltip\">{SecurityElement.Escape(term.Definition ?? "")}<span class=\"tooltip-arrow\"></span></span></span>";
+                }, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(100));
+            }
+            catch (RegexMatchTimeoutException)
+            {
+                // If regex times out, skip the links
+                LogHelper.Debug("Regex timeout for glossary terms", "ApplyGlossaryLinks");
             }
 
             return result;

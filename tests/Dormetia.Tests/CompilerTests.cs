@@ -219,6 +219,14 @@ public class CompilerTests
         Assert.Contains("### Data Consumers", governance);
         Assert.Contains("| Umsatzbericht | REPORT |", governance);
         Assert.Contains("Customer", generator.GenerateMarkdown());
+
+        // A glossary term is linked in the description, but not inside another term's tooltip.
+        var glossary = new DnAMLDocumentationGenerator("Demo", Compile("""
+            GLOSSARY { TERM Kundenbestand { DEFINITION: 'Alle Kunde' }, TERM Kunde { DEFINITION: 'Ein Käufer' } },
+            FOLDER F { TABLE T { DOCUMENTATION { BUSINESS { DESCRIPTION: 'Kundenbestand je Kunde' } }, COLUMNS { Id INT } } }
+            """), new Dictionary<string, string>()).GenerateHTML();
+        Assert.Contains("<span class=\"glossary-tooltip\">Alle Kunde<span class=\"tooltip-arrow\">", glossary);
+        Assert.Contains("je <span class=\"glossary-term\">Kunde<span class=\"glossary-tooltip\">Ein Käufer<", glossary);
     }
 
     private static System.Text.Json.JsonElement DiagramData(string html, string name)
