@@ -653,10 +653,9 @@ namespace JaldeDor.ViewModel
             }
             // Potential comparison file that this directory is a deploy dir for
             DirectoryInfo? parentDirInfo = currentDirInfo.Parent;
-            // This also catches folders with a matching comparison file next to them. Any folder
-            // name with at least seven characters gets its last seven removed. For example,
-            // "Target.deploy" becomes "Target" plus the comparison extension.
-            if (parentDirInfo != null && currentDirInfo.Name.Length >= ".deploy".Length)
+            // Only a deployment folder names a comparison file: "Target.deploy" becomes "Target"
+            // plus the comparison extension.
+            if (parentDirInfo != null && isDeploy)
             {
                 // Build the expected file name without the ".deploy" suffix
                 string comparisonFileName = currentDirInfo.Name.Substring(0, currentDirInfo.Name.Length - ".deploy".Length)

@@ -988,8 +988,8 @@ namespace JaldeDor.ViewModel
 
             var parent = di.Parent;
 
-            // The length check keeps the Substring from going negative for short folder names.
-            if (parent != null && di.Name.Length >= ".deploy".Length)
+            // Only a deployment fragment folder names a comparison file.
+            if (parent != null && isFolderADeploymentFragment)
             {
                 // For example, the folder "Sales.deploy" maps to "Sales." plus the deployment
                 // comparison extension, looked up in the parent folder.

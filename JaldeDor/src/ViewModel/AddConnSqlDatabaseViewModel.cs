@@ -777,17 +777,17 @@ namespace JaldeDor.ViewModel
             var parentFolder = connFolderInfo.Parent;
             // Strips a trailing ".deploy" from the folder name and appends the deployment
             // comparison extension, so folder "Sales.deploy" looks for a sibling file
-            // "Sales.<ext>" in the parent folder. This runs even when the folder is not a
-            // deployment folder, so the folder name must be at least seven characters long or
-            // Substring throws.
-            var deploymentComparisonPath = connFolderInfo.Name.Substring(0, connFolderInfo.Name.Length - ".deploy".Length)
-                + "." + SolutionItemType.GetFileExtensionFromItemType(SolutionItemType.ItemType.DeploymentComparison);
-
-            // Parent is null when FolderPath is a drive root such as the default "C:\", and the
-            // dereference then throws; Save catches that and shows the message.
-            if (File.Exists(Path.Combine(parentFolder!.FullName, deploymentComparisonPath)))
+            // "Sales.<ext>" in the parent folder. Only a deployment folder has such a name, and
+            // a drive root such as the default "C:\" has no parent to look in.
+            if (isDeploymentFolder && parentFolder != null)
             {
-                isDeploymentComparison = true;
+                var deploymentComparisonPath = connFolderInfo.Name.Substring(0, connFolderInfo.Name.Length - ".deploy".Length)
+                    + "." + SolutionItemType.GetFileExtensionFromItemType(SolutionItemType.ItemType.DeploymentComparison);
+
+                if (File.Exists(Path.Combine(parentFolder.FullName, deploymentComparisonPath)))
+                {
+                    isDeploymentComparison = true;
+                }
             }
 
             // Metadata is merged into the repository only for ordinary connection folders.
