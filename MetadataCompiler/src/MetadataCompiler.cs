@@ -1022,10 +1022,11 @@ public partial class MetadataCompiler : INotifyPropertyChanged
                 // tree's top element and holds the later definitions, so that one Object ancestor
                 // is allowed; copies in the wrappers of any other Object stay out. The compiled
                 // tree is searched before ExistingMetadata.
-                targetObject = root.SelectSingleNode($"//Object[@Id='{sourceId}'][not(ancestor::Object[ancestor::*]) and not(ancestor::Origins)][Column]");
+                string topLevelDefinition = $"//Object[@Id='{sourceId}'][not(ancestor::Object[ancestor::*]) and not(ancestor::Origins)][Column]";
+                targetObject = root.SelectSingleNode(topLevelDefinition);
                 if (targetObject == null && this.ExistingMetadata != null)
                 {
-                    targetObject = this.ExistingMetadata.SelectSingleNode($"//Object[@Id='{sourceId}'][not(ancestor::Object[ancestor::*]) and not(ancestor::Origins)][Column]");
+                    targetObject = this.ExistingMetadata.SelectSingleNode(topLevelDefinition);
                 }
 
                 if (targetObject != null)
